@@ -1,0 +1,262 @@
+using Clipper2Lib;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB.Architecture;
+
+namespace BrariVia
+{
+    public sealed class EnvelopeSource
+    {
+        [JsonProperty("document_id")]
+        public string DocumentId { get; set; }
+        [JsonProperty("element_unique_id")]
+        public string ElementUniqueId { get; set; }
+        [JsonProperty("element_id")]
+        public string ElementId { get; set; }
+        [JsonProperty("type_name")]
+        public string TypeName { get; set; }
+        [JsonProperty("family_name")]
+        public string FamilyName { get; set; }
+        [JsonProperty("construction_signature")]
+        public string ConstructionSignature { get; set; }
+        [JsonProperty("link_instance_path")]
+        public List<EnvelopeLinkOccurrence> LinkInstancePath { get; set; } =
+            new List<EnvelopeLinkOccurrence>();
+        /// <summary>Retained only for legacy audit display. Never used for identity.</summary>
+        [JsonProperty("legacy_link_name")]
+        public string LegacyLinkName { get; set; } = "";
+        [JsonProperty("contributed_area_ft2")]
+        public double ContributedArea { get; set; }
+        [JsonIgnore]
+        public string Identity =>
+            DocumentId + "|" + JsonConvert.SerializeObject(LinkInstancePath) + "|" + ElementUniqueId;
+    }
+
+    public sealed class EnvelopeOpeningPiece
+    {
+        public HvacOpening Opening { get; set; }
+        public string AssemblyKey { get; set; }
+        public EnvelopeSource Source { get; set; }
+        public OpeningPolygonGeometry Geometry { get; set; }
+    }
+
+    public sealed class EnvelopePiece
+    {
+        public HvacSurface Surface { get; set; }
+        public EnvelopeGeometry Geometry { get; set; }
+        public EnvelopeSource Source { get; set; }
+        public string ConstructionSignature { get; set; }
+        public List<EnvelopeOpeningPiece> Openings { get; set; } = new List<EnvelopeOpeningPiece>();
+        public string FallbackReason { get; set; }
+    }
+
+    public sealed class AdjacentWallFaceEvidence
+    {
+        public string PhaseUniqueId { get; set; }
+        public string SourceIdentity { get; set; }
+        public EnvelopeGeometry Geometry { get; set; }
+    }
+
+    internal sealed class EnvelopeWireEvidence
+    {
+        public string SourceIdentity { get; set; }
+        public EnvelopeGeometry Geometry { get; set; }
+    }
+
+    public sealed class BoundaryDiagnosticSource
+    {
+        [JsonProperty("document_id")]
+        public string DocumentId { get; set; }
+
+        [JsonProperty("element_unique_id")]
+        public string ElementUniqueId { get; set; }
+
+        [JsonProperty("element_id")]
+        public string ElementId { get; set; }
+
+        [JsonProperty("link_instance_path")]
+        public List<EnvelopeLinkOccurrence> LinkInstancePath { get; set; } =
+            new List<EnvelopeLinkOccurrence>();
+    }
+
+    public sealed class BoundaryDiagnostic
+    {
+        [JsonProperty("diagnostic_id")]
+        public string DiagnosticId { get; set; }
+
+        /// <summary>Stable first-level category, kept separate from the
+        /// measurement status and the human-readable reason.</summary>
+        [JsonProperty("code")]
+        public string Code { get; set; }
+
+        [JsonProperty("reason")]
+        public string Reason { get; set; }
+
+        [JsonProperty("area_basis")]
+        public string AreaBasis { get; set; } = "UNKNOWN";
+
+        [JsonProperty("measurement_status")]
+        public string MeasurementStatus { get; set; }
+
+        [JsonProperty("area_ft2", NullValueHandling = NullValueHandling.Ignore)]
+        public double? AreaFt2 { get; set; }
+
+        [JsonProperty("frame", NullValueHandling = NullValueHandling.Ignore)]
+        public EnvelopeGeometry Frame { get; set; }
+
+        [JsonProperty("related_parent_sources")]
+        public List<BoundaryDiagnosticSource> RelatedParentSources { get; set; } =
+            new List<BoundaryDiagnosticSource>();
+
+        [JsonProperty("occurrence_count")]
+        public int OccurrenceCount { get; set; } = 1;
+    }
+
+    public sealed class MissingBoundaryObservation
+    {
+        public string Kind { get; set; } = "UNKNOWN";
+        public string Reason { get; set; } = "Boundary provenance is unavailable";
+        public double AreaFt2 { get; set; }
+        public double ElevationFt { get; set; }
+        public EnvelopeGeometry MeasuredFrame { get; set; }
+        public EnvelopeGeometry ExcessFrame { get; set; }
+        public List<EnvelopePolygon> Polygons { get; set; } = new List<EnvelopePolygon>();
+        public string DiagnosticCode { get; set; } = "BOUNDARY_SOURCE_UNAVAILABLE";
+        public string DiagnosticAreaBasis { get; set; } = "UNKNOWN";
+        public List<EnvelopeSource> RelatedParentSources { get; set; } =
+            new List<EnvelopeSource>();
+    }
+
+    /// <summary>
+    /// Report-only validation. Never modifies the supplied Revit document.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    public sealed class EnvelopeValidationCommand13 : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+            => new EnvelopeValidationCommand().Execute(data, ref message, elements);
+    }
+
+    /// <summary>
+    /// Report-only validation. Never modifies the supplied Revit document.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    public sealed class EnvelopeValidationCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
+        {
+            try
+            {
+                string root = Path.GetDirectoryName(typeof(EnvelopeValidationCommand).Assembly.Location);
+                string requestFile = Path.Combine(root, "normalization-validation-request.json");
+                var request = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(requestFile));
+                string output = Path.GetFullPath((string)request["output_directory"]);
+                Directory.CreateDirectory(output);
+                Document doc = data.Application.ActiveUIDocument?.Document
+                    ?? throw new InvalidOperationException("Open a model before running normalization validation.");
+                var requested = new HashSet<string>(
+                    ((Newtonsoft.Json.Linq.JArray)request["space_ids"] ?? new Newtonsoft.Json.Linq.JArray())
+                    .Select(v => v.ToString()));
+                var all = new FilteredElementCollector(doc).OfClass(typeof(SpatialElement))
+                    .OfType<Space>().Where(s => s.Area > 0).ToList();
+                int maxRooms = request["max_rooms"]?.Value<int?>() ?? 24;
+                var selectedRooms = requested.Count > 0 ? all.Where(s => requested.Contains(s.Id.Value.ToString())).ToList()
+                    : ((string)request["selection_mode"] == "simple"
+                        ? all.Select(s => new { Space = s, Boundaries = BoundaryCount(s) })
+                            .Where(x => x.Boundaries >= 4 && x.Boundaries <= 8)
+                            .OrderBy(x => x.Boundaries).ThenBy(x => x.Space.Id.Value).Take(maxRooms).Select(x => x.Space).ToList()
+                        : all.OrderByDescending(BoundaryCount).ThenBy(s => s.Id.Value).Take(maxRooms).ToList());
+                var items = selectedRooms.Select(s => new SpaceReviewItem { SpaceElementId = s.Id.Value, SpaceUniqueId = s.UniqueId, IsSelected = true }).ToList();
+
+                var legacyMethod = AppDomain.CurrentDomain.GetAssemblies()
+                    .FirstOrDefault(a => a.GetName().Name == "BrariVia")?
+                    .GetType("BrariVia.Command")?.GetMethod("ExtractSurfaceData",
+                    System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                var legacy = new Newtonsoft.Json.Linq.JArray();
+                if (request["include_legacy"]?.Value<bool?>() != false && legacyMethod != null && legacyMethod.GetParameters().Length == 3)
+                    foreach (var space in selectedRooms)
+                        legacy.Add(new Newtonsoft.Json.Linq.JObject
+                        {
+                            ["space_id"] = space.Id.Value,
+                            ["surfaces"] = Newtonsoft.Json.Linq.JToken.FromObject(
+                                legacyMethod.Invoke(null, new object[] { doc, space, all }))
+                        });
+                File.WriteAllText(Path.Combine(output, "legacy-baseline.json"), legacy.ToString());
+
+                CeilingCandidateIndex ceilingCandidates = request["include_geometry"]?.Value<bool?>() == false
+                    ? null : CeilingCandidateIndex.Build(doc);
+                var versioned = Command.BuildExportSpacesWithProgress(doc, items, null, ceilingCandidates);
+                var zones = versioned.Select(s => s.ZoneName).Where(n => !string.IsNullOrEmpty(n))
+                    .Distinct().Select(n => new DjangoZone { Name = n, Project = request["project_id"]?.Value<int?>() ?? 1 }).ToList();
+                var export = new RevitImportPayload
+                {
+                    Rooms = ApiService.BuildRevitRoomPayload(request["project_id"]?.Value<int?>() ?? 1, versioned),
+                    Zones = zones,
+                    Metadata = new RevitImportMetadata
+                    {
+                        GeometryVersion = ceilingCandidates == null ? (int?)null : 1,
+                        PluginVersion = typeof(EnvelopeValidationCommand).Assembly.GetName().Version.ToString(),
+                        RevitFileName = doc.Title,
+                        ExportedAt = DateTime.UtcNow.ToString("o")
+                    }
+                };
+                File.WriteAllText(Path.Combine(output, "normalized-export.json"), JsonConvert.SerializeObject(export, Formatting.Indented));
+                var summary = new Newtonsoft.Json.Linq.JObject
+                {
+                    ["model"] = doc.Title,
+                    ["space_count"] = all.Count,
+                    ["selected_count"] = versioned.Count,
+                    ["rooms"] = Newtonsoft.Json.Linq.JArray.FromObject(versioned.Select(s => new
+                    {
+                        s.SpaceElementId,
+                        s.Name,
+                        s.Number,
+                        s.Area,
+                        s.Volume,
+                        GeometrySegments = s.Geometry?.Segments.Count,
+                        Fragments = s.Surfaces.Count,
+                        Versioned = s.Surfaces.Count(f => f.NormalizationVersion == 1),
+                        FragmentAreaTotal = s.Surfaces.Sum(f => f.AreaFt2),
+                        OpeningTotal = s.Surfaces.Sum(f => f.Openings.Sum(o => o.AreaFt2)),
+                        Issues = s.Surfaces.SelectMany(f => f.NormalizationIssues).Distinct().ToList()
+                    }))
+                };
+                File.WriteAllText(Path.Combine(output, "validation-summary.json"), summary.ToString());
+                var probeHostIds = (request["cutout_probe_host_ids"] as Newtonsoft.Json.Linq.JArray)?
+                    .Select(v => v.ToString()).Where(id => !string.IsNullOrWhiteSpace(id)).Distinct().ToList();
+                if (probeHostIds != null && probeHostIds.Count > 0)
+                {
+                    Newtonsoft.Json.Linq.JToken probeReport;
+                    try { probeReport = CutoutEvidenceProbe.Collect(doc, selectedRooms, probeHostIds); }
+                    catch (Exception probeError)
+                    { probeReport = new Newtonsoft.Json.Linq.JObject { ["status"] = "probe_failed", ["error"] = probeError.ToString() }; }
+                    File.WriteAllText(Path.Combine(output, "cutout-probe.json"), probeReport.ToString(Newtonsoft.Json.Formatting.Indented));
+                }
+                TaskDialog.Show("BrariVia local normalization validation",
+                    $"Read-only export complete: {versioned.Count} rooms.\n{output}");
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                message = ex.ToString();
+                TaskDialog.Show("Normalization validation", message);
+                return Result.Failed;
+            }
+        }
+        private static int BoundaryCount(Space space)
+        {
+            try { using (var opts = new SpatialElementBoundaryOptions { SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish })
+                return space.GetBoundarySegments(opts)?.Sum(l => l.Count) ?? 0; }
+            catch { return 0; }
+        }
+    }
+}
