@@ -116,6 +116,8 @@ namespace Autodesk.Revit.DB
         ROOM_PHASE = -1006909,
         ROOM_PHASE_OFF = -1012105,
         ROOM_PHASE_ON = -1012104,
+        SHEET_HEIGHT = -1007201,
+        SHEET_WIDTH = -1007200,
         SPACE_ASSOC_ROOM_NUMBER = -1006943,
         TEXT_BACKGROUND = -1010110,
         TEXT_FONT = -1010111,
