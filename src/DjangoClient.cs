@@ -159,4 +159,14 @@ namespace BrariVia
             finally { gate.Release(); }
         }
     }
+    public interface IAddinSessionStore { string Key { get; } AddinSession Read(); void Write(AddinSession session); void Clear(); }
+    /// <summary>The saved add-in session of one credential target, a JSON file in the user's BrariVia folder shared by every tool.</summary>
+    public sealed class AddinSessionFileStore : IAddinSessionStore {
+        readonly string path;
+        public string Key { get; }
+        public AddinSessionFileStore(string key) { Key = key; path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrariVia", key + ".session.json"); }
+        public AddinSession Read() => File.Exists(path) ? JsonConvert.DeserializeObject<AddinSession>(File.ReadAllText(path)) : null;
+        public void Write(AddinSession session) { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path + ".tmp", JsonConvert.SerializeObject(session)); File.Move(path + ".tmp", path, true); }
+        public void Clear() { File.Delete(path); }
+    }
 }

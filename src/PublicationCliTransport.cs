@@ -181,4 +181,20 @@ namespace BrariVia
 
         public void Dispose() { client.Dispose(); gate.Dispose(); }
     }
+
+    public static class PublicationContract
+    {
+        public const string DraftingArtifactType = "drafting";
+    }
+
+    /// <summary>HTTP 412: the publication changed on the server since the packet read it.</summary>
+    public sealed class PublicationStateMismatchException : Exception
+    {
+        public PublicationStateMismatchException() : base("The publication changed on the server. Refresh its status, then retry the saved packet.") { }
+    }
+
+    public sealed class PublicationUploadException : Exception
+    {
+        public PublicationUploadException(string message) : base(message) { }
+    }
 }
