@@ -37,9 +37,8 @@ namespace BrariVia
 
             JObject document = window.Document;
             var layout = document["layout"] as JObject;
-            if (layout != null && !layout.Value<bool>("fits"))
+            if (layout != null && !layout.Value<bool>("fits") && layout["frame"] is JObject frame)
             {
-                var frame = layout["frame"] as JObject;
                 string fit = RiserDrawingMath.FitMessage(
                     layout.Value<double>("width_in"), layout.Value<double>("height_in"),
                     frame.Value<double>("width_in"), frame.Value<double>("height_in"));

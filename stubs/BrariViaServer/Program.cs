@@ -36,6 +36,8 @@ namespace BrariViaServer
             auth.Map(this, app.MapGroup("/api/cli/auth"));
             Add(new CoreRoutes(Settings)).Map(this, proxy);
             // One line per area: Add(new XRoutes()).Map(this, proxy);
+            Add(new PlumbingRoutes()).Map(this, proxy);
+            Add(new RiserRoutes(Settings)).Map(this, proxy);
         }
 
         T Add<T>(T area) where T : IServerArea { areas[typeof(T)] = area; return area; }

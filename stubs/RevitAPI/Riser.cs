@@ -14,6 +14,13 @@ namespace Autodesk.Revit.DB
         public void Regenerate() { }
     }
 
+    public partial class Categories
+    {
+        /// <summary>Revit's Item indexer (C# sees both it and get_Item), under another metadata name beside get_Item.</summary>
+        [System.Runtime.CompilerServices.IndexerName("ItemOf")]
+        public Category this[BuiltInCategory category] => get_Item(category);
+    }
+
     public partial class FilteredElementCollector
     {
         public FilteredElementCollector OwnedByView(ElementId viewId) => Where(e => e.OwnerViewId == viewId);
