@@ -16,6 +16,7 @@ using Binding = System.Windows.Data.Binding;
 using Color = System.Windows.Media.Color;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Panel = System.Windows.Controls.Panel;
+using PlumbingChoice = BrariVia.PublicationChoice;
 
 namespace BrariVia
 {

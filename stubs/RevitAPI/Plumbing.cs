@@ -57,6 +57,18 @@ namespace Autodesk.Revit.DB
         public Space GetSpaceAtPoint(XYZ point, Phase phase) => AllElements.OfType<Space>().FirstOrDefault(s => s.InPhase(phase) && s.Encloses(point));
     }
 
+    public partial class View3D
+    {
+        public bool IsPerspective { get; set; }
+    }
+
+    public partial class FilteredElementCollector
+    {
+        /// <summary>Templates and schedules hold no drawn elements to iterate.</summary>
+        public static bool IsViewValidForElementIteration(Document document, ElementId viewId) =>
+            document.GetElement(viewId) is View view && !view.IsTemplate && view is not ViewSchedule;
+    }
+
     public partial class ModelPath
     {
         private readonly Guid _project, _model;
