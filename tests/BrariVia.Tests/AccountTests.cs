@@ -19,8 +19,8 @@ namespace BrariVia.Tests
 
         public async Task InitializeAsync()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(AppData, "config"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(AppData, "data"));
+            foreach (var (variable, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data") })
+                Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(AppData, folder)).FullName);
             Server = await ServerApp.StartAsync();
             Environment.SetEnvironmentVariable(ApiService.OriginVariable, Server.Origin);
         }
