@@ -12,6 +12,8 @@ namespace BrariVia.Tests
     /// </summary>
     public sealed class ServerFixture : IAsyncLifetime
     {
+        static readonly string[] Variables = { "XDG_CONFIG_HOME", "XDG_DATA_HOME", ApiService.OriginVariable };
+        readonly string[] saved = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
         public ServerApp Server { get; private set; }
         public string AppData { get; } = Directory.CreateTempSubdirectory("brarivia-appdata-").FullName;
         public string Username => Server.Settings["BrariVia:Account:Username"];
@@ -19,15 +21,15 @@ namespace BrariVia.Tests
 
         public async Task InitializeAsync()
         {
-            foreach (var (variable, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data") })
-                Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(AppData, folder)).FullName);
+            for (int i = 0; i < 2; i++)
+                Environment.SetEnvironmentVariable(Variables[i], Directory.CreateDirectory(Path.Combine(AppData, i.ToString())).FullName);
             Server = await ServerApp.StartAsync();
             Environment.SetEnvironmentVariable(ApiService.OriginVariable, Server.Origin);
         }
 
         public async Task DisposeAsync()
         {
-            Environment.SetEnvironmentVariable(ApiService.OriginVariable, null);
+            for (int i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], saved[i]);
             await Server.DisposeAsync();
             Directory.Delete(AppData, true);
         }
