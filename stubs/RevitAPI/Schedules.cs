@@ -1,7 +1,5 @@
 // Stand-in for Autodesk Revit's API (RevitAPI.dll): schedule views with their definition and fields, text note types,
-// schedules placed on sheets, and extensible storage on elements. Changes need an open transaction and are undone with it.
-using Autodesk.Revit.DB.ExtensibleStorage;
-
+// and schedules placed on sheets. Changes need an open transaction and are undone with it.
 namespace Autodesk.Revit.DB
 {
     internal static class ScheduleChange
@@ -177,100 +175,5 @@ namespace Autodesk.Revit.DB
                 Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_ScheduleGraphics)
             });
         }
-    }
-
-    // Extensible storage as PlumbingScanner and the schedule style use it (the plumbing area writes the same; keep one at merge).
-    public partial class Element
-    {
-        private readonly Dictionary<Guid, Entity> _entities = new Dictionary<Guid, Entity>();
-        public Entity GetEntity(Schema schema) => _entities.TryGetValue(schema.GUID, out Entity entity) ? new Entity(entity) : new Entity();
-        public void SetEntity(Entity entity)
-        {
-            Guid key = entity.Schema.GUID;
-            bool had = _entities.TryGetValue(key, out Entity old);
-            ScheduleChange.Record(this, () => { if (had) _entities[key] = old; else _entities.Remove(key); });
-            _entities[key] = new Entity(entity);
-        }
-    }
-}
-
-namespace Autodesk.Revit.DB.ExtensibleStorage
-{
-    public enum AccessLevel { Public, Vendor, Application }
-
-    /// <summary>Schemas are registered for the whole session, as in Revit.</summary>
-    public partial class Schema
-    {
-        private static readonly Dictionary<Guid, Schema> Registered = new Dictionary<Guid, Schema>();
-        private readonly List<Field> _fields = new List<Field>();
-        internal Schema(Guid guid, string name, IEnumerable<(string Name, Type Type)> fields)
-        {
-            GUID = guid; SchemaName = name;
-            _fields.AddRange(fields.Select(f => new Field(this, f.Name, f.Type)));
-        }
-        public Guid GUID { get; }
-        public string SchemaName { get; }
-        public Field GetField(string name) => _fields.FirstOrDefault(f => f.FieldName == name);
-        public IList<Field> ListFields() => _fields.ToList();
-        public static Schema Lookup(Guid guid) { lock (Registered) return Registered.TryGetValue(guid, out Schema s) ? s : null; }
-        internal static Schema Register(Schema schema)
-        {
-            lock (Registered)
-            {
-                if (Registered.ContainsKey(schema.GUID)) throw new Autodesk.Revit.Exceptions.ArgumentException("A schema with this GUID already exists.");
-                return Registered[schema.GUID] = schema;
-            }
-        }
-    }
-
-    public partial class Field
-    {
-        internal Field(Schema schema, string name, Type type) { Schema = schema; FieldName = name; ValueType = type; }
-        public Schema Schema { get; }
-        public string FieldName { get; }
-        public Type ValueType { get; }
-    }
-
-    public partial class FieldBuilder
-    {
-        internal FieldBuilder(string name, Type type) { Name = name; Type = type; }
-        internal string Name { get; }
-        internal Type Type { get; }
-    }
-
-    public partial class SchemaBuilder
-    {
-        private readonly Guid _guid;
-        private readonly List<FieldBuilder> _fields = new List<FieldBuilder>();
-        private string _name;
-        public SchemaBuilder(Guid guid) { _guid = guid; }
-        public SchemaBuilder SetSchemaName(string name) { _name = name; return this; }
-        public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
-        public FieldBuilder AddSimpleField(string name, Type type)
-        {
-            var field = new FieldBuilder(name, type);
-            _fields.Add(field);
-            return field;
-        }
-        public Schema Finish() => Schema.Register(new Schema(_guid, _name, _fields.Select(f => (f.Name, f.Type))));
-    }
-
-    public partial class Entity
-    {
-        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-        public Entity() { }
-        public Entity(Schema schema) { Schema = schema; }
-        internal Entity(Entity other) { Schema = other.Schema; foreach (var pair in other._values) _values[pair.Key] = pair.Value; }
-        public Schema Schema { get; }
-        public bool IsValid() => Schema != null;
-        public T Get<T>(Field field) => _values.TryGetValue(field.FieldName, out object value) ? (T)value : default;
-        public T Get<T>(string fieldName) => Get<T>(Schema.GetField(fieldName));
-        public void Set<T>(Field field, T value)
-        {
-            if (field.Schema != Schema || field.ValueType != typeof(T)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field does not belong to this entity's schema or has another type.");
-            _values[field.FieldName] = value;
-        }
-        public void Set<T>(string fieldName, T value) => Set(Schema.GetField(fieldName), value);
     }
 }
