@@ -38,6 +38,7 @@ namespace BrariViaServer
             // One line per area: Add(new XRoutes()).Map(this, proxy);
             Add(new PlumbingRoutes()).Map(this, proxy);
             Add(new RiserRoutes(Settings)).Map(this, proxy);
+            Add(new CalculationsRoutes()).Map(this, proxy);
         }
 
         T Add<T>(T area) where T : IServerArea { areas[typeof(T)] = area; return area; }
