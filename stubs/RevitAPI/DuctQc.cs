@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         {
             if (!(Document?.GetElement(filterElementId) is FilterElement)) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a filter element.");
             if (IsFilterApplied(filterElementId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is already applied to the view.");
-            ScheduleChange.Record(this, () => _filters.Remove(filterElementId));
+            ModelChange.Record(this, () => _filters.Remove(filterElementId));
             _filters.Add(filterElementId);
         }
         public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) =>
@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
         {
             if (!IsFilterApplied(filterElementId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to the view.");
             bool had = _filterOverrides.TryGetValue(filterElementId, out var old);
-            ScheduleChange.Record(this, () => { if (had) _filterOverrides[filterElementId] = old; else _filterOverrides.Remove(filterElementId); });
+            ModelChange.Record(this, () => { if (had) _filterOverrides[filterElementId] = old; else _filterOverrides.Remove(filterElementId); });
             _filterOverrides[filterElementId] = settings;
         }
         public bool GetFilterVisibility(ElementId filterElementId) => !_hiddenFilters.Contains(filterElementId);
@@ -49,7 +49,7 @@ namespace Autodesk.Revit.DB
         {
             if (!IsFilterApplied(filterElementId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to the view.");
             bool was = _hiddenFilters.Contains(filterElementId);
-            ScheduleChange.Record(this, () => { if (was) _hiddenFilters.Add(filterElementId); else _hiddenFilters.Remove(filterElementId); });
+            ModelChange.Record(this, () => { if (was) _hiddenFilters.Add(filterElementId); else _hiddenFilters.Remove(filterElementId); });
             if (visibility) _hiddenFilters.Remove(filterElementId); else _hiddenFilters.Add(filterElementId);
         }
     }

@@ -2,7 +2,7 @@
 // and schedules placed on sheets. Changes need an open transaction and are undone with it.
 namespace Autodesk.Revit.DB
 {
-    internal static class ScheduleChange
+    internal static class ModelChange
     {
         /// <summary>Checks the owner's document is in a transaction, journals the undo and notes the owner modified.</summary>
         internal static void Record(Element owner, Action undo)
@@ -20,9 +20,9 @@ namespace Autodesk.Revit.DB
         private ScheduleDefinition _definition;
         private ElementId _title = ElementId.InvalidElementId, _header = ElementId.InvalidElementId, _body = ElementId.InvalidElementId;
         public ScheduleDefinition Definition => _definition ??= new ScheduleDefinition(this);
-        public ElementId TitleTextTypeId { get => _title; set { var old = _title; ScheduleChange.Record(this, () => _title = old); _title = value; } }
-        public ElementId HeaderTextTypeId { get => _header; set { var old = _header; ScheduleChange.Record(this, () => _header = old); _header = value; } }
-        public ElementId BodyTextTypeId { get => _body; set { var old = _body; ScheduleChange.Record(this, () => _body = old); _body = value; } }
+        public ElementId TitleTextTypeId { get => _title; set { var old = _title; ModelChange.Record(this, () => _title = old); _title = value; } }
+        public ElementId HeaderTextTypeId { get => _header; set { var old = _header; ModelChange.Record(this, () => _header = old); _header = value; } }
+        public ElementId BodyTextTypeId { get => _body; set { var old = _body; ModelChange.Record(this, () => _body = old); _body = value; } }
 
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
         {
@@ -46,9 +46,9 @@ namespace Autodesk.Revit.DB
         internal ScheduleDefinition(ViewSchedule schedule) { Schedule = schedule; }
         internal ViewSchedule Schedule { get; }
         public ElementId CategoryId { get; internal set; } = ElementId.InvalidElementId;
-        public bool ShowTitle { get => _showTitle; set { var old = _showTitle; ScheduleChange.Record(Schedule, () => _showTitle = old); _showTitle = value; } }
-        public bool ShowHeaders { get => _showHeaders; set { var old = _showHeaders; ScheduleChange.Record(Schedule, () => _showHeaders = old); _showHeaders = value; } }
-        public bool ShowGridLines { get => _showGridLines; set { var old = _showGridLines; ScheduleChange.Record(Schedule, () => _showGridLines = old); _showGridLines = value; } }
+        public bool ShowTitle { get => _showTitle; set { var old = _showTitle; ModelChange.Record(Schedule, () => _showTitle = old); _showTitle = value; } }
+        public bool ShowHeaders { get => _showHeaders; set { var old = _showHeaders; ModelChange.Record(Schedule, () => _showHeaders = old); _showHeaders = value; } }
+        public bool ShowGridLines { get => _showGridLines; set { var old = _showGridLines; ModelChange.Record(Schedule, () => _showGridLines = old); _showGridLines = value; } }
 
         /// <summary>Fields in their display order (hidden ones included), as Revit counts them.</summary>
         public int GetFieldCount() => _fields.Count;
@@ -59,7 +59,7 @@ namespace Autodesk.Revit.DB
         public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId)
         {
             var field = new ScheduleField(this, new ScheduleFieldId(_nextField++), fieldType, parameterId);
-            ScheduleChange.Record(Schedule, () => _fields.Remove(field));
+            ModelChange.Record(Schedule, () => _fields.Remove(field));
             _fields.Add(field);
             return field;
         }
@@ -68,13 +68,13 @@ namespace Autodesk.Revit.DB
         public ScheduleSortGroupField GetSortGroupField(int index) => new ScheduleSortGroupField(_sorts[index].FieldId) { ShowBlankLine = _sorts[index].ShowBlankLine };
         public void AddSortGroupField(ScheduleSortGroupField field)
         {
-            ScheduleChange.Record(Schedule, () => _sorts.Remove(field));
+            ModelChange.Record(Schedule, () => _sorts.Remove(field));
             _sorts.Add(field);
         }
         public void SetSortGroupField(int index, ScheduleSortGroupField field)
         {
             var old = _sorts[index];
-            ScheduleChange.Record(Schedule, () => _sorts[index] = old);
+            ModelChange.Record(Schedule, () => _sorts[index] = old);
             _sorts[index] = field;
         }
     }
@@ -112,19 +112,19 @@ namespace Autodesk.Revit.DB
         public ScheduleFieldType FieldType { get; }
         public ElementId ParameterId { get; }
         public string ColumnHeading { get; set; }
-        public bool IsHidden { get => _hidden; set { var old = _hidden; ScheduleChange.Record(_definition.Schedule, () => _hidden = old); _hidden = value; } }
+        public bool IsHidden { get => _hidden; set { var old = _hidden; ModelChange.Record(_definition.Schedule, () => _hidden = old); _hidden = value; } }
         public ScheduleHorizontalAlignment HorizontalAlignment
         {
             get => _alignment;
-            set { var old = _alignment; ScheduleChange.Record(_definition.Schedule, () => _alignment = old); _alignment = value; }
+            set { var old = _alignment; ModelChange.Record(_definition.Schedule, () => _alignment = old); _alignment = value; }
         }
         /// <summary>Column width in feet.</summary>
-        public double GridColumnWidth { get => _width; set { var old = _width; ScheduleChange.Record(_definition.Schedule, () => _width = old); _width = value; } }
+        public double GridColumnWidth { get => _width; set { var old = _width; ModelChange.Record(_definition.Schedule, () => _width = old); _width = value; } }
         public FormatOptions GetFormatOptions() => new FormatOptions(_format);
         public void SetFormatOptions(FormatOptions options)
         {
             var old = _format;
-            ScheduleChange.Record(_definition.Schedule, () => _format = old);
+            ModelChange.Record(_definition.Schedule, () => _format = old);
             _format = new FormatOptions(options);
         }
 
