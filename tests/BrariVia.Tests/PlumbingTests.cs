@@ -159,7 +159,7 @@ namespace BrariVia.Tests
         {
             var m = new Model();
             var api = await fixture.SignedInAsync();
-            int project = fixture.Server.Store.AddProject("Plumbing " + Guid.NewGuid().ToString("N"), "Clinic-MEP.rvt").Id;
+            int project = (int)(await api.PlumbingListAsync("projects/")).First()["id"];
             var context = m.Context(null);
             string phase = m.New.UniqueId;
             async Task<(JArray Models, JObject Catalog)> Load()
