@@ -103,7 +103,7 @@ namespace Autodesk.Revit.DB
 
         private static bool Inside(CurveLoop loop, XYZ point)
         {
-            var polygon = loop.SelectMany(curve => curve.Tessellate().Take(curve.Tessellate().Count - 1)).ToList();
+            var polygon = loop.Select(curve => curve.Tessellate()).SelectMany(points => points.Take(points.Count - 1)).ToList();
             bool inside = false;
             for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
                 if ((polygon[i].Y > point.Y) != (polygon[j].Y > point.Y) &&
