@@ -207,22 +207,6 @@ namespace BrariVia
     /// <summary>
     /// Optional outbound payload for pushing a Revit-only QC run into the per-model history.
     /// </summary>
-    public class RevitQcIssuePayload
-    {
-        [JsonProperty("check_id")] public string CheckId { get; set; }
-        [JsonProperty("check_name")] public string CheckName { get; set; }
-        [JsonProperty("phase")] public string Phase { get; set; }
-        [JsonProperty("severity")] public string Severity { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("recommendation")] public string Recommendation { get; set; }
-        [JsonProperty("sheet_number")] public string SheetNumber { get; set; }
-        [JsonProperty("sheet_name")] public string SheetName { get; set; }
-        [JsonProperty("view_name")] public string ViewName { get; set; }
-        [JsonProperty("element_id")] public string ElementId { get; set; }
-        [JsonProperty("element_unique_id")] public string ElementUniqueId { get; set; }
-        [JsonProperty("metadata")] public Dictionary<string, object> Metadata { get; set; }
-    }
-
     public class RevitQcRunPayload
     {
         [JsonProperty("label")] public string Label { get; set; }
@@ -233,7 +217,7 @@ namespace BrariVia
         [JsonProperty("settings_snapshot")] public Dictionary<string, object> SettingsSnapshot { get; set; }
         [JsonProperty("summary_json")] public Dictionary<string, object> SummaryJson { get; set; }
         [JsonProperty("metadata")] public Dictionary<string, object> Metadata { get; set; }
-        [JsonProperty("issues")] public List<RevitQcIssuePayload> Issues { get; set; }
+        [JsonProperty("issues")] public List<QcIssue> Issues { get; set; }
     }
 
     public class RevitQcRunUploadResult
