@@ -1,0 +1,238 @@
+using System.IO;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
+using BrariVia;
+using Xunit;
+
+namespace BrariVia.Tests
+{
+    public class QcTests
+    {
+        /// <summary>
+        /// Sheet M-101 holds the ductwork plan with the faults; sheet M-102 holds a plan that shows only the structural link.
+        /// Faults: a duct end left open off the AHU, a pipe in the ductwork plan, a lowercase text note, an overridden
+        /// dimension, an untagged air terminal, a duplicated generic model, and the structural link moved 6 in.
+        /// </summary>
+        private sealed class QcModel
+        {
+            public readonly StandInModel Model = new StandInModel();
+            public Document Doc => Model.Document;
+            public ViewSheet Sheet1, Sheet2;
+            public ViewPlan Ductwork, General;
+            public RevitLinkInstance Link;
+            public FamilyInstance Ahu, Terminal, Original, Copy;
+            public Duct OpenDuct;
+            public Pipe Pipe;
+            public TextNote Note;
+            public Dimension Dimension;
+            public Connector AhuOutlet, OpenEnd;
+            public QcSettings Settings = new QcSettings();
+
+            public QcModel()
+            {
+                Sheet1 = Sheet("M-101", Ductwork = Plan("LEVEL 1 - DUCTWORK PLAN"));
+                Sheet2 = Sheet("M-102", General = Plan("LEVEL 1 - MECHANICAL"));
+                Link = Doc.Add(new RevitLinkInstance { Name = "Structure.rvt", Category = Cat(BuiltInCategory.OST_RvtLinks), LinkDocument = new Document { Title = "Structure" } });
+                General.ShownElementIds = new HashSet<ElementId> { Link.Id };
+                Settings.StructuralLinkUniqueIds.Add(Link.UniqueId);
+                Settings.StructuralLinkBaselines[Link.UniqueId] = QcLinkBaseline.Capture(Link.Name, Link.GetTotalTransform());
+                Link.Transform = Transform.CreateTranslation(new XYZ(0.5, 0, 0));
+
+                Ahu = Equipment(BuiltInCategory.OST_MechanicalEquipment, "AHU-1", new XYZ(0, 0, 10), out AhuOutlet);
+                IndependentTag.Create(Doc, Ductwork.Id, new Reference(Ahu), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, new XYZ(0, 3, 0));
+                OpenDuct = Curve(new Duct(), BuiltInCategory.OST_DuctCurves, new XYZ(0, 0, 10), new XYZ(10, 0, 10));
+                var next = Curve(new Duct(), BuiltInCategory.OST_DuctCurves, new XYZ(10, 0, 10), new XYZ(20, 0, 10));
+                Terminal = Equipment(BuiltInCategory.OST_DuctTerminal, "CD-1", new XYZ(20, 0, 10), out var inlet);
+                OpenEnd = OpenDuct.ConnectorManager.Lookup(0);
+                OpenDuct.ConnectorManager.Lookup(1).ConnectTo(next.ConnectorManager.Lookup(0));
+                next.ConnectorManager.Lookup(1).ConnectTo(inlet);
+                Pipe = Doc.Add(new Pipe { Category = Cat(BuiltInCategory.OST_PipeCurves), Location = new LocationCurve(Line.CreateBound(new XYZ(0, 8, 9), new XYZ(10, 8, 9))) });
+
+                var type = Doc.Add(new FamilySymbol { Name = "Box", Category = Cat(BuiltInCategory.OST_GenericModel) });
+                Original = Doc.Add(new FamilyInstance { Symbol = type, Category = Cat(BuiltInCategory.OST_GenericModel), Location = new LocationPoint(new XYZ(5, 5, 0)) });
+                Copy = Doc.Add(new FamilyInstance { Symbol = type, Category = Cat(BuiltInCategory.OST_GenericModel), Location = new LocationPoint(new XYZ(5.001, 5, 0)) });
+                Doc.Add(new FamilyInstance { Symbol = type, Category = Cat(BuiltInCategory.OST_GenericModel), Location = new LocationPoint(new XYZ(5.1, 5, 0)) });
+
+                Note = Doc.Add(new TextNote { Text = "see note 1", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_TextNotes), BoundingBox = Box(0, 0, 4, 1) });
+                Dimension = Doc.Add(new Dimension { ValueOverride = "VARIES", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_Dimensions), BoundingBox = Box(3, 0.5, 8, 1.5) });
+            }
+
+            /// <summary>The same faults mended the way a modeller would.</summary>
+            public void Mend()
+            {
+                using var t = new Transaction(Doc, "Mend QC findings");
+                t.Start();
+                OpenEnd.ConnectTo(AhuOutlet);
+                Ductwork.SetCategoryHidden(Cat(BuiltInCategory.OST_PipeCurves).Id, true);
+                Note.Text = "SEE NOTE 1";
+                Dimension.ValueOverride = "";
+                IndependentTag.Create(Doc, Ductwork.Id, new Reference(Terminal), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, new XYZ(20, 3, 0));
+                Doc.Delete(Copy.Id);
+                Link.Transform = Transform.CreateTranslation(new XYZ(0.03, 0, 0));
+                t.Commit();
+            }
+
+            public Category Cat(BuiltInCategory c) => Model.Category(c);
+
+            private static BoundingBoxXYZ Box(double x0, double y0, double x1, double y1) =>
+                new BoundingBoxXYZ { Min = new XYZ(x0, y0, 0), Max = new XYZ(x1, y1, 0) };
+
+            private ViewPlan Plan(string name)
+            {
+                var view = Doc.Add(new ViewPlan { Name = name, ViewType = ViewType.FloorPlan });
+                view.HiddenCategoryIds.Add(Cat(BuiltInCategory.OST_DuctInsulations).Id);
+                view.HiddenCategoryIds.Add(Cat(BuiltInCategory.OST_PipeInsulations).Id);
+                return view;
+            }
+
+            private ViewSheet Sheet(string number, View view)
+            {
+                var sheet = Doc.Add(new ViewSheet { Name = "MECHANICAL PLAN", SheetNumber = number });
+                Doc.Add(new Viewport { SheetId = sheet.Id, ViewId = view.Id, OwnerViewId = sheet.Id, Category = Cat(BuiltInCategory.OST_Viewports) });
+                return sheet;
+            }
+
+            private FamilyInstance Equipment(BuiltInCategory category, string mark, XYZ at, out Connector connector)
+            {
+                var element = Doc.Add(new FamilyInstance { Name = mark, Category = Cat(category), Location = new LocationPoint(at) });
+                element.SetParameter("Mark", mark);
+                element.MEPModel = new MEPModel { ConnectorManager = new ConnectorManager(element) };
+                connector = element.MEPModel.ConnectorManager.Add(at);
+                return element;
+            }
+
+            private T Curve<T>(T curve, BuiltInCategory category, XYZ a, XYZ b) where T : MEPCurve
+            {
+                curve.Category = Cat(category);
+                curve.Location = new LocationCurve(Line.CreateBound(a, b));
+                Doc.Add(curve);
+                curve.ConnectorManager.Add(a);
+                curve.ConnectorManager.Add(b);
+                return curve;
+            }
+        }
+
+        private static List<string> Found(QcRunResult run) =>
+            run.Issues.Select(i => i.CheckId + ":" + i.ElementUniqueId).OrderBy(s => s, StringComparer.Ordinal).ToList();
+
+        private static List<string> Expected(params (string check, Element element)[] items) =>
+            items.Select(i => i.check + ":" + i.element.UniqueId).OrderBy(s => s, StringComparer.Ordinal).ToList();
+
+        [Fact]
+        public void RunFindsExactlyTheFaultsOfTheModelAndPassesOnceTheyAreMended()
+        {
+            var m = new QcModel();
+            var steps = new List<QcProgressUpdate>();
+            var run = new QcEngine(m.Doc, m.Settings).Run("Full model", steps.Add);
+
+            Assert.Equal(Expected(
+                ("ductwork_hide_piping", m.Pipe), ("overridden_dimensions", m.Dimension), ("text_all_caps", m.Note),
+                ("systems_connected", m.Ahu), ("open_ends", m.OpenDuct), ("duplicate_elements", m.Copy),
+                ("missing_tags_by_rule", m.Terminal), ("link_positioning_shifted", m.Link)), Found(run));
+            Assert.Equal(27, run.Checks.Count);
+            Assert.Equal(28, steps.Last().CurrentStep);
+            var open = run.Issues.Single(i => i.CheckId == "open_ends");
+            Assert.Equal(("error", "M-101", "LEVEL 1 - DUCTWORK PLAN", m.OpenDuct.Id.Value.ToString()), (open.Severity, open.SheetNumber, open.ViewName, open.ElementId));
+            Assert.Equal(m.Ductwork.UniqueId, open.Metadata["view_unique_id"]);
+            Assert.Equal(m.Sheet1.Id.Value, open.Metadata["sheet_id"]);
+            Assert.Contains("6 in", run.Issues.Single(i => i.CheckId == "link_positioning_shifted").Message);
+            Assert.Equal(m.Original.UniqueId, run.Issues.Single(i => i.CheckId == "duplicate_elements").Metadata["duplicate_of_unique_id"]);
+            Assert.Equal(new[] { "big_main_duct_clashes", "crop_region_alignment", "maintenance_clearances", "structural_clashes", "view_title_consistency" },
+                run.Checks.Where(c => c.NotConfigured).Select(c => c.CheckId).OrderBy(c => c));
+            Assert.All(run.Checks.Where(c => c.NotConfigured), c => Assert.Equal("Not configured in this build", c.Notes));
+
+            m.Mend();
+            var mended = new QcEngine(m.Doc, m.Settings).Run("Mended", null);
+            Assert.Empty(Found(mended));
+            Assert.True(mended.IsGtg);
+            Assert.Equal(22, mended.Checks.Count(c => c.Passed && !c.NotConfigured));
+        }
+
+        [Fact]
+        public void PublicationSheetRunCoversOnlyThatSheetAndReusesTheDocumentWideChecks()
+        {
+            var m = new QcModel();
+            var engine = new QcEngine(m.Doc, m.Settings);
+            var first = engine.RunPublicationSheet("Publication M-101", m.Sheet1.Id.Value, null);
+            Assert.Equal(Found(new QcEngine(m.Doc, m.Settings).Run("Full model", null)), Found(first));
+
+            // M-102 shows only the link: what remains is the cached document-wide finding.
+            var second = engine.RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null);
+            Assert.Equal(Expected(("link_positioning_shifted", m.Link)), Found(second));
+            Assert.Equal(new List<long> { m.Sheet2.Id.Value }, m.Settings.SelectedSheetIds);
+
+            // The cache lives per engine (one publish): a moved-back link is seen by the next publish only.
+            m.Link.Transform = Transform.Identity;
+            Assert.Single(engine.RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues);
+            Assert.Empty(new QcEngine(m.Doc, m.Settings).RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues);
+        }
+
+        [Fact]
+        public void DisabledChecksAreSkippedAndAFailingCheckIsReportedNotThrown()
+        {
+            var m = new QcModel();
+            m.Settings.CheckEnabled["duplicate_elements"] = false;
+            m.Settings.CheckEnabled["text_all_caps"] = false;
+            m.Settings.GravitySystemKeywords = null;
+            m.General.Name = "LEVEL 1 - PRESSURE PLAN";
+            var run = new QcEngine(m.Doc, m.Settings).Run("Partial", null);
+
+            Assert.DoesNotContain(run.Issues, i => i.CheckId is "duplicate_elements" or "text_all_caps");
+            Assert.All(run.Checks.Where(c => c.CheckId is "duplicate_elements" or "text_all_caps"),
+                c => Assert.Equal((true, true, "Disabled in settings", "Not configured"), (c.Passed, c.NotConfigured, c.Notes, c.Status)));
+            var failed = run.Checks.Single(c => c.CheckId == "plumbing_pressure_hide_gravity_vents");
+            Assert.Equal((false, 1, "Fail"), (failed.Passed, failed.IssueCount, failed.Status));
+            Assert.StartsWith("Check failed:", run.Issues.Single(i => i.CheckId == failed.CheckId).Message);
+            Assert.Contains(run.Issues, i => i.CheckId == "open_ends");
+        }
+
+        [Fact]
+        public void SettingsRoundTripThroughTheStoreAndTheProjectConfiguration()
+        {
+            var settings = new QcSettings { LinkShiftToleranceInches = 2, PressurePlanKeywords = new List<string> { "PRESS" } };
+            settings.CheckEnabled["text_all_caps"] = false;
+            settings.TagRules["PIPE"] = new QcTagRuleSetting { Enabled = true, RequireTag = true, Strategy = "ALL" };
+            settings.StructuralLinkUniqueIds.Add("link-1");
+            settings.StructuralLinkBaselines["link-1"] = QcLinkBaseline.Capture("S", Transform.CreateTranslation(new XYZ(1, 2, 3)));
+            var path = Path.Combine(Path.GetTempPath(), "qc-" + Guid.NewGuid().ToString("N") + ".json");
+            try
+            {
+                QcSettingsStore.SaveToPath(path, settings);
+                var loaded = QcSettingsStore.LoadFromPath(path);
+                var configured = PublicationQcConfiguration.ForProject(loaded, 12, "Clinic", "http://127.0.0.1:5000");
+                foreach (var s in new[] { loaded, configured })
+                {
+                    Assert.Equal(new[] { "PRESS" }, s.PressurePlanKeywords);
+                    Assert.Equal(new QcSettings().GravityPlanKeywords, s.GravityPlanKeywords);
+                    Assert.Equal(4, s.TagRules.Count);
+                    Assert.True(s.TagRules["PIPE"].RequireTag);
+                    Assert.Equal(2, s.LinkShiftToleranceInches);
+                    Assert.Equal(new[] { "link-1" }, s.StructuralLinkUniqueIds);
+                    Assert.Equal(0, s.StructuralLinkBaselines["link-1"].DistanceTo(Transform.CreateTranslation(new XYZ(1, 2, 3))), 9);
+                    Assert.False(s.IsCheckEnabled("text_all_caps"));
+                    Assert.True(s.IsCheckEnabled("open_ends"));
+                }
+                Assert.False(configured.IsCheckEnabled("TEXT_ALL_CAPS"));
+                Assert.Equal((12, "Clinic", "http://127.0.0.1:5000"), (configured.ProjectId, configured.ProjectName, configured.ApiUrl));
+                Assert.Throws<InvalidOperationException>(() => PublicationQcConfiguration.ForProject(configured, 13, "Other", null));
+                Assert.Throws<InvalidOperationException>(() => PublicationQcConfiguration.ForProject(null, 0, "None", null));
+
+                File.WriteAllText(path, "{ not json");
+                Assert.Equal(new QcSettings().ZoningPlanKeywords, QcSettingsStore.LoadFromPath(path).ZoningPlanKeywords);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void LinkBaselineDistanceIsTheOriginShiftInFeet()
+        {
+            var baseline = QcLinkBaseline.Capture("S", Transform.CreateTranslation(new XYZ(10, 20, 0)));
+            Assert.Equal(5, baseline.DistanceTo(Transform.CreateTranslation(new XYZ(13, 24, 0))), 9);
+            Assert.Equal(0, baseline.DistanceTo(Transform.CreateTranslation(new XYZ(10, 20, 0))), 9);
+        }
+    }
+}
