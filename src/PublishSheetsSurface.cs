@@ -151,7 +151,7 @@ public sealed class PublishSheetsSurface : DockPanel
         stack.Children.Add(Sources);
         var registration = new WrapPanel();
         sources.Children.Add(registration);
-        foreach (var b in new[] { RegisterLinks, SaveMappings, DistinctCopy }) registration.Children.Add(b);
+        foreach (var b in new[] { RegisterHost, RegisterLinks, SaveMappings, DistinctCopy }) registration.Children.Add(b);
         sources.Children.Add(new TextBlock { Text = "Include only links whose registered source and physical occurrence key you have reviewed. Phases follow the displayed Revit views.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 5) });
         Links.MaxHeight = 145;
         Links.ItemsSource = null;
