@@ -525,7 +525,7 @@ public sealed class PublishSheetsWindow : Window
         if (!PublicationPlanning.SavedFor(saved, ApiService.DrawingPublisherApiUrl, api.AccountUsername)) saved = null;
         if ((int?)saved?["project_id"] != project) saved = null;
         if (saved is null && (int?)context.Preferences["project_id"] == project) saved = context.Preferences;
-        if (saved?["model_id"] is not null && registrations.Any(r => (int)r["id"] == (int)saved["model_id"] && (string)r["identity"] == context.Identity))
+        if (saved?["model_id"]?.Type == JTokenType.Integer && registrations.Any(r => (int)r["id"] == (int)saved["model_id"] && (string)r["identity"] == context.Identity))
             ui.Source.SelectedValue = (int)saved["model_id"];
         foreach (PublicationLinkRow row in links)
         {
