@@ -76,6 +76,7 @@ namespace BrariVia
             var uri = RequestUri(path);
             bool upload = method == "POST" &&
                 (path == "sheet-publications/projects" ||
+                 path.StartsWith("projects/") && path.Contains("/drawings/publications/") ||
                  path.EndsWith("/discipline-artifacts/" + PublicationContract.DraftingArtifactType + "/versions") ||
                  path.EndsWith("/discipline-artifacts/" + PublicationContract.DraftingArtifactType + "/versions/finalize"));
             TimeSpan retryTimeout = upload ? uploadTimeout : requestTimeout;
