@@ -36,6 +36,7 @@ namespace BrariViaServer
             auth.Map(this, app.MapGroup("/api/cli/auth"));
             Add(new CoreRoutes(Settings)).Map(this, proxy);
             // One line per area: Add(new XRoutes()).Map(this, proxy);
+            Add(new PublishRoutes()).Map(this, proxy);
         }
 
         T Add<T>(T area) where T : IServerArea { areas[typeof(T)] = area; return area; }
