@@ -211,6 +211,15 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public partial class FamilyInstance
+    {
+        public Mechanical.Space get_Space(Phase phase)
+        {
+            XYZ point = SpatialElementCalculationPoint ?? (Location as LocationPoint)?.Point;
+            return point == null ? null : Document.GetSpaceAtPoint(point, phase);
+        }
+    }
+
     public partial class RevitLinkType
     {
         public Dictionary<ElementId, ElementId> PhaseMap { get; } = new();
