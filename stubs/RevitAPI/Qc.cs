@@ -1,15 +1,8 @@
-// Stand-in for Autodesk Revit's API (RevitAPI.dll): what model QC reads. Sheets' placed views, tags, dimensions,
+// Stand-in for Autodesk Revit's API (RevitAPI.dll): what model QC reads. Tags, dimensions,
 // text notes with leaders, ceilings, grids and curve intersection, link references. Tags read their tagged elements
 // live, so deleting or losing a tagged element orphans a tag as in Revit.
 namespace Autodesk.Revit.DB
 {
-    public partial class ViewSheet
-    {
-        public ISet<ElementId> GetAllPlacedViews() =>
-            new HashSet<ElementId>(new FilteredElementCollector(Document).OfClass(typeof(Viewport)).Cast<Viewport>()
-                .Where(v => v.SheetId == Id).Select(v => v.ViewId));
-    }
-
     public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
     public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
 
