@@ -228,3 +228,36 @@ namespace Autodesk.Revit.DB
             PhaseMap.Count > 0 ? new Dictionary<ElementId, ElementId>(PhaseMap) : throw new Exceptions.InvalidOperationException("The link has no valid phase map.");
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public enum HorizontalTextAlignment { Left, Center, Right }
+
+    public partial class TextNote
+    {
+        public HorizontalTextAlignment HorizontalAlignment { get; set; }
+        public XYZ BaseDirection { get; set; } = XYZ.BasisX;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
+        /// <summary>The text box's size on paper, feet.</summary>
+        public double Width { get; set; }
+        public double Height { get; set; }
+    }
+
+    public partial class LinkElementId
+    {
+        public LinkElementId(ElementId hostElementId) { HostElementId = hostElementId; }
+        public LinkElementId(ElementId linkInstanceId, ElementId linkedElementId) { LinkInstanceId = linkInstanceId; LinkedElementId = linkedElementId; }
+        public ElementId HostElementId { get; } = ElementId.InvalidElementId;
+        public ElementId LinkInstanceId { get; } = ElementId.InvalidElementId;
+        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
+    }
+
+    public partial class IndependentTag
+    {
+        /// <summary>The tagged element: a host element id, or a link instance with the element id in its document.</summary>
+        public ICollection<LinkElementId> GetTaggedElementIds() => _reference == null ? new List<LinkElementId>() : new List<LinkElementId>
+        {
+            _reference.LinkedElementId == ElementId.InvalidElementId ? new LinkElementId(_reference.ElementId) : new LinkElementId(_reference.ElementId, _reference.LinkedElementId)
+        };
+    }
+}
