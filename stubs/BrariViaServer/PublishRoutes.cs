@@ -43,11 +43,11 @@ public sealed class PublishRoutes : IServerArea
     public void Map(ServerApp server, RouteGroupBuilder app)
     {
         store = server.Store;
-        app.MapGet(Root + "change-requests/", (int project, int model_id, int? offset) =>
+        app.MapGet(Root + "change-requests/", (int project, int model_id, string state, int? offset) =>
         {
             lock (gate)
             {
-                var open = requests.Where(r => r.Project == project && r.Model == model_id && r.State == "open").OrderBy(r => r.Number).ToList();
+                var open = requests.Where(r => r.Project == project && r.Model == model_id && r.State == (state ?? "open")).OrderBy(r => r.Number).ToList();
                 int start = Math.Max(0, offset ?? 0);
                 var page = open.Skip(start).Take(PageSize).Select(r => (JsonNode)new JsonObject { ["number"] = r.Number, ["state"] = r.State });
                 int? next = start + PageSize < open.Count ? start + PageSize : null;
