@@ -242,4 +242,31 @@ namespace BrariVia
         public int RunId { get; set; }
         public string ErrorMessage { get; set; }
     }
+
+    /// <summary>Zone on the /api/revit/import/ payload.</summary>
+    public class DjangoZone
+    {
+        [JsonProperty("name")] public string Name { get; set; }
+        [JsonProperty("project")] public int Project { get; set; }
+    }
+
+    /// <summary>Opening nested under a DjangoSurface; mirrors HvacOpening.</summary>
+    public class DjangoOpening
+    {
+        [JsonProperty("geometry_data", NullValueHandling = NullValueHandling.Ignore)] public OpeningPolygonGeometry GeometryData { get; set; }
+        [JsonProperty("opening_type")] public string OpeningType { get; set; }
+        [JsonProperty("name")] public string Name { get; set; }
+        [JsonProperty("area_ft2")] public double AreaFt2 { get; set; }
+        [JsonProperty("u_value")] public double? UValue { get; set; }
+        [JsonProperty("shgc")] public double? Shgc { get; set; }
+        [JsonProperty("visible_transmittance")] public double? VisibleTransmittance { get; set; }
+        [JsonProperty("revit_family_name")] public string RevitFamilyName { get; set; }
+        [JsonProperty("revit_type_name")] public string RevitTypeName { get; set; }
+        [JsonProperty("revit_element_id")] public string RevitElementId { get; set; }
+        [JsonProperty("revit_element_unique_id")] public string RevitElementUniqueId { get; set; }
+        [JsonProperty("notes")] public string Notes { get; set; }
+        [JsonProperty("source_elements")] public List<EnvelopeSource> SourceElements { get; set; } = new List<EnvelopeSource>();
+        [JsonProperty("opening_key")] public string OpeningKey { get; set; } = "";
+        [JsonProperty("u_value_unit")] public string UValueUnit { get; set; } = "";
+    }
 }
