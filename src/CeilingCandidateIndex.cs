@@ -82,7 +82,7 @@ internal sealed class CeilingCandidateIndex
                                 var transformed = curve.CreateTransformed(solidTransform);
                                 curves.Add(new GeometryCurve
                                 {
-                                    Points = SpaceGeometryExtractor.Sample(transformed)
+                                    Points = SpaceGeometryExtractor.Sample(transformed, null)
                                 });
                             }
                             loops.Add(RoomGeometryMath.Chain(curves).SelectMany(c => c.Points.Take(c.Points.Count - 1)).ToList());
