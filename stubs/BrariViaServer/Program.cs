@@ -35,6 +35,7 @@ namespace BrariViaServer
             var proxy = app.MapGroup("/api/cli/proxy").AddEndpointFilter(auth.RequireBearer);
             auth.Map(this, app.MapGroup("/api/cli/auth"));
             Add(new CoreRoutes(Settings)).Map(this, proxy);
+            Add(new ExporterRoutes()).Map(this, proxy);
             // One line per area: Add(new XRoutes()).Map(this, proxy);
         }
 

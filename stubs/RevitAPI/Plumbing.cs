@@ -77,7 +77,7 @@ namespace Autodesk.Revit.DB
         public double UnboundedHeight { get; set; } = 10;
 
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) =>
-            BoundaryLoops.Select(loop => (IList<BoundarySegment>)loop.Select(curve => new BoundarySegment { Curve = curve }).ToList()).ToList();
+            BoundaryLoops.Select(loop => (IList<BoundarySegment>)loop.Select(curve => new BoundarySegment { Curve = curve, ElementId = ElementOf(curve), LinkElementId = LinkedOf(curve) }).ToList()).ToList();
 
         /// <summary>Placed in the phase its ROOM_PHASE parameter names (every phase when it has none).</summary>
         internal bool InPhase(Phase phase) => get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsElementId() is not ElementId id || id == phase.Id;
@@ -91,13 +91,7 @@ namespace Autodesk.Revit.DB
 
         private static bool Inside(CurveLoop loop, XYZ point)
         {
-            var polygon = loop.SelectMany(curve => curve.Tessellate().Take(curve.Tessellate().Count - 1)).ToList();
-            bool inside = false;
-            for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
-                if ((polygon[i].Y > point.Y) != (polygon[j].Y > point.Y) &&
-                    point.X < (polygon[j].X - polygon[i].X) * (point.Y - polygon[i].Y) / (polygon[j].Y - polygon[i].Y) + polygon[i].X)
-                    inside = !inside;
-            return inside;
+            return InPlan(loop.SelectMany(curve => curve.Tessellate().Take(curve.Tessellate().Count - 1)).ToList(), point);
         }
     }
 
