@@ -126,7 +126,7 @@ namespace BrariVia
                     .Select(i => new GeometryCurve
                     {
                         Points = new List<double[]> { points[i], points[(i + 1) % 4] },
-                        Segment = null
+                        Segment = new HvacBoundarySegment()
                     }).ToList();
                 RoomGeometryMath.BuildLoops(geometry, new IList<GeometryCurve>[] { curves });
                 geometry.Warnings.Add("BOUNDARY_BBOX_FALLBACK: Room outline is an approximate bounding rectangle; review before air distribution analysis.");
