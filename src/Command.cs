@@ -2092,7 +2092,7 @@ namespace BrariVia
                     {
                         var p0 = locationCurve.Curve.GetEndPoint(0);
                         var p1 = locationCurve.Curve.GetEndPoint(1);
-                        var direction = (p1 - p0).Normalize();
+                        var direction = wall.Orientation.Normalize();
                         var angle = Math.Atan2(direction.X, direction.Y) * 180 / Math.PI;
                         if (angle < 0) angle += 360;
 
