@@ -182,13 +182,13 @@ namespace BrariVia
                     .GetType("BrariVia.Command")?.GetMethod("ExtractSurfaceData",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
                 var legacy = new Newtonsoft.Json.Linq.JArray();
-                if (request["include_legacy"]?.Value<bool?>() != false && legacyMethod != null && legacyMethod.GetParameters().Length == 3)
+                if (request["include_legacy"]?.Value<bool?>() != false && legacyMethod != null && legacyMethod.GetParameters().Length == 5)
                     foreach (var space in selectedRooms)
                         legacy.Add(new Newtonsoft.Json.Linq.JObject
                         {
                             ["space_id"] = space.Id.Value,
                             ["surfaces"] = Newtonsoft.Json.Linq.JToken.FromObject(
-                                legacyMethod.Invoke(null, new object[] { doc, space, all }))
+                                legacyMethod.Invoke(null, new object[] { doc, space, all, new OpeningGeometryExtractor(), null }))
                         });
                 File.WriteAllText(Path.Combine(output, "legacy-baseline.json"), legacy.ToString());
 
