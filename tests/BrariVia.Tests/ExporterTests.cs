@@ -184,5 +184,126 @@ namespace BrariVia.Tests
             Assert.Equal("OUTDOORS", exposed.BoundaryCondition);
             Assert.Contains(exposed.NormalizationIssues, i => i.StartsWith("EXPOSURE_REVIEW: No neighboring Space was found"));
         }
+
+        [Fact]
+        public void RefreshedReviewItemsCarryRoomMatchesAndNavigationGoesToTheSpace()
+        {
+            var m = new TwoSpaceModel();
+            var items = Command.RefreshReviewedSpaces(m.Doc, new[]
+            {
+                TwoSpaceModel.Item(m.A), TwoSpaceModel.Item(m.B, selected: false),
+                new SpaceReviewItem { SpaceElementId = m.C.Id.Value }, new SpaceReviewItem { SpaceUniqueId = "gone" }
+            });
+            Assert.Equal(new[] { m.A.UniqueId, m.B.UniqueId, m.C.UniqueId }, items.Select(i => i.SpaceUniqueId));
+            var (a, b, c) = (items[0], items[1], items[2]);
+            Assert.Equal(("1 - Space", "Exam", "101", "native_room", "Clinic"), (a.DisplayLabel, a.MatchedRoomName, a.MatchedRoomNumber, a.RoomMatch.MatchSource, a.RoomMatch.Department));
+            Assert.Equal((true, true, true, "Zone 1", "Level 1"), (a.RoomMatch.HasMatch, a.IsDefaultName, a.IsRenameCandidate, a.ZoneName, a.LevelName));
+            Assert.Equal((false, false, false, "none"), (b.RoomMatch.HasMatch, b.IsSelected, b.IsRenameCandidate, b.RoomMatch.MatchSource));
+            Assert.Equal((true, 0.0, false), (c.HasZeroArea, c.Area, c.IsSelected));
+            // A match that a read-only name and an equal number cannot change is no rename candidate.
+            a.CanRenameNameParameter = false;
+            a.CurrentSpaceNumber = "101";
+            Assert.False(a.IsRenameCandidate);
+
+            var plan = m.Doc.Add(new ViewPlan { Name = "Level 1", GenLevel = (Level)m.Doc.GetElement(m.A.LevelId), ViewType = ViewType.FloorPlan });
+            m.Doc.ActiveView = m.Doc.Add(new View3D { Name = "{3D}" });
+            using var session = new ExporterSession(m.Doc);
+            session.NavigateToSpace(items[0]);
+            var ui = m.Revit.UiApplication.ActiveUIDocument;
+            Assert.Equal((plan.Id, m.A.Id), (ui.ActiveView.Id, ui.Selection.GetElementIds().Single()));
+            Assert.Equal(m.A.Id, ui.Shown.Single().Single());
+        }
+
+        [Fact]
+        public void LayerUValueNeedsEveryThickLayersResistance()
+        {
+            var concrete = new HvacLayer { ThicknessFt = 0.5, ThermalResistance = 0.8654 };
+            var membrane = new HvacLayer { ThicknessFt = 0, Function = "Membrane" };
+            Assert.Equal(0.583, LayerUValueEstimator.Estimate(new List<HvacLayer> { concrete, membrane }, "WALL"));
+            Assert.Equal(Math.Round(1 / (0.61 + 0.8654 + 0.17), 4), LayerUValueEstimator.Estimate(new List<HvacLayer> { concrete }, "ROOF"));
+            Assert.Null(LayerUValueEstimator.Estimate(new List<HvacLayer> { concrete, new HvacLayer { ThicknessFt = 0.1 } }, "WALL"));
+            Assert.Null(LayerUValueEstimator.Estimate(new List<HvacLayer> { new HvacLayer { Function = "INCOMPLETE_EXTRACTION" } }, "WALL"));
+            Assert.Null(LayerUValueEstimator.Estimate(new List<HvacLayer>(), "FLOOR"));
+        }
+
+        [Fact]
+        public async Task PayloadUploadIsStoredAndUpsertedByTheSpacesUniqueId()
+        {
+            var m = new TwoSpaceModel();
+            var project = fixture.Server.Store.FindProject(1);
+            var spaces = new List<HvacSpace> { m.Build(m.A), m.Build(m.B) };
+            var payload = new RevitImportPayload
+            {
+                Rooms = ApiService.BuildRevitRoomPayload(project.Id, spaces),
+                Zones = spaces.Select(s => new DjangoZone { Name = s.ZoneName, Project = project.Id }).ToList(),
+                Metadata = new RevitImportMetadata { GeometryVersion = 1, RevitFileName = "Clinic-MEP.rvt", ExportedAt = DateTime.UtcNow.ToString("o") }
+            };
+            var api = await fixture.SignedInAsync();
+            var first = await api.UploadRevitImportAsync(payload);
+            Assert.Equal((2, 0, 2), (first.Created.Count, first.Updated.Count, first.Total));
+            Assert.Equal(("101", 300.0, project.Name), (first.Created[0].Number, first.Created[0].Area, first.Created[0].Project.Name));
+
+            var stored = fixture.Server.Area<ExporterRoutes>().Rooms(project.Id);
+            Assert.Equal(new[] { m.A.UniqueId, m.B.UniqueId }, stored.Select(r => (string)r["revit_space_unique_id"]));
+            var south = stored[0]["surfaces"].AsArray().Single(f => (string)f["orientation"] == "S");
+            Assert.Equal((200.0, 20.0, 9.0), ((double)south["area_ft2"], (double)south["openings"][0]["area_ft2"], (double)stored[0]["geometry"]["ceiling_height_ft"]));
+            Assert.Equal(new[] { "Zone 1", "Not in a zone" }, fixture.Server.Area<ExporterRoutes>().Zones(project.Id));
+
+            payload.Rooms[0].Name = "Exam";
+            var second = await api.UploadRevitImportAsync(payload);
+            Assert.Equal((0, 2), (second.Created.Count, second.Updated.Count));
+            Assert.Equal(first.Created.Select(r => r.Id), second.Updated.Select(r => r.Id));
+            Assert.Equal("Exam", (string)fixture.Server.Area<ExporterRoutes>().Rooms(project.Id)[0]["name"]);
+
+            payload.Rooms.ForEach(r => r.Project = 999);
+            await Assert.ThrowsAnyAsync<Exception>(() => api.UploadRevitImportAsync(payload));
+        }
+
+        [Fact]
+        public void ReviewCacheRoundTripsPerModelKey()
+        {
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify));
+            var m = new TwoSpaceModel();
+            var items = Command.RefreshReviewedSpaces(m.Doc, new[] { TwoSpaceModel.Item(m.A), TwoSpaceModel.Item(m.B, false) });
+            string key = m.Doc.PathName + "|" + m.Doc.ProjectInformation.UniqueId;
+            SpaceReviewCache.Save(key, items);
+
+            Assert.True(SpaceReviewCache.TryLoad("  " + key.ToUpperInvariant() + " ", out var loaded, out var savedAt));
+            Assert.True((DateTime.UtcNow - savedAt).TotalMinutes < 1);
+            Assert.Equal(Newtonsoft.Json.JsonConvert.SerializeObject(items), Newtonsoft.Json.JsonConvert.SerializeObject(loaded));
+            Assert.False(SpaceReviewCache.TryLoad(key + "-other", out var none, out _));
+            Assert.Empty(none);
+        }
+
+        [Fact]
+        public void DeleteSpacesAcceptsOnlyASelectionOfDistinctSpaces()
+        {
+            var m = new TwoSpaceModel();
+            var ui = m.Revit.UiApplication;
+            var availability = new DeleteSelectedSpacesAvailability();
+            ui.ActiveUIDocument.Selection.SetElementIds(new[] { m.A.Id, m.B.Id });
+            Assert.True(availability.IsCommandAvailable(ui, new CategorySet()));
+            ui.ActiveUIDocument.Selection.SetElementIds(new[] { m.A.Id, m.South.Id });
+            Assert.False(availability.IsCommandAvailable(ui, new CategorySet()));
+            ui.ActiveUIDocument.Selection.SetElementIds(new ElementId[0]);
+            Assert.False(availability.IsCommandAvailable(ui, new CategorySet()));
+
+            Assert.Throws<InvalidOperationException>(() => SpaceDeletionRequest.Create(new[] { TwoSpaceModel.Item(m.A) }, 2));
+            Assert.Throws<InvalidOperationException>(() => SpaceDeletionRequest.Create(new[] { TwoSpaceModel.Item(m.A), TwoSpaceModel.Item(m.A) }, 2));
+            Assert.Throws<InvalidOperationException>(() => SpaceDeletionRequest.Create(new[] { new SpaceReviewItem { SpaceElementId = 5 } }, 1));
+            var request = SpaceDeletionRequest.Create(new[]
+            {
+                new SpaceReviewItem { SpaceElementId = 7, SpaceUniqueId = "a", InternalNumber = "1", CurrentSpaceName = "Space", CurrentSpaceNumber = "101", LevelName = "Level 1", Area = 300 },
+                TwoSpaceModel.Item(m.B)
+            }, 2);
+            Assert.Equal("Space 1 — Space\nAssociated room: 101\nLevel 1 | 300 ft² | Element ID: 7", request.DescribeSpaces(1));
+
+            // The command shows exactly what it would delete and does nothing when the user cancels.
+            ui.ActiveUIDocument.Selection.SetElementIds(new[] { m.A.Id, m.B.Id });
+            TaskDialog.Answers.Enqueue(TaskDialogResult.Cancel);
+            Assert.Equal(Result.Cancelled, m.Revit.Run("BrariVia.DeleteSelectedSpacesCommand", out _));
+            Assert.Equal("Delete 2 selected MEP space(s) from the project?", TaskDialog.Log.Last().MainInstruction);
+            Assert.NotNull(m.Doc.GetElement(m.A.UniqueId));
+        }
     }
 }
