@@ -37,6 +37,9 @@ namespace BrariViaServer
             Add(new CoreRoutes(Settings)).Map(this, proxy);
             Add(new ExporterRoutes()).Map(this, proxy);
             // One line per area: Add(new XRoutes()).Map(this, proxy);
+            Add(new PlumbingRoutes()).Map(this, proxy);
+            Add(new RiserRoutes(Settings)).Map(this, proxy);
+            Add(new CalculationsRoutes()).Map(this, proxy);
         }
 
         T Add<T>(T area) where T : IServerArea { areas[typeof(T)] = area; return area; }
