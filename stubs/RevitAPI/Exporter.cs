@@ -43,11 +43,13 @@ namespace Autodesk.Revit.DB
         public double Angle { get; set; }
     }
 
+    // Same as [publish]'s Publish.cs RevitLinkType phase map: when both are merged, keep one.
     public partial class RevitLinkType
     {
-        /// <summary>Stand-in: host phase id to linked phase id.</summary>
-        public Dictionary<ElementId, ElementId> PhaseMap { get; } = new Dictionary<ElementId, ElementId>();
-        public IDictionary<ElementId, ElementId> GetPhaseMap() => PhaseMap;
+        public Dictionary<ElementId, ElementId> PhaseMap { get; } = new();
+        /// <summary>Host phase id to linked phase id; Revit throws when the link has no valid phase map.</summary>
+        public IDictionary<ElementId, ElementId> GetPhaseMap() =>
+            PhaseMap.Count > 0 ? new Dictionary<ElementId, ElementId>(PhaseMap) : throw new Exceptions.InvalidOperationException("The link has no valid phase map.");
     }
 
     // ---- spatial elements -------------------------------------------------------------------------------------
@@ -100,12 +102,14 @@ namespace Autodesk.Revit.DB
 
     public enum SubfaceType { Top, Bottom, Side }
 
-    /// <summary>An element reference that may go through a link: host id, or link instance id plus linked id.</summary>
+    // Same as [publish]'s Publish.cs LinkElementId: when both are merged, keep one.
     public partial class LinkElementId
     {
-        public ElementId HostElementId { get; set; } = ElementId.InvalidElementId;
-        public ElementId LinkInstanceId { get; set; } = ElementId.InvalidElementId;
-        public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
+        public LinkElementId(ElementId hostElementId) { HostElementId = hostElementId; }
+        public LinkElementId(ElementId linkInstanceId, ElementId linkedElementId) { LinkInstanceId = linkInstanceId; LinkedElementId = linkedElementId; }
+        public ElementId HostElementId { get; } = ElementId.InvalidElementId;
+        public ElementId LinkInstanceId { get; } = ElementId.InvalidElementId;
+        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
     }
 
     public partial class SpatialElementBoundarySubface
@@ -147,9 +151,7 @@ namespace Autodesk.Revit.DB
             void Add(Face face, ElementId id, ElementId linked, SubfaceType type)
             {
                 faces.Add(face);
-                var reference = linked != ElementId.InvalidElementId
-                    ? new LinkElementId { LinkInstanceId = id, LinkedElementId = linked }
-                    : new LinkElementId { HostElementId = id };
+                var reference = linked != ElementId.InvalidElementId ? new LinkElementId(id, linked) : new LinkElementId(id);
                 results.Subfaces[face] = new List<SpatialElementBoundarySubface> { new SpatialElementBoundarySubface(face, reference, type) };
             }
             foreach (var loop in loops)
@@ -276,7 +278,7 @@ namespace Autodesk.Revit.DB
     public partial class Floor : HostObject { }
     public partial class RoofBase : HostObject { }
     public partial class FootPrintRoof : RoofBase { }
-    public partial class Ceiling : HostObject { }
+    public partial class Ceiling : Element { }
 
     public partial class CompoundStructure
     {
