@@ -305,5 +305,17 @@ namespace BrariVia.Tests
             Assert.Equal("Delete 2 selected MEP space(s) from the project?", TaskDialog.Log.Last().MainInstruction);
             Assert.NotNull(m.Doc.GetElement(m.A.UniqueId));
         }
+
+        [Fact]
+        public void CutoutProbeReportsWhatTheOpeningExtractionSeesOnEachHost()
+        {
+            var m = new TwoSpaceModel();
+            var report = CutoutEvidenceProbe.Collect(m.Doc, new List<Space> { m.A, m.B }, new List<string> { m.South.Id.ToString(), m.Mid.Id.ToString(), "999" });
+            var hosts = report["hosts"];
+            Assert.Equal(("window", "insert"), ((string)hosts[0]["inserts"].Single()["classification"], (string)hosts[0]["inserts"].Single()["relation"]));
+            Assert.Equal(new[] { m.A.Id.Value, m.B.Id.Value }, hosts[0]["bounded_space_ids"].Select(v => (long)v));
+            Assert.Equal("door", (string)hosts[1]["inserts"].Single()["classification"]);
+            Assert.Equal("not_found", (string)hosts[2]["status"]);
+        }
     }
 }
