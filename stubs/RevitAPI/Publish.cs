@@ -177,17 +177,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Viewport : Element
     {
-        XYZ center = XYZ.Zero;
         public ViewportRotation Rotation { get; set; }
-
-        public static Viewport Create(Document document, ElementId sheetId, ElementId viewId, XYZ point)
-        {
-            var viewport = new Viewport { SheetId = sheetId, ViewId = viewId, OwnerViewId = sheetId, center = point };
-            document.Add(viewport);
-            return viewport;
-        }
-        public XYZ GetBoxCenter() => center;
-        public void SetBoxCenter(XYZ point) => center = point;
 
         View View => (View)Document.GetElement(ViewId);
         double Turn => Rotation == ViewportRotation.Clockwise ? -Math.PI / 2 : Rotation == ViewportRotation.Counterclockwise ? Math.PI / 2 : 0;
@@ -195,7 +185,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The view's crop rectangle at the view scale, centred on the box centre, on the sheet (feet of paper).</summary>
         public Outline GetBoxOutline()
         {
-            var box = View.CropBox; double scale = Math.Max(1, View.Scale);
+            var box = View.CropBox; double scale = Math.Max(1, View.Scale); var center = GetBoxCenter();
             double w = (box.Max.X - box.Min.X) / scale, h = (box.Max.Y - box.Min.Y) / scale;
             if (Rotation != ViewportRotation.None) (w, h) = (h, w);
             return new Outline(new XYZ(center.X - w / 2, center.Y - h / 2, 0), new XYZ(center.X + w / 2, center.Y + h / 2, 0));
@@ -207,7 +197,7 @@ namespace Autodesk.Revit.DB
             var box = View.CropBox; double s = 1.0 / Math.Max(1, View.Scale);
             var mid = new XYZ((box.Min.X + box.Max.X) / 2, (box.Min.Y + box.Max.Y) / 2, 0);
             var scale = Transform.Identity; scale.BasisX = XYZ.BasisX * s; scale.BasisY = XYZ.BasisY * s; scale.BasisZ = XYZ.BasisZ * s;
-            return Transform.CreateTranslation(center).Multiply(Transform.CreateRotation(XYZ.BasisZ, Turn)).Multiply(scale).Multiply(Transform.CreateTranslation(-mid));
+            return Transform.CreateTranslation(GetBoxCenter()).Multiply(Transform.CreateRotation(XYZ.BasisZ, Turn)).Multiply(scale).Multiply(Transform.CreateTranslation(-mid));
         }
     }
 
@@ -219,37 +209,16 @@ namespace Autodesk.Revit.DB
             return point == null ? null : Document.GetSpaceAtPoint(point, phase);
         }
     }
-
-    public partial class RevitLinkType
-    {
-        public Dictionary<ElementId, ElementId> PhaseMap { get; } = new();
-        /// <summary>Host phase id to linked phase id; Revit throws when the link has no valid phase map.</summary>
-        public IDictionary<ElementId, ElementId> GetPhaseMap() =>
-            PhaseMap.Count > 0 ? new Dictionary<ElementId, ElementId>(PhaseMap) : throw new Exceptions.InvalidOperationException("The link has no valid phase map.");
-    }
 }
 
 namespace Autodesk.Revit.DB
 {
-    public enum HorizontalTextAlignment { Left, Center, Right }
-
     public partial class TextNote
     {
-        public HorizontalTextAlignment HorizontalAlignment { get; set; }
-        public XYZ BaseDirection { get; set; } = XYZ.BasisX;
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
         /// <summary>The text box's size on paper, feet.</summary>
         public double Width { get; set; }
         public double Height { get; set; }
-    }
-
-    public partial class LinkElementId
-    {
-        public LinkElementId(ElementId hostElementId) { HostElementId = hostElementId; }
-        public LinkElementId(ElementId linkInstanceId, ElementId linkedElementId) { LinkInstanceId = linkInstanceId; LinkedElementId = linkedElementId; }
-        public ElementId HostElementId { get; } = ElementId.InvalidElementId;
-        public ElementId LinkInstanceId { get; } = ElementId.InvalidElementId;
-        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
     }
 
     public partial class IndependentTag
