@@ -85,8 +85,6 @@ namespace Autodesk.Revit.DB
     public partial class TextNote : Element
     {
         private readonly List<Leader> _leaders = new List<Leader>();
-        public string Text { get; set; } = "";
-        public XYZ Coord { get; set; } = XYZ.Zero;
         public IList<Leader> GetLeaders() => _leaders.ToList();
         /// <summary>A leader from the note (its anchor is the note's position) to an end point, straight until moved.</summary>
         public Leader AddLeader(TextNoteLeaderTypes leaderType)
