@@ -28,6 +28,7 @@ namespace BrariVia.Tests
             public Dimension Dimension;
             public Connector AhuOutlet, OpenEnd;
             public QcSettings Settings = new QcSettings();
+            public List<Viewport> Viewports = new List<Viewport>();
 
             public QcModel()
             {
@@ -89,7 +90,7 @@ namespace BrariVia.Tests
             private ViewSheet Sheet(string number, View view)
             {
                 var sheet = Doc.Add(new ViewSheet { Name = "MECHANICAL PLAN", SheetNumber = number });
-                Doc.Add(new Viewport { SheetId = sheet.Id, ViewId = view.Id, OwnerViewId = sheet.Id, Category = Cat(BuiltInCategory.OST_Viewports) });
+                Viewports.Add(Doc.Add(new Viewport { SheetId = sheet.Id, ViewId = view.Id, OwnerViewId = sheet.Id, Category = Cat(BuiltInCategory.OST_Viewports) }));
                 return sheet;
             }
 
