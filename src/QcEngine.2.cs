@@ -41,12 +41,11 @@ namespace BrariVia
                 || IsBuiltInCategory(category, BuiltInCategory.OST_DuctInsulations);
         }
 
-        // Placed model elements; annotations, views and links are not compared.
+        // Placed model elements (a link placed twice included); annotations and view-specific elements are not compared.
         private static bool IsDuplicateCandidate(Element element)
         {
             return element != null
                 && !element.ViewSpecific
-                && !(element is RevitLinkInstance)
                 && element.Category != null
                 && element.Category.CategoryType == CategoryType.Model;
         }

@@ -127,6 +127,7 @@ namespace BrariVia
 
         private void CaptureBaselineButton_Click(object sender, RoutedEventArgs e)
         {
+            LinksDataGrid.CommitEdit(DataGridEditingUnit.Row, true);
             var selected = LinksDataGrid.SelectedItems.OfType<LinkRow>().ToList();
             if (selected.Count == 0)
             {
