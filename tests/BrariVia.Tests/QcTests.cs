@@ -12,7 +12,8 @@ namespace BrariVia.Tests
         /// <summary>
         /// Sheet M-101 holds the ductwork plan with the faults; sheet M-102 holds a plan that shows only the structural link.
         /// Faults: a duct end left open off the AHU, a pipe in the ductwork plan, a lowercase text note, an overridden
-        /// dimension, an untagged air terminal, a duplicated generic model, and the structural link moved 6 in.
+        /// dimension, an untagged air terminal, a duplicated generic model, the structural link moved 6 in, a vertical tag
+        /// left orphaned by a column deleted in the link, and an unplaced plan that shows model elements.
         /// </summary>
         private sealed class QcModel
         {
@@ -26,6 +27,8 @@ namespace BrariVia.Tests
             public Pipe Pipe;
             public TextNote Note;
             public Dimension Dimension;
+            public IndependentTag LinkTag;
+            public ViewPlan Unplaced;
             public Connector AhuOutlet, OpenEnd;
             public QcSettings Settings = new QcSettings();
             public List<Viewport> Viewports = new List<Viewport>();
@@ -55,6 +58,17 @@ namespace BrariVia.Tests
                 Copy = Doc.Add(new FamilyInstance { Symbol = type, Category = Cat(BuiltInCategory.OST_GenericModel), Location = new LocationPoint(new XYZ(5.001, 5, 0)) });
                 Doc.Add(new FamilyInstance { Symbol = type, Category = Cat(BuiltInCategory.OST_GenericModel), Location = new LocationPoint(new XYZ(5.1, 5, 0)) });
 
+                var linkDoc = Link.LinkDocument;
+                var column = linkDoc.Add(new FamilyInstance { Category = linkDoc.Settings.Categories.get_Item(BuiltInCategory.OST_Columns) });
+                LinkTag = IndependentTag.Create(Doc, Ductwork.Id, new Reference(column).CreateLinkReference(Link), true, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Vertical, XYZ.Zero);
+                using (var t = new Transaction(linkDoc, "Demolish column"))
+                {
+                    t.Start();
+                    linkDoc.Delete(column.Id);
+                    t.Commit();
+                }
+                Unplaced = Plan("LEVEL 2 - DUCTWORK PLAN");
+
                 Note = Doc.Add(new TextNote { Text = "see note 1", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_TextNotes), BoundingBox = Box(0, 0, 4, 1) });
                 Dimension = Doc.Add(new Dimension { ValueOverride = "VARIES", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_Dimensions), BoundingBox = Box(3, 0.5, 8, 1.5) });
             }
@@ -69,7 +83,7 @@ namespace BrariVia.Tests
                 Note.Text = "SEE NOTE 1";
                 Dimension.ValueOverride = "";
                 IndependentTag.Create(Doc, Ductwork.Id, new Reference(Terminal), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, new XYZ(20, 3, 0));
-                Doc.Delete(Copy.Id);
+                Doc.Delete(new List<ElementId> { Copy.Id, LinkTag.Id, Unplaced.Id });
                 Link.Transform = Transform.CreateTranslation(new XYZ(0.03, 0, 0));
                 t.Commit();
             }
@@ -130,7 +144,9 @@ namespace BrariVia.Tests
             Assert.Equal(Expected(
                 ("ductwork_hide_piping", m.Pipe), ("overridden_dimensions", m.Dimension), ("text_all_caps", m.Note),
                 ("systems_connected", m.Ahu), ("open_ends", m.OpenDuct), ("duplicate_elements", m.Copy),
-                ("missing_tags_by_rule", m.Terminal), ("link_positioning_shifted", m.Link)), Found(run));
+                ("missing_tags_by_rule", m.Terminal), ("link_positioning_shifted", m.Link), ("tags_horizontal", m.LinkTag),
+                ("orphaned_tags", m.LinkTag), ("unreferenced_views", m.Unplaced)), Found(run));
+            Assert.Equal("warning", run.Issues.Single(i => i.CheckId == "unreferenced_views").Severity);
             Assert.Equal(27, run.Checks.Count);
             Assert.Equal(28, steps.Last().CurrentStep);
             var open = run.Issues.Single(i => i.CheckId == "open_ends");
@@ -158,15 +174,15 @@ namespace BrariVia.Tests
             var first = engine.RunPublicationSheet("Publication M-101", m.Sheet1.Id.Value, null);
             Assert.Equal(Found(new QcEngine(m.Doc, m.Settings).Run("Full model", null)), Found(first));
 
-            // M-102 shows only the link: what remains is the cached document-wide finding.
+            // M-102 shows only the link: what remains are the cached document-wide findings.
             var second = engine.RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null);
-            Assert.Equal(Expected(("link_positioning_shifted", m.Link)), Found(second));
+            Assert.Equal(Expected(("link_positioning_shifted", m.Link), ("unreferenced_views", m.Unplaced)), Found(second));
             Assert.Equal(new List<long> { m.Sheet2.Id.Value }, m.Settings.SelectedSheetIds);
 
             // The cache lives per engine (one publish): a moved-back link is seen by the next publish only.
             m.Link.Transform = Transform.Identity;
-            Assert.Single(engine.RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues);
-            Assert.Empty(new QcEngine(m.Doc, m.Settings).RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues);
+            Assert.Contains(engine.RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues, i => i.CheckId == "link_positioning_shifted");
+            Assert.DoesNotContain(new QcEngine(m.Doc, m.Settings).RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues, i => i.CheckId == "link_positioning_shifted");
         }
 
         [Fact]
