@@ -10,7 +10,6 @@ namespace BrariVia
 {
     public partial class QcSettingsWindow : Window
     {
-        private readonly Document _document;
         private readonly int _projectId;
         private readonly QcSettings _settings;
         private readonly List<CheckRow> _checks;
@@ -21,7 +20,6 @@ namespace BrariVia
         public QcSettingsWindow(Document document, ApiService api, string modelName, int projectId, string projectName)
         {
             InitializeComponent();
-            _document = document;
             _projectId = projectId;
             _settings = PublicationQcConfiguration.ForProject(
                 QcSettingsStore.LoadProjectSettings(projectId), projectId, projectName, ApiService.DrawingPublisherApiUrl);
