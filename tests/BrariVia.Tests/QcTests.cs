@@ -13,7 +13,8 @@ namespace BrariVia.Tests
         /// Sheet M-101 holds the ductwork plan with the faults; sheet M-102 holds a plan that shows only the structural link.
         /// Faults: a duct end left open off the AHU, a pipe in the ductwork plan, a lowercase text note, an overridden
         /// dimension, an untagged air terminal, a duplicated generic model, the structural link moved 6 in, a vertical tag
-        /// left orphaned by a column deleted in the link, and an unplaced plan that shows model elements.
+        /// left orphaned by a column deleted in the link, an unplaced plan that shows model elements, and the air terminal
+        /// a foot above the linked ACT ceiling.
         /// </summary>
         private sealed class QcModel
         {
@@ -29,6 +30,7 @@ namespace BrariVia.Tests
             public Dimension Dimension;
             public IndependentTag LinkTag;
             public ViewPlan Unplaced;
+            public Ceiling Ceiling;
             public Connector AhuOutlet, OpenEnd;
             public QcSettings Settings = new QcSettings();
             public List<Viewport> Viewports = new List<Viewport>();
@@ -68,6 +70,9 @@ namespace BrariVia.Tests
                     t.Commit();
                 }
                 Unplaced = Plan("LEVEL 2 - DUCTWORK PLAN");
+                var act = linkDoc.Add(new ElementType { Name = "2x2 ACT" });
+                Ceiling = linkDoc.Add(new Ceiling { TypeId = act.Id, Category = linkDoc.Settings.Categories.get_Item(BuiltInCategory.OST_Ceilings) });
+                Ceiling.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(15, -5, 8.9), Max = new XYZ(25, 5, 9.1) };
 
                 Note = Doc.Add(new TextNote { Text = "see note 1", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_TextNotes), BoundingBox = Box(0, 0, 4, 1) });
                 Dimension = Doc.Add(new Dimension { ValueOverride = "VARIES", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_Dimensions), BoundingBox = Box(3, 0.5, 8, 1.5) });
@@ -86,6 +91,7 @@ namespace BrariVia.Tests
                 Doc.Delete(new List<ElementId> { Copy.Id, LinkTag.Id, Unplaced.Id });
                 Link.Transform = Transform.CreateTranslation(new XYZ(0.03, 0, 0));
                 t.Commit();
+                Ceiling.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(15, -5, 9.9), Max = new XYZ(25, 5, 10.1) };
             }
 
             public Category Cat(BuiltInCategory c) => Model.Category(c);
@@ -145,7 +151,8 @@ namespace BrariVia.Tests
                 ("ductwork_hide_piping", m.Pipe), ("overridden_dimensions", m.Dimension), ("text_all_caps", m.Note),
                 ("systems_connected", m.Ahu), ("open_ends", m.OpenDuct), ("duplicate_elements", m.Copy),
                 ("missing_tags_by_rule", m.Terminal), ("link_positioning_shifted", m.Link), ("tags_horizontal", m.LinkTag),
-                ("orphaned_tags", m.LinkTag), ("unreferenced_views", m.Unplaced)), Found(run));
+                ("orphaned_tags", m.LinkTag), ("unreferenced_views", m.Unplaced), ("air_terminals_grid", m.Terminal)), Found(run));
+            Assert.Equal("Structure.rvt", run.Issues.Single(i => i.CheckId == "air_terminals_grid").Metadata["ceiling_source"]);
             Assert.Equal("warning", run.Issues.Single(i => i.CheckId == "unreferenced_views").Severity);
             Assert.Equal(27, run.Checks.Count);
             Assert.Equal(28, steps.Last().CurrentStep);
