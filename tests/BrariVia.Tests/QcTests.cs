@@ -12,7 +12,9 @@ namespace BrariVia.Tests
         /// <summary>
         /// Sheet M-101 holds the ductwork plan with the faults; sheet M-102 holds a plan that shows only the structural link.
         /// Faults: a duct end left open off the AHU, a pipe in the ductwork plan, a lowercase text note, an overridden
-        /// dimension, an untagged air terminal, a duplicated generic model, and the structural link moved 6 in.
+        /// dimension, an untagged air terminal, a duplicated generic model, the structural link moved 6 in, a vertical tag
+        /// left orphaned by a column deleted in the link, an unplaced plan that shows model elements, and the air terminal
+        /// a foot above the linked ACT ceiling.
         /// </summary>
         private sealed class QcModel
         {
@@ -26,8 +28,12 @@ namespace BrariVia.Tests
             public Pipe Pipe;
             public TextNote Note;
             public Dimension Dimension;
+            public IndependentTag LinkTag;
+            public ViewPlan Unplaced;
+            public Ceiling Ceiling;
             public Connector AhuOutlet, OpenEnd;
             public QcSettings Settings = new QcSettings();
+            public List<Viewport> Viewports = new List<Viewport>();
 
             public QcModel()
             {
@@ -54,6 +60,20 @@ namespace BrariVia.Tests
                 Copy = Doc.Add(new FamilyInstance { Symbol = type, Category = Cat(BuiltInCategory.OST_GenericModel), Location = new LocationPoint(new XYZ(5.001, 5, 0)) });
                 Doc.Add(new FamilyInstance { Symbol = type, Category = Cat(BuiltInCategory.OST_GenericModel), Location = new LocationPoint(new XYZ(5.1, 5, 0)) });
 
+                var linkDoc = Link.LinkDocument;
+                var column = linkDoc.Add(new FamilyInstance { Category = linkDoc.Settings.Categories.get_Item(BuiltInCategory.OST_Columns) });
+                LinkTag = IndependentTag.Create(Doc, Ductwork.Id, new Reference(column).CreateLinkReference(Link), true, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Vertical, XYZ.Zero);
+                using (var t = new Transaction(linkDoc, "Demolish column"))
+                {
+                    t.Start();
+                    linkDoc.Delete(column.Id);
+                    t.Commit();
+                }
+                Unplaced = Plan("LEVEL 2 - DUCTWORK PLAN");
+                var act = linkDoc.Add(new ElementType { Name = "2x2 ACT" });
+                Ceiling = linkDoc.Add(new Ceiling { TypeId = act.Id, Category = linkDoc.Settings.Categories.get_Item(BuiltInCategory.OST_Ceilings) });
+                Ceiling.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(15, -5, 8.9), Max = new XYZ(25, 5, 9.1) };
+
                 Note = Doc.Add(new TextNote { Text = "see note 1", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_TextNotes), BoundingBox = Box(0, 0, 4, 1) });
                 Dimension = Doc.Add(new Dimension { ValueOverride = "VARIES", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_Dimensions), BoundingBox = Box(3, 0.5, 8, 1.5) });
             }
@@ -68,9 +88,10 @@ namespace BrariVia.Tests
                 Note.Text = "SEE NOTE 1";
                 Dimension.ValueOverride = "";
                 IndependentTag.Create(Doc, Ductwork.Id, new Reference(Terminal), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, new XYZ(20, 3, 0));
-                Doc.Delete(Copy.Id);
+                Doc.Delete(new List<ElementId> { Copy.Id, LinkTag.Id, Unplaced.Id });
                 Link.Transform = Transform.CreateTranslation(new XYZ(0.03, 0, 0));
                 t.Commit();
+                Ceiling.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(15, -5, 9.9), Max = new XYZ(25, 5, 10.1) };
             }
 
             public Category Cat(BuiltInCategory c) => Model.Category(c);
@@ -89,7 +110,7 @@ namespace BrariVia.Tests
             private ViewSheet Sheet(string number, View view)
             {
                 var sheet = Doc.Add(new ViewSheet { Name = "MECHANICAL PLAN", SheetNumber = number });
-                Doc.Add(new Viewport { SheetId = sheet.Id, ViewId = view.Id, OwnerViewId = sheet.Id, Category = Cat(BuiltInCategory.OST_Viewports) });
+                Viewports.Add(Doc.Add(new Viewport { SheetId = sheet.Id, ViewId = view.Id, OwnerViewId = sheet.Id, Category = Cat(BuiltInCategory.OST_Viewports) }));
                 return sheet;
             }
 
@@ -129,7 +150,10 @@ namespace BrariVia.Tests
             Assert.Equal(Expected(
                 ("ductwork_hide_piping", m.Pipe), ("overridden_dimensions", m.Dimension), ("text_all_caps", m.Note),
                 ("systems_connected", m.Ahu), ("open_ends", m.OpenDuct), ("duplicate_elements", m.Copy),
-                ("missing_tags_by_rule", m.Terminal), ("link_positioning_shifted", m.Link)), Found(run));
+                ("missing_tags_by_rule", m.Terminal), ("link_positioning_shifted", m.Link), ("tags_horizontal", m.LinkTag),
+                ("orphaned_tags", m.LinkTag), ("unreferenced_views", m.Unplaced), ("air_terminals_grid", m.Terminal)), Found(run));
+            Assert.Equal("Structure.rvt", run.Issues.Single(i => i.CheckId == "air_terminals_grid").Metadata["ceiling_source"]);
+            Assert.Equal("warning", run.Issues.Single(i => i.CheckId == "unreferenced_views").Severity);
             Assert.Equal(27, run.Checks.Count);
             Assert.Equal(28, steps.Last().CurrentStep);
             var open = run.Issues.Single(i => i.CheckId == "open_ends");
@@ -157,15 +181,15 @@ namespace BrariVia.Tests
             var first = engine.RunPublicationSheet("Publication M-101", m.Sheet1.Id.Value, null);
             Assert.Equal(Found(new QcEngine(m.Doc, m.Settings).Run("Full model", null)), Found(first));
 
-            // M-102 shows only the link: what remains is the cached document-wide finding.
+            // M-102 shows only the link: what remains are the cached document-wide findings.
             var second = engine.RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null);
-            Assert.Equal(Expected(("link_positioning_shifted", m.Link)), Found(second));
+            Assert.Equal(Expected(("link_positioning_shifted", m.Link), ("unreferenced_views", m.Unplaced)), Found(second));
             Assert.Equal(new List<long> { m.Sheet2.Id.Value }, m.Settings.SelectedSheetIds);
 
             // The cache lives per engine (one publish): a moved-back link is seen by the next publish only.
             m.Link.Transform = Transform.Identity;
-            Assert.Single(engine.RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues);
-            Assert.Empty(new QcEngine(m.Doc, m.Settings).RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues);
+            Assert.Contains(engine.RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues, i => i.CheckId == "link_positioning_shifted");
+            Assert.DoesNotContain(new QcEngine(m.Doc, m.Settings).RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null).Issues, i => i.CheckId == "link_positioning_shifted");
         }
 
         [Fact]
