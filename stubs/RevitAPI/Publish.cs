@@ -160,7 +160,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Model to view-plane coordinates (the crop box frame), with the crop rectangle in model coordinates when cropping is on.</summary>
         public IList<TransformWithBoundary> GetModelToProjectionTransforms()
         {
-            if (ViewType is not (ViewType.FloorPlan or ViewType.CeilingPlan or ViewType.EngineeringPlan or ViewType.AreaPlan or ViewType.Section or ViewType.Elevation or ViewType.Detail))
+            if (ViewType is not (ViewType.FloorPlan or ViewType.CeilingPlan or ViewType.EngineeringPlan or ViewType.AreaPlan or ViewType.Section or ViewType.Elevation or ViewType.Detail) || CropBox == null)
                 throw new Exceptions.InvalidOperationException("This view has no model projection.");
             var box = CropBox;
             CurveLoop crop = null;
@@ -182,11 +182,12 @@ namespace Autodesk.Revit.DB
         View View => (View)Document.GetElement(ViewId);
         double Turn => Rotation == ViewportRotation.Clockwise ? -Math.PI / 2 : Rotation == ViewportRotation.Counterclockwise ? Math.PI / 2 : 0;
 
-        /// <summary>The view's crop rectangle at the view scale, centred on the box centre, on the sheet (feet of paper).</summary>
+        /// <summary>The view's crop rectangle at the view scale (a view without a crop box: its paper outline), centred on the box centre, on the sheet (feet of paper).</summary>
         public Outline GetBoxOutline()
         {
             var box = View.CropBox; double scale = Math.Max(1, View.Scale); var center = GetBoxCenter();
-            double w = (box.Max.X - box.Min.X) / scale, h = (box.Max.Y - box.Min.Y) / scale;
+            double w = box == null ? View.Outline.Max.U - View.Outline.Min.U : (box.Max.X - box.Min.X) / scale;
+            double h = box == null ? View.Outline.Max.V - View.Outline.Min.V : (box.Max.Y - box.Min.Y) / scale;
             if (Rotation != ViewportRotation.None) (w, h) = (h, w);
             return new Outline(new XYZ(center.X - w / 2, center.Y - h / 2, 0), new XYZ(center.X + w / 2, center.Y + h / 2, 0));
         }
