@@ -179,6 +179,22 @@ namespace BrariVia.Tests
         }
 
         [Fact]
+        public void CaptureRefusesAnotherSourceOrRemovedSheetAndWarnsOfAnUnloadedLink()
+        {
+            var m = new SheetModel();
+            string pdf = Path.Combine(Folder(), "s.pdf"), identity = PlumbingScanner.Identity(m.Doc);
+            JObject Run(string uid, string source, List<PublicationModelBinding> links) => SheetPublicationCapture.Capture(m.Doc, uid, 7, source, links, pdf, true, false, 1, CancellationToken.None);
+            Assert.StartsWith("The source identity changed", Assert.Throws<InvalidOperationException>(() => Run(m.Sheet.UniqueId, "local:another", m.Links)).Message);
+            Assert.StartsWith("The selected sheet was removed", Assert.Throws<InvalidOperationException>(() => Run("no-such-sheet", identity, m.Links)).Message);
+            var moved = new List<PublicationModelBinding> { new PublicationModelBinding { LinkUniqueId = m.Links[0].LinkUniqueId, Identity = "local:another", ModelId = 9, OccurrenceKey = "plumbing-1" } };
+            Assert.StartsWith("A linked model identity changed", Assert.Throws<InvalidOperationException>(() => Run(m.Sheet.UniqueId, identity, moved)).Message);
+            var gone = new List<PublicationModelBinding> { new PublicationModelBinding { LinkUniqueId = "removed-link", Identity = m.Links[0].Identity, ModelId = 9, OccurrenceKey = "plumbing-1" } };
+            var captured = Run(m.Sheet.UniqueId, identity, gone);
+            Assert.Equal("A mapped linked model is unloaded: removed-link", (string)Assert.Single((JArray)captured["warnings"]));
+            Assert.DoesNotContain(captured["elements"], e => (string)e["source"]["element_unique_id"] == m.Pipe.UniqueId);
+        }
+
+        [Fact]
         public void PacketSealDetectsChangedFilesAndMetadata()
         {
             var m = new SheetModel();
