@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using BrariVia;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BrariVia.Tests
@@ -257,6 +258,49 @@ namespace BrariVia.Tests
             var baseline = QcLinkBaseline.Capture("S", Transform.CreateTranslation(new XYZ(10, 20, 0)));
             Assert.Equal(5, baseline.DistanceTo(Transform.CreateTranslation(new XYZ(13, 24, 0))), 9);
             Assert.Equal(0, baseline.DistanceTo(Transform.CreateTranslation(new XYZ(10, 20, 0))), 9);
+        }
+
+        [Fact]
+        public void GoingToAFindingOpensItsViewAndSelectsTheElementInTheHostOrTheLink()
+        {
+            var m = new QcModel();
+            var linked = m.Link.LinkDocument.Add(new FamilyInstance { Name = "Column", Category = m.Link.LinkDocument.Settings.Categories.get_Item(BuiltInCategory.OST_Columns) });
+            var viewport = m.Viewports[0];
+            var hostPhase = m.Doc.Add(new Phase { Name = "New Construction" });
+            var linkPhase = m.Link.LinkDocument.Add(new Phase { Name = "Existing" });
+            var identity = PlumbingScanner.Identity(m.Doc);
+            var packet = new JObject
+            {
+                ["publication_id"] = "pub-1",
+                ["request"] = new JObject { ["model_id"] = 5, ["model_identity"] = identity },
+                ["navigation"] = new JObject { ["links"] = new JArray(new JObject { ["model_id"] = 9, ["occurrence_key"] = "link-a", ["identity"] = PlumbingScanner.Identity(m.Link.LinkDocument), ["link_unique_id"] = m.Link.UniqueId }) }
+            };
+            PublicationNavigationTarget Target(Element element, int model, string occurrence, Phase phase)
+            {
+                var issue = new QcIssue();
+                issue.Metadata["element_source"] = new JObject { ["element_unique_id"] = element.UniqueId, ["phase_key"] = phase.UniqueId, ["occurrence_key"] = occurrence, ["model_id"] = model };
+                issue.Metadata["publication_model_id"] = 5;
+                issue.Metadata["publication_model_identity"] = identity;
+                issue.Metadata["publication_id"] = "pub-1";
+                issue.Metadata["viewport_unique_id"] = viewport.UniqueId;
+                return PublicationNavigationTarget.Resolve(issue, packet);
+            }
+            var app = m.Model.UiApplication;
+            var uidoc = app.ActiveUIDocument;
+
+            Assert.Contains("LEVEL 1 - DUCTWORK PLAN", QcIssueNavigationHandler.NavigatePublication(app, m.Doc, Target(m.Terminal, 5, "host", hostPhase)));
+            Assert.Equal(m.Ductwork, uidoc.ActiveView);
+            Assert.Equal(new[] { m.Terminal.Id }, uidoc.Selection.GetElementIds());
+            Assert.Equal(new[] { m.Terminal.Id }, uidoc.Shown.Last());
+
+            Assert.Equal("Selected Column in Structure.rvt in view LEVEL 1 - DUCTWORK PLAN.", QcIssueNavigationHandler.NavigatePublication(app, m.Doc, Target(linked, 9, "link-a", linkPhase)));
+            var reference = uidoc.Selection.GetReferences().Single();
+            Assert.Equal((m.Link.Id, linked.Id), (reference.ElementId, reference.LinkedElementId));
+
+            var other = new StandInModel("Other.rvt");
+            Assert.Throws<InvalidOperationException>(() => QcIssueNavigationHandler.NavigatePublication(other.UiApplication, other.Document, Target(m.Terminal, 5, "host", hostPhase)));
+            m.Link.LinkDocument = new Document();
+            Assert.Throws<InvalidOperationException>(() => QcIssueNavigationHandler.NavigatePublication(app, m.Doc, Target(linked, 9, "link-a", linkPhase)));
         }
     }
 }
