@@ -1,5 +1,5 @@
 // Stand-in for Autodesk Revit's API (RevitAPI.dll): what model QC reads. Tags, dimensions,
-// text notes with leaders, ceilings, grids and curve intersection, link references. Tags read their tagged elements
+// text notes with leaders, grids and curve intersection, link references. Tags read their tagged elements
 // live, so deleting or losing a tagged element orphans a tag as in Revit.
 namespace Autodesk.Revit.DB
 {
@@ -96,8 +96,6 @@ namespace Autodesk.Revit.DB
         public XYZ Elbow { get; set; }
         public XYZ End { get; set; }
     }
-
-    public partial class Ceiling : Element { }
 
     public partial class Grid : Element
     {
