@@ -207,22 +207,6 @@ namespace BrariVia
     /// <summary>
     /// Optional outbound payload for pushing a Revit-only QC run into the per-model history.
     /// </summary>
-    public class RevitQcIssuePayload
-    {
-        [JsonProperty("check_id")] public string CheckId { get; set; }
-        [JsonProperty("check_name")] public string CheckName { get; set; }
-        [JsonProperty("phase")] public string Phase { get; set; }
-        [JsonProperty("severity")] public string Severity { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("recommendation")] public string Recommendation { get; set; }
-        [JsonProperty("sheet_number")] public string SheetNumber { get; set; }
-        [JsonProperty("sheet_name")] public string SheetName { get; set; }
-        [JsonProperty("view_name")] public string ViewName { get; set; }
-        [JsonProperty("element_id")] public string ElementId { get; set; }
-        [JsonProperty("element_unique_id")] public string ElementUniqueId { get; set; }
-        [JsonProperty("metadata")] public Dictionary<string, object> Metadata { get; set; }
-    }
-
     public class RevitQcRunPayload
     {
         [JsonProperty("label")] public string Label { get; set; }
@@ -233,7 +217,7 @@ namespace BrariVia
         [JsonProperty("settings_snapshot")] public Dictionary<string, object> SettingsSnapshot { get; set; }
         [JsonProperty("summary_json")] public Dictionary<string, object> SummaryJson { get; set; }
         [JsonProperty("metadata")] public Dictionary<string, object> Metadata { get; set; }
-        [JsonProperty("issues")] public List<RevitQcIssuePayload> Issues { get; set; }
+        [JsonProperty("issues")] public List<QcIssue> Issues { get; set; }
     }
 
     public class RevitQcRunUploadResult
@@ -241,5 +225,32 @@ namespace BrariVia
         public bool Success { get; set; }
         public int RunId { get; set; }
         public string ErrorMessage { get; set; }
+    }
+
+    /// <summary>Zone on the /api/revit/import/ payload.</summary>
+    public class DjangoZone
+    {
+        [JsonProperty("name")] public string Name { get; set; }
+        [JsonProperty("project")] public int Project { get; set; }
+    }
+
+    /// <summary>Opening nested under a DjangoSurface; mirrors HvacOpening.</summary>
+    public class DjangoOpening
+    {
+        [JsonProperty("geometry_data", NullValueHandling = NullValueHandling.Ignore)] public OpeningPolygonGeometry GeometryData { get; set; }
+        [JsonProperty("opening_type")] public string OpeningType { get; set; }
+        [JsonProperty("name")] public string Name { get; set; }
+        [JsonProperty("area_ft2")] public double AreaFt2 { get; set; }
+        [JsonProperty("u_value")] public double? UValue { get; set; }
+        [JsonProperty("shgc")] public double? Shgc { get; set; }
+        [JsonProperty("visible_transmittance")] public double? VisibleTransmittance { get; set; }
+        [JsonProperty("revit_family_name")] public string RevitFamilyName { get; set; }
+        [JsonProperty("revit_type_name")] public string RevitTypeName { get; set; }
+        [JsonProperty("revit_element_id")] public string RevitElementId { get; set; }
+        [JsonProperty("revit_element_unique_id")] public string RevitElementUniqueId { get; set; }
+        [JsonProperty("notes")] public string Notes { get; set; }
+        [JsonProperty("source_elements")] public List<EnvelopeSource> SourceElements { get; set; } = new List<EnvelopeSource>();
+        [JsonProperty("opening_key")] public string OpeningKey { get; set; } = "";
+        [JsonProperty("u_value_unit")] public string UValueUnit { get; set; } = "";
     }
 }

@@ -35,10 +35,12 @@ namespace BrariViaServer
             var proxy = app.MapGroup("/api/cli/proxy").AddEndpointFilter(auth.RequireBearer);
             auth.Map(this, app.MapGroup("/api/cli/auth"));
             Add(new CoreRoutes(Settings)).Map(this, proxy);
+            Add(new ExporterRoutes()).Map(this, proxy);
             // One line per area: Add(new XRoutes()).Map(this, proxy);
             Add(new PlumbingRoutes()).Map(this, proxy);
             Add(new RiserRoutes(Settings)).Map(this, proxy);
             Add(new CalculationsRoutes()).Map(this, proxy);
+            Add(new PublishRoutes()).Map(this, proxy);
         }
 
         T Add<T>(T area) where T : IServerArea { areas[typeof(T)] = area; return area; }
