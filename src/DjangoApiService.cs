@@ -7,6 +7,9 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using Newtonsoft.Json.Linq;
+using System.Threading.Tasks;
+using System.Threading;
 
 namespace BrariVia
 {
@@ -252,5 +255,202 @@ namespace BrariVia
         [JsonProperty("source_elements")] public List<EnvelopeSource> SourceElements { get; set; } = new List<EnvelopeSource>();
         [JsonProperty("opening_key")] public string OpeningKey { get; set; } = "";
         [JsonProperty("u_value_unit")] public string UValueUnit { get; set; } = "";
+    }
+
+    /// <summary>A project of the catalog GET projects/ returns.</summary>
+    public class DjangoProject
+    {
+        [JsonProperty("id")] public int Id { get; set; }
+        [JsonProperty("name")] public string Name { get; set; }
+        [JsonProperty("revit_file_name")] public string RevitFileName { get; set; }
+    }
+
+    /// <summary>
+    /// The add-in's one way to BrariVia's server, shared by every tool: AddinSessionClient signs in, refreshes and
+    /// signs out against the session store of this origin; PublicationCliTransport sends every relative path under
+    /// /api/cli/proxy/ with the client's access token. The origin is the configured one, or the loopback server that
+    /// BRARIVIA_SERVER_ORIGIN names (PublicationEndpoint.Select).
+    /// </summary>
+    public class ApiService
+    {
+        public const string OriginVariable = "BRARIVIA_SERVER_ORIGIN";
+        const string ServiceOrigin = "https://service.example";
+        const string DrawingPublisherOrigin = "https://www.brarivia.example";
+        static readonly HttpClient Http = new HttpClient();
+
+        AddinSessionClient session;
+        PublicationCliTransport transport;
+        string transportOwner;
+
+        public bool UseDrawingPublisherEndpoint { get; set; }
+        public static string DrawingPublisherApiUrl => ServerOrigin(DrawingPublisherOrigin);
+        public string Origin => UseDrawingPublisherEndpoint ? DrawingPublisherApiUrl : ServerOrigin(ServiceOrigin);
+
+        public static string ServerOrigin(string configured)
+        {
+            return PublicationEndpoint.Select(configured, Environment.GetEnvironmentVariable(OriginVariable), true);
+        }
+
+        AddinSessionClient Session => session ??= new AddinSessionClient(Origin, Http,
+            new AddinSessionFileStore(PublicationEndpoint.CredentialTarget("BrariVia.AddinSession", Origin, ServiceOrigin)));
+
+        public bool HasSavedSession { get { var saved = Session.Current; return saved != null && !(saved.ExpiresAt <= DateTimeOffset.UtcNow); } }
+        public string SessionOwner => Session.Owner;
+        public string AccountUsername => Session.Current?.Username;
+        public string AccountDescription => AccountUsername is string name ? name + " · " + new Uri(Session.Origin).Authority : "Not signed in";
+
+        public Task SignInAsync(string username, string password, CancellationToken cancellation = default) => Session.SignInAsync(username, password, cancellation);
+        public Task<bool> LogoutAsync() => Session.SignOutAsync();
+
+        public async Task<JArray> PlumbingListAsync(string relativePath, CancellationToken cancellation = default) =>
+            (JArray)await SendAsync("GET", relativePath, null, cancellation);
+
+        public async Task<JObject> PlumbingRequestAsync(string method, string path, JObject body, CancellationToken cancellation = default) =>
+            (JObject)await SendAsync(method, path, body, cancellation);
+
+        public Task<JToken> DrawingRequestAsync(string method, string path, JObject body, CancellationToken cancellation = default) =>
+            SendAsync(method, path, body, cancellation);
+
+        Task<JToken> SendAsync(string method, string path, JObject body, CancellationToken cancellation)
+        {
+            return Transport().SendAsync(method, path, body == null ? null : () => new StringContent(body.ToString(Formatting.None), System.Text.Encoding.UTF8, "application/json"), cancellation);
+        }
+
+        /// <summary>One transport per signed-in account: its exchange hands out that account's access token and refreshes
+        /// the one the server rejected or that expired.</summary>
+        PublicationCliTransport Transport()
+        {
+            string owner = Session.Owner;
+            if (transport == null || owner != transportOwner)
+            {
+                string used = null;
+                transportOwner = owner;
+                transport = new PublicationCliTransport(Session.Origin, async cancellation =>
+                {
+                    used = await Session.GetAccessAsync(owner, used, cancellation) ?? throw new InvalidOperationException("Sign in to BrariVia to continue.");
+                    return new PublicationCliSession { Token = used, ExpiresAt = AddinSessionClient.TokenExpiry(used) ?? DateTimeOffset.MaxValue };
+                });
+            }
+            return transport;
+        }
+
+        /// <summary>Maps built HvacSpaces to the import contract's rooms (same-named properties; geometry through DjangoRoomGeometry.From).</summary>
+        public static List<DjangoRoom> BuildRevitRoomPayload(int projectId, List<HvacSpace> spaces)
+        {
+            return (spaces ?? new List<HvacSpace>()).Select(space => new DjangoRoom
+            {
+                Geometry = DjangoRoomGeometry.From(space.Geometry),
+                RevitIdentitySource = space.IdentitySource,
+                RevitSpaceElementId = space.SpaceElementId,
+                RevitSpaceUniqueId = space.SpaceUniqueId,
+                RevitLevelElementId = space.LevelElementId,
+                RevitLevelName = space.LevelName,
+                RevitPhaseName = space.PhaseName,
+                RevitCreatedPhaseName = space.CreatedPhaseName,
+                RevitDemolishedPhaseName = space.DemolishedPhaseName,
+                RevitDepartment = space.Department,
+                RevitSyncStatus = space.SyncStatus,
+                Project = projectId,
+                Name = space.Name,
+                Number = space.Number,
+                InternalNumber = space.InternalNumber,
+                Area = space.Area,
+                Volume = space.Volume,
+                Height = space.Height,
+                ZoneName = space.ZoneName,
+                Surfaces = (space.Surfaces ?? new List<HvacSurface>()).Select(surface => new DjangoSurface
+                {
+                    NormalizationVersion = surface.NormalizationVersion,
+                    AreaBasis = surface.AreaBasis,
+                    OpeningScope = surface.OpeningScope,
+                    GeometryData = surface.GeometryData,
+                    SurfaceKey = surface.SurfaceKey,
+                    SurfaceType = surface.SurfaceType,
+                    Orientation = surface.Orientation,
+                    Name = surface.Name,
+                    AreaFt2 = surface.AreaFt2,
+                    UValue = surface.UValue,
+                    BoundaryCondition = surface.BoundaryCondition,
+                    BoundarySource = surface.BoundarySource,
+                    RevitSurfaceTypeName = surface.RevitSurfaceTypeName,
+                    RevitConstructionName = surface.RevitConstructionName,
+                    RevitElementId = surface.RevitElementId,
+                    RevitElementUniqueId = surface.RevitElementUniqueId,
+                    RevitLinkName = surface.RevitLinkName,
+                    RevitLayerStack = surface.RevitLayerStack,
+                    RevitUValueParam = surface.RevitUValueParam,
+                    RevitUValueEstimated = surface.RevitUValueEstimated,
+                    UValueSource = surface.UValueSource,
+                    Notes = surface.Notes,
+                    UValueUnit = surface.UValueUnit,
+                    SourceElements = surface.SourceElements,
+                    NormalizationIssues = surface.NormalizationIssues,
+                    Openings = (surface.Openings ?? new List<HvacOpening>()).Select(opening => new DjangoOpening
+                    {
+                        GeometryData = opening.GeometryData,
+                        OpeningType = opening.OpeningType,
+                        Name = opening.Name,
+                        AreaFt2 = opening.AreaFt2,
+                        UValue = opening.UValue,
+                        Shgc = opening.Shgc,
+                        VisibleTransmittance = opening.VisibleTransmittance,
+                        RevitFamilyName = opening.RevitFamilyName,
+                        RevitTypeName = opening.RevitTypeName,
+                        RevitElementId = opening.RevitElementId,
+                        RevitElementUniqueId = opening.RevitElementUniqueId,
+                        Notes = opening.Notes,
+                        SourceElements = opening.SourceElements,
+                        OpeningKey = opening.OpeningKey,
+                        UValueUnit = opening.UValueUnit
+                    }).ToList()
+                }).ToList()
+            }).ToList();
+        }
+
+        /// <summary>POST /api/revit/import/ (through the add-in proxy); the server upserts rooms by their Revit unique id.</summary>
+        public async Task<UpsertResponse<DjangoRoomResponse>> UploadRevitImportAsync(RevitImportPayload payload, CancellationToken cancellation = default)
+        {
+            JToken response = await SendAsync("POST", "revit/import/", JObject.FromObject(payload), cancellation);
+            return response.ToObject<UpsertResponse<DjangoRoomResponse>>();
+        }
+
+        /// <summary>The project's equipment of one kind ("terminal_unit" or "ahu"), each item with its "label".</summary>
+        public async Task<JArray> DrawingTargetsAsync(int projectId, string kind, CancellationToken cancellation = default) =>
+            (JArray)await SendAsync("GET", $"projects/{projectId}/drawings/equipment-targets/?kind={Uri.EscapeDataString(kind)}", null, cancellation);
+
+        /// <summary>One sheet's PDF and optional gzip model file as multipart form data; each file is re-hashed against its SHA-256 before it is sent.</summary>
+        public Task DrawingUploadSheetAsync(int projectId, string publicationId, string sheetUniqueId, string pdfPath, string modelPath,
+            CancellationToken cancellation, string pdfSha256, string modelSha256) =>
+            Transport().SendAsync("POST", $"projects/{projectId}/drawings/publications/{Uri.EscapeDataString(publicationId)}/sheets/", () =>
+            {
+                var form = new MultipartFormDataContent
+                {
+                    { new StringContent(sheetUniqueId), "unique_id" },
+                    { new StringContent(pdfSha256 ?? ""), "pdf_sha256" },
+                    { PublicationCliTransport.FileContent(pdfPath, pdfSha256, "application/pdf"), "pdf", Path.GetFileName(pdfPath) }
+                };
+                if (modelPath != null)
+                {
+                    form.Add(new StringContent(modelSha256 ?? ""), "model_sha256");
+                    form.Add(PublicationCliTransport.FileContent(modelPath, modelSha256, "application/gzip"), "model", Path.GetFileName(modelPath));
+                }
+                return form;
+            }, cancellation);
+
+        /// <summary>The project's shared rooms: {revision, results:[{id, number, name, source_references}]}.</summary>
+        public Task<JObject> PlumbingRoomCatalogAsync(int projectId) =>
+            PlumbingRequestAsync("GET", $"projects/{projectId}/plumbing/room-catalog/", null);
+
+        /// <summary>The project's riser diagrams: [{id, name, fits}].</summary>
+        public Task<JArray> RiserDiagramsAsync(int projectId, CancellationToken cancellation = default) =>
+            PlumbingListAsync($"projects/{projectId}/riser-diagrams/", cancellation);
+
+        /// <summary>One riser diagram as RiserViewWriter draws it: {id, name, layout{fits, width_in, height_in, frame, primitives}}.</summary>
+        public Task<JObject> RiserDiagramAsync(int projectId, int diagramId, CancellationToken cancellation = default) =>
+            PlumbingRequestAsync("GET", $"projects/{projectId}/riser-diagrams/{diagramId}/", null, cancellation);
+
+        /// <summary>The project's HCAI and ASHRAE room calculations, one record per room (ExportCalculationsCommand).</summary>
+        public async Task<List<RoomCalculationData>> RoomCalculationsAsync(int projectId, CancellationToken cancellation = default) =>
+            (await SendAsync("GET", $"projects/{projectId}/room-calculations/", null, cancellation)).ToObject<List<RoomCalculationData>>();
     }
 }
