@@ -87,7 +87,8 @@ namespace Autodesk.Revit.DB
             if (e.ViewSpecific) return e.OwnerViewId == Id;
             if (e.Category == null || HiddenElementIds.Contains(e.Id) || HiddenCategoryIds.Contains(e.Category.Id)) return false;
             if (e.Category.Parent != null && HiddenCategoryIds.Contains(e.Category.Parent.Id)) return false;
-            if (e.Category.CategoryType != CategoryType.Model) return false;
+            // Model elements and datums (grids show in plans though they are annotation).
+            if (e.Category.CategoryType != CategoryType.Model && e.Category.Id.Value != (long)BuiltInCategory.OST_Grids) return false;
             return ShownElementIds == null || ShownElementIds.Contains(e.Id);
         }
     }
