@@ -164,7 +164,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Guid GUID { get; }
         public string SchemaName { get; }
         public Field GetField(string name) => _fields.FirstOrDefault(f => f.FieldName == name);
-        public IList<Field> ListFields() => _fields.ToList();
         /// <summary>Schemas live in the session, shared by every open document.</summary>
         public static Schema Lookup(Guid guid) { lock (Registered) return Registered.TryGetValue(guid, out var s) ? s : null; }
         internal static Schema Register(Schema schema)

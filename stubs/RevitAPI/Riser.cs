@@ -91,7 +91,6 @@ namespace Autodesk.Revit.DB
 
     public partial class TextNoteOptions
     {
-        public TextNoteOptions() { }
         public TextNoteOptions(ElementId defaultTextTypeId) { TypeId = defaultTextTypeId; }
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public HorizontalTextAlignment HorizontalAlignment { get; set; } = HorizontalTextAlignment.Left;

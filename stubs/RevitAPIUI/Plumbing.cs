@@ -19,6 +19,5 @@ namespace Autodesk.Revit.UI
         internal UIView(UIDocument document, ElementId viewId) { _document = document; ViewId = viewId; }
         public ElementId ViewId { get; }
         public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) => _document.ZoomCorners[ViewId] = new List<XYZ> { viewCorner1, viewCorner2 };
-        public IList<XYZ> GetZoomCorners() => _document.ZoomCorners.TryGetValue(ViewId, out var corners) ? corners : new List<XYZ> { XYZ.Zero, XYZ.Zero };
     }
 }
