@@ -44,10 +44,14 @@ namespace BrariVia.Tests
             {
                 ["project"] = project, ["identity"] = PlumbingScanner.Identity(doc), ["discipline"] = "mechanical", ["display_name"] = "Clinic MEP"
             });
+            // The second space's record joins its uploaded room with the values held for it; the unknown room has only its upload.
+            await api.UploadRevitImportAsync(new RevitImportPayload
+            {
+                Rooms = new[] { second.UniqueId, "no-such-space" }.Select(id => new DjangoRoom { Project = project, RevitSpaceUniqueId = id, Name = "Exam" }).ToList()
+            });
             var calculations = fixture.Server.Area<CalculationsRoutes>();
             calculations.SetRoom(project, Record(first.UniqueId, 850, "Positive"));
             calculations.SetRoom(project, Record(second.UniqueId, 400.5, "Negative"));
-            calculations.SetRoom(project, Record("no-such-space", 10, "Neutral"));
 
             Assert.Equal(Result.Succeeded, model.Run("BrariVia.ExportCalculationsCommand", out _));
             Assert.StartsWith("Updated 2 space(s) from 3 calculation record(s). 1 record(s) have no matching space", TaskDialog.Log.Last().MainInstruction);
