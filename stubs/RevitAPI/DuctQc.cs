@@ -60,7 +60,6 @@ namespace Autodesk.Revit.DB
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid => true;
     }
 
     public partial class OverrideGraphicSettings
@@ -79,11 +78,10 @@ namespace Autodesk.Revit.DB
     public partial class FillPattern
     {
         /// <summary>A solid fill pattern.</summary>
-        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation orientation) { Name = name; Target = target; IsSolidFill = true; }
+        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation orientation) { Name = name; IsSolidFill = true; }
         /// <summary>A simple hatch of parallel lines.</summary>
-        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation orientation, double angle, double spacing) { Name = name; Target = target; }
+        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation orientation, double angle, double spacing) { Name = name; }
         public string Name { get; }
-        public FillPatternTarget Target { get; }
         public bool IsSolidFill { get; }
     }
 
@@ -113,7 +111,6 @@ namespace Autodesk.Revit.DB
             return document.Add(new ParameterFilterElement { Name = name, _categories = categories.ToList(), _filter = elementFilter });
         }
         public ICollection<ElementId> GetCategories() => _categories.ToList();
-        public ElementFilter GetElementFilter() => _filter;
         /// <summary>Whether the filter takes the element: one of its categories and its rules pass.</summary>
         public bool Passes(Element element) => element.Category != null && _categories.Contains(element.Category.Id) && (_filter?.PassesElement(element) ?? true);
     }
@@ -121,7 +118,6 @@ namespace Autodesk.Revit.DB
     public partial class ElementParameterFilter : ElementFilter
     {
         private readonly List<FilterRule> _rules;
-        public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }) { }
         public ElementParameterFilter(IList<FilterRule> rules) { _rules = rules.ToList(); }
         public override bool PassesElement(Element element) => _rules.All(rule => rule.ElementPasses(element));
     }
@@ -130,7 +126,6 @@ namespace Autodesk.Revit.DB
     {
         private protected FilterRule(ElementId parameter) { Parameter = parameter; }
         private protected ElementId Parameter { get; }
-        public ElementId GetRuleParameter() => Parameter;
         private protected Parameter Find(Element element) =>
             Enum.IsDefined(typeof(BuiltInParameter), Parameter.Value) ? element.get_Parameter((BuiltInParameter)Parameter.Value)
                 : element.Parameters.FirstOrDefault(p => p.Id == Parameter);
