@@ -53,12 +53,10 @@ namespace Autodesk.Revit.DB
         /// <summary>Fields in their display order (hidden ones included), as Revit counts them.</summary>
         public int GetFieldCount() => _fields.Count;
         public ScheduleField GetField(int index) => _fields[index];
-        public ScheduleField GetField(ScheduleFieldId fieldId) => _fields.First(f => f.FieldId.IntegerValue == fieldId.IntegerValue);
-        public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(f => f.FieldId).ToList();
 
         public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId)
         {
-            var field = new ScheduleField(this, new ScheduleFieldId(_nextField++), fieldType, parameterId);
+            var field = new ScheduleField(this, new ScheduleFieldId(_nextField++), parameterId);
             ModelChange.Record(Schedule, () => _fields.Remove(field));
             _fields.Add(field);
             return field;
@@ -103,15 +101,12 @@ namespace Autodesk.Revit.DB
         private double _width = 1.0 / 12;
         private FormatOptions _format = new FormatOptions();
 
-        internal ScheduleField(ScheduleDefinition definition, ScheduleFieldId id, ScheduleFieldType fieldType, ElementId parameterId)
+        internal ScheduleField(ScheduleDefinition definition, ScheduleFieldId id, ElementId parameterId)
         {
-            _definition = definition; FieldId = id; FieldType = fieldType; ParameterId = parameterId;
-            ColumnHeading = GetName();
+            _definition = definition; FieldId = id; ParameterId = parameterId;
         }
         public ScheduleFieldId FieldId { get; }
-        public ScheduleFieldType FieldType { get; }
         public ElementId ParameterId { get; }
-        public string ColumnHeading { get; set; }
         public bool IsHidden { get => _hidden; set { var old = _hidden; ModelChange.Record(_definition.Schedule, () => _hidden = old); _hidden = value; } }
         public ScheduleHorizontalAlignment HorizontalAlignment
         {
@@ -121,21 +116,25 @@ namespace Autodesk.Revit.DB
         /// <summary>Column width in feet.</summary>
         public double GridColumnWidth { get => _width; set { var old = _width; ModelChange.Record(_definition.Schedule, () => _width = old); _width = value; } }
         public FormatOptions GetFormatOptions() => new FormatOptions(_format);
+        /// <summary>Revit refuses a unit that does not measure the field's spec (a text field has none).</summary>
         public void SetFormatOptions(FormatOptions options)
         {
+            if (!options.UseDefault && !UnitUtils.IsValidUnit(GetSpecTypeId(), options.GetUnitTypeId()))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The display unit in formatOptions is not a valid display unit for the unit type of this ScheduleField.");
             var old = _format;
             ModelChange.Record(_definition.Schedule, () => _format = old);
             _format = new FormatOptions(options);
         }
 
         /// <summary>The name of the parameter on the scheduled elements, else a built-in parameter's own name.</summary>
-        public string GetName()
-        {
-            Document document = _definition.Schedule.Document;
-            return document?.AllElements.Where(e => e.Category?.Id == _definition.CategoryId)
-                .SelectMany(e => e.Parameters).FirstOrDefault(p => p.Id == ParameterId)?.Definition.Name
-                ?? (Enum.IsDefined(typeof(BuiltInParameter), ParameterId.Value) ? ((BuiltInParameter)ParameterId.Value).ToString() : "");
-        }
+        public string GetName() => Scheduled()?.Definition.Name
+            ?? (Enum.IsDefined(typeof(BuiltInParameter), ParameterId.Value) ? ((BuiltInParameter)ParameterId.Value).ToString() : "");
+
+        /// <summary>The data type of the parameter on the scheduled elements (empty when it is not known).</summary>
+        public ForgeTypeId GetSpecTypeId() => Scheduled()?.Definition.GetDataType() ?? new ForgeTypeId("");
+
+        private Parameter Scheduled() => _definition.Schedule.Document?.AllElements.Where(e => e.Category?.Id == _definition.CategoryId)
+            .SelectMany(e => e.Parameters).FirstOrDefault(p => p.Id == ParameterId);
     }
 
     public partial class FormatOptions
@@ -154,6 +153,20 @@ namespace Autodesk.Revit.DB
         public bool SuppressTrailingZeros { get; set; }
         public ForgeTypeId GetUnitTypeId() => UseDefault ? throw new Autodesk.Revit.Exceptions.InvalidOperationException("UseDefault is true.") : _unit;
         public ForgeTypeId GetSymbolTypeId() => UseDefault ? throw new Autodesk.Revit.Exceptions.InvalidOperationException("UseDefault is true.") : _symbol;
+        public bool IsValidForSpec(ForgeTypeId specTypeId) => UnitUtils.IsMeasurableSpec(specTypeId)
+            ? UseDefault || UnitUtils.IsValidUnit(specTypeId, _unit)
+            : throw new Autodesk.Revit.Exceptions.ArgumentException("specTypeId is not a measurable spec identifier.");
+    }
+
+    public static partial class UnitUtils
+    {
+        /// <summary>The units the stand-in knows, with the spec each measures.</summary>
+        private static readonly (ForgeTypeId Spec, ForgeTypeId Unit)[] SpecUnits =
+        {
+            (SpecTypeId.Length, UnitTypeId.Feet), (SpecTypeId.Length, UnitTypeId.Inches), (SpecTypeId.AirFlow, UnitTypeId.CubicFeetPerMinute)
+        };
+        public static bool IsMeasurableSpec(ForgeTypeId specTypeId) => SpecUnits.Any(s => s.Spec == specTypeId);
+        public static bool IsValidUnit(ForgeTypeId specTypeId, ForgeTypeId unitTypeId) => SpecUnits.Any(s => s.Spec == specTypeId && s.Unit == unitTypeId);
     }
 
     public partial class TextNoteType : ElementType { }
@@ -162,7 +175,6 @@ namespace Autodesk.Revit.DB
     public partial class ScheduleSheetInstance : Element
     {
         public ElementId ScheduleId { get; private set; }
-        public XYZ Point { get; set; }
 
         public static ScheduleSheetInstance Create(Document document, ElementId viewSheetId, ElementId scheduleId, XYZ origin)
         {
@@ -171,7 +183,7 @@ namespace Autodesk.Revit.DB
             var schedule = document.GetElement(scheduleId) as ViewSchedule ?? throw new Autodesk.Revit.Exceptions.ArgumentException("scheduleId is not a schedule.");
             return document.Add(new ScheduleSheetInstance
             {
-                ScheduleId = scheduleId, Point = origin, OwnerViewId = viewSheetId, Name = schedule.Name,
+                ScheduleId = scheduleId, OwnerViewId = viewSheetId, Name = schedule.Name,
                 Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_ScheduleGraphics)
             });
         }

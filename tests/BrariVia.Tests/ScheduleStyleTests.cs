@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
 using Xunit;
 
@@ -6,13 +7,13 @@ namespace BrariVia.Tests
 {
     public class ScheduleStyleTests
     {
-        private static readonly BuiltInParameter[] Parameters =
-            { BuiltInParameter.ROOM_NUMBER, BuiltInParameter.ROOM_NAME, BuiltInParameter.ROOM_DEPARTMENT, BuiltInParameter.ROOM_PHASE };
+        private const BuiltInParameter Number = BuiltInParameter.ROOM_NUMBER, Name = BuiltInParameter.ROOM_NAME,
+            Offset = BuiltInParameter.ROOM_LOWER_OFFSET, Phase = BuiltInParameter.ROOM_PHASE;
 
-        private static ViewSchedule Schedule(Document doc, int fields)
+        private static ViewSchedule Schedule(Document doc, params BuiltInParameter[] fields)
         {
             ViewSchedule schedule = ViewSchedule.CreateSchedule(doc, new ElementId(BuiltInCategory.OST_MEPSpaces));
-            for (int i = 0; i < fields; i++) schedule.Definition.AddField(ScheduleFieldType.Instance, new ElementId(Parameters[i]));
+            foreach (BuiltInParameter field in fields) schedule.Definition.AddField(ScheduleFieldType.Instance, new ElementId(field));
             schedule.Definition.AddSortGroupField(new ScheduleSortGroupField(schedule.Definition.GetField(0).FieldId));
             return schedule;
         }
@@ -46,7 +47,10 @@ namespace BrariVia.Tests
                 title = doc.Add(new TextNoteType { Name = "1/4\" Bold" });
                 header = doc.Add(new TextNoteType { Name = "1/8\" Bold" });
                 body = doc.Add(new TextNoteType { Name = "3/32\"" });
-                source = Schedule(doc, 4);
+                // A space's lower offset is a length; its name is text, which takes no unit.
+                doc.Add(new Space { Category = model.Category(BuiltInCategory.OST_MEPSpaces) })
+                    .SetParameter(Offset, 0.0, "Lower Offset").Definition.DataType = SpecTypeId.Length;
+                source = Schedule(doc, Number, Name, Offset, Phase);
                 source.TitleTextTypeId = title.Id; source.HeaderTextTypeId = header.Id; source.BodyTextTypeId = body.Id;
                 source.Definition.ShowTitle = false; source.Definition.ShowGridLines = false;
                 var sort = source.Definition.GetSortGroupField(0); sort.ShowBlankLine = true; source.Definition.SetSortGroupField(0, sort);
@@ -55,8 +59,8 @@ namespace BrariVia.Tests
                 var alignments = new[] { ScheduleHorizontalAlignment.Right, ScheduleHorizontalAlignment.Right, ScheduleHorizontalAlignment.Center, ScheduleHorizontalAlignment.Left };
                 for (int i = 0; i < 4; i++) { source.Definition.GetField(i).GridColumnWidth = widths[i]; source.Definition.GetField(i).HorizontalAlignment = alignments[i]; }
                 source.Definition.GetField(2).SetFormatOptions(new FormatOptions(UnitTypeId.Feet) { Accuracy = 0.5, SuppressTrailingZeros = true });
-                two = Schedule(doc, 2);
-                four = Schedule(doc, 4);
+                two = Schedule(doc, Number, Name);
+                four = Schedule(doc, Number, Offset, Name, Phase);
                 Sheet(model, source);
             });
 
@@ -75,9 +79,10 @@ namespace BrariVia.Tests
                 Assert.Equal((ScheduleHorizontalAlignment.Right, 0.1), (d.GetField(0).HorizontalAlignment, d.GetField(0).GridColumnWidth));
                 Assert.True(d.GetField(0).GetFormatOptions().UseDefault);
                 Assert.Equal((ScheduleHorizontalAlignment.Center, 0.2), (d.GetField(1).HorizontalAlignment, d.GetField(1).GridColumnWidth));
-                FormatOptions format = d.GetField(1).GetFormatOptions();
-                Assert.Equal((false, UnitTypeId.Feet, 0.5, true), (format.UseDefault, format.GetUnitTypeId(), format.Accuracy, format.SuppressTrailingZeros));
             }
+            Assert.True(two.Definition.GetField(1).GetFormatOptions().UseDefault);
+            FormatOptions format = four.Definition.GetField(1).GetFormatOptions();
+            Assert.Equal((false, UnitTypeId.Feet, 0.5, true), (format.UseDefault, format.GetUnitTypeId(), format.Accuracy, format.SuppressTrailingZeros));
             Assert.Equal((ScheduleHorizontalAlignment.Left, 0.3), (four.Definition.GetField(2).HorizontalAlignment, four.Definition.GetField(2).GridColumnWidth));
             Assert.Equal((ScheduleHorizontalAlignment.Left, 1.0 / 12), (four.Definition.GetField(3).HorizontalAlignment, four.Definition.GetField(3).GridColumnWidth));
 
@@ -97,7 +102,7 @@ namespace BrariVia.Tests
             var model = new StandInModel();
             Document doc = model.Document;
             ViewSchedule first = null, second = null;
-            Edit(doc, () => { first = Schedule(doc, 2); second = Schedule(doc, 2); });
+            Edit(doc, () => { first = Schedule(doc, Number, Name); second = Schedule(doc, Number, Name); });
             doc.ActiveView = first;
             Assert.Equal(Result.Cancelled, model.Run("BrariVia.ApplyScheduleStyleCommand", out _));
             Assert.Contains("Run Copy Schedule Style on a schedule first", TaskDialog.Log.Last().MainInstruction);
