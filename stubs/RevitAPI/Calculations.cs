@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
     }
 
-    public partial class DefinitionGroups : IEnumerable<DefinitionGroup>
+    public partial class DefinitionGroups
     {
         private readonly List<DefinitionGroup> _groups = new List<DefinitionGroup>();
         public DefinitionGroup get_Item(string name) => _groups.FirstOrDefault(g => g.Name == name);
@@ -39,8 +39,6 @@ namespace Autodesk.Revit.DB
             _groups.Add(group);
             return group;
         }
-        public IEnumerator<DefinitionGroup> GetEnumerator() => _groups.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class DefinitionGroup
@@ -50,7 +48,7 @@ namespace Autodesk.Revit.DB
         public Definitions Definitions { get; }
     }
 
-    public partial class Definitions : IEnumerable<Definition>
+    public partial class Definitions
     {
         private readonly List<Definition> _items = new List<Definition>();
         public Definition get_Item(string name) => _items.FirstOrDefault(d => d.Name == name);
@@ -61,8 +59,6 @@ namespace Autodesk.Revit.DB
             _items.Add(definition);
             return definition;
         }
-        public IEnumerator<Definition> GetEnumerator() => _items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class ExternalDefinitionCreationOptions
