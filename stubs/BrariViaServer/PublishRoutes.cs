@@ -40,6 +40,12 @@ public sealed class PublishRoutes : IServerArea
     }
     sealed class History { public string Id, Number, Title, UniqueId, Category = ""; public int Project, Model; public bool Pdf; }
 
+    /// <summary>A terminal unit or AHU of the project (the server's equipment schedule; tests seed it).</summary>
+    public void AddEquipmentTarget(int project, string kind, string label)
+    {
+        lock (gate) equipment.Add((project, kind, label));
+    }
+
     public void Map(ServerApp server, RouteGroupBuilder app)
     {
         store = server.Store;
@@ -71,14 +77,6 @@ public sealed class PublishRoutes : IServerArea
         {
             lock (gate)
                 return Results.Json(new JsonArray(equipment.Where(e => e.Project == project && e.Kind == kind).Select(e => (JsonNode)new JsonObject { ["kind"] = e.Kind, ["label"] = e.Label }).ToArray()));
-        });
-        app.MapPost(Root + "equipment-targets/", async (int project, HttpRequest http) =>
-        {
-            var body = await JsonNode.ParseAsync(http.Body) as JsonObject;
-            string kind = (string)body?["kind"], label = ((string)body?["label"])?.Trim();
-            if (kind is not ("terminal_unit" or "ahu") || string.IsNullOrEmpty(label)) return Problem(400, "kind must be terminal_unit or ahu and label is required.");
-            lock (gate) equipment.Add((project, kind, label));
-            return Results.Json(new JsonObject { ["kind"] = kind, ["label"] = label }, statusCode: 201);
         });
         app.MapPost(Root + "publications/", async (int project, HttpRequest http) =>
         {

@@ -237,7 +237,7 @@ namespace BrariVia.Tests
             int project = (int)((JArray)await api.DrawingRequestAsync("GET", "projects/", null, CancellationToken.None))[0]["id"];
             string identity = PlumbingScanner.Identity(m.Doc);
             int model = (int)(await api.PlumbingRequestAsync("POST", "revit-models/", new JObject { ["project"] = project, ["identity"] = identity, ["discipline"] = "mechanical", ["display_name"] = "Clinic MEP" }))["id"];
-            await api.DrawingRequestAsync("POST", $"projects/{project}/drawings/equipment-targets/", new JObject { ["kind"] = "ahu", ["label"] = "AHU-1" }, CancellationToken.None);
+            fixture.Server.Area<BrariViaServer.PublishRoutes>().AddEquipmentTarget(project, "ahu", "AHU-1");
             var ahu = await api.DrawingTargetsAsync(project, "ahu", CancellationToken.None);
             Assert.Equal("AHU-1", (string)Assert.Single(ahu)["label"]);
             Assert.Empty(await api.DrawingTargetsAsync(project, "terminal_unit", CancellationToken.None));
