@@ -35,8 +35,7 @@ namespace Autodesk.Revit.DB
         public bool HideScopeBoxes { get; set; }
         public bool HideReferencePlane { get; set; }
         public bool HideUnreferencedViewTags { get; set; }
-        public bool IsValidObject { get; private set; } = true;
-        public void Dispose() => IsValidObject = false;
+        public void Dispose() { }
     }
 
     public partial class Document
@@ -94,7 +93,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<View> views = new();
         public bool Insert(View view) { views.Add(view); return true; }
-        public int Size => views.Count;
         public IEnumerator GetEnumerator() => views.GetEnumerator();
     }
 
