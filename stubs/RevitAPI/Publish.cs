@@ -21,7 +21,6 @@ namespace Autodesk.Revit.DB
     {
         public bool Combine { get; set; } = true;
         public bool StopOnError { get; set; }
-        public string FileName { get; set; }
         public ExportPaperFormat PaperFormat { get; set; }
         public PageOrientationType PaperOrientation { get; set; }
         public PaperPlacementType PaperPlacement { get; set; }
@@ -66,7 +65,7 @@ namespace Autodesk.Revit.DB
                 }
                 var builder = new PdfDocumentBuilder();
                 builder.AddPage(width, height);
-                string name = (options.FileName ?? "Sheet - " + sheet.SheetNumber + " - " + sheet.Name) + ".pdf";
+                string name = "Sheet - " + sheet.SheetNumber + " - " + sheet.Name + ".pdf";
                 File.WriteAllBytes(Path.Combine(folder, string.Concat(name.Split(Path.GetInvalidFileNameChars()))), builder.Build());
             }
             return true;
