@@ -211,8 +211,8 @@ public sealed class PublishRoutes : IServerArea
             if (history is null) histories.Add(history = new History { Id = Guid.NewGuid().ToString("D"), Project = project });
             history.Model = publication.Model; history.Number = sheet.Number; history.Title = sheet.Title; history.UniqueId = sheet.UniqueId; history.Pdf = true;
             var page = Regex.Match(System.Text.Encoding.Latin1.GetString(sheet.Pdf), @"/MediaBox\s*\[\s*([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)");
-            bool aligned = page.Success && Math.Abs(double.Parse(page.Groups[3].Value) - double.Parse(page.Groups[1].Value) - sheet.Width) <= 2
-                && Math.Abs(double.Parse(page.Groups[4].Value) - double.Parse(page.Groups[2].Value) - sheet.Height) <= 2;
+            double Box(int i) => double.Parse(page.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
+            bool aligned = page.Success && Math.Abs(Box(3) - Box(1) - sheet.Width) <= 2 && Math.Abs(Box(4) - Box(2) - sheet.Height) <= 2;
             sheet.Alignment = aligned ? "aligned" : "unverified"; sheet.Status = "published";
             sheet.Workspace = $"/?project={project}&change_request={change.Number}&sheet={Uri.EscapeDataString(sheet.UniqueId)}";
             change.Versions.Add(new JsonObject
