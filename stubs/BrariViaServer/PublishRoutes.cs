@@ -40,6 +40,12 @@ public sealed class PublishRoutes : IServerArea
     }
     sealed class History { public string Id, Number, Title, UniqueId, Category = ""; public int Project, Model; public bool Pdf; }
 
+    /// <summary>A terminal unit or AHU of the project (the server's equipment schedule; tests seed it).</summary>
+    public void AddEquipmentTarget(int project, string kind, string label)
+    {
+        lock (gate) equipment.Add((project, kind, label));
+    }
+
     public void Map(ServerApp server, RouteGroupBuilder app)
     {
         store = server.Store;
@@ -71,14 +77,6 @@ public sealed class PublishRoutes : IServerArea
         {
             lock (gate)
                 return Results.Json(new JsonArray(equipment.Where(e => e.Project == project && e.Kind == kind).Select(e => (JsonNode)new JsonObject { ["kind"] = e.Kind, ["label"] = e.Label }).ToArray()));
-        });
-        app.MapPost(Root + "equipment-targets/", async (int project, HttpRequest http) =>
-        {
-            var body = await JsonNode.ParseAsync(http.Body) as JsonObject;
-            string kind = (string)body?["kind"], label = ((string)body?["label"])?.Trim();
-            if (kind is not ("terminal_unit" or "ahu") || string.IsNullOrEmpty(label)) return Problem(400, "kind must be terminal_unit or ahu and label is required.");
-            lock (gate) equipment.Add((project, kind, label));
-            return Results.Json(new JsonObject { ["kind"] = kind, ["label"] = label }, statusCode: 201);
         });
         app.MapPost(Root + "publications/", async (int project, HttpRequest http) =>
         {
@@ -213,8 +211,8 @@ public sealed class PublishRoutes : IServerArea
             if (history is null) histories.Add(history = new History { Id = Guid.NewGuid().ToString("D"), Project = project });
             history.Model = publication.Model; history.Number = sheet.Number; history.Title = sheet.Title; history.UniqueId = sheet.UniqueId; history.Pdf = true;
             var page = Regex.Match(System.Text.Encoding.Latin1.GetString(sheet.Pdf), @"/MediaBox\s*\[\s*([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)");
-            bool aligned = page.Success && Math.Abs(double.Parse(page.Groups[3].Value) - double.Parse(page.Groups[1].Value) - sheet.Width) <= 2
-                && Math.Abs(double.Parse(page.Groups[4].Value) - double.Parse(page.Groups[2].Value) - sheet.Height) <= 2;
+            double Box(int i) => double.Parse(page.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
+            bool aligned = page.Success && Math.Abs(Box(3) - Box(1) - sheet.Width) <= 2 && Math.Abs(Box(4) - Box(2) - sheet.Height) <= 2;
             sheet.Alignment = aligned ? "aligned" : "unverified"; sheet.Status = "published";
             sheet.Workspace = $"/?project={project}&change_request={change.Number}&sheet={Uri.EscapeDataString(sheet.UniqueId)}";
             change.Versions.Add(new JsonObject

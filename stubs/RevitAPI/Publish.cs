@@ -21,7 +21,6 @@ namespace Autodesk.Revit.DB
     {
         public bool Combine { get; set; } = true;
         public bool StopOnError { get; set; }
-        public string FileName { get; set; }
         public ExportPaperFormat PaperFormat { get; set; }
         public PageOrientationType PaperOrientation { get; set; }
         public PaperPlacementType PaperPlacement { get; set; }
@@ -35,8 +34,7 @@ namespace Autodesk.Revit.DB
         public bool HideScopeBoxes { get; set; }
         public bool HideReferencePlane { get; set; }
         public bool HideUnreferencedViewTags { get; set; }
-        public bool IsValidObject { get; private set; } = true;
-        public void Dispose() => IsValidObject = false;
+        public void Dispose() { }
     }
 
     public partial class Document
@@ -67,7 +65,7 @@ namespace Autodesk.Revit.DB
                 }
                 var builder = new PdfDocumentBuilder();
                 builder.AddPage(width, height);
-                string name = (options.FileName ?? "Sheet - " + sheet.SheetNumber + " - " + sheet.Name) + ".pdf";
+                string name = "Sheet - " + sheet.SheetNumber + " - " + sheet.Name + ".pdf";
                 File.WriteAllBytes(Path.Combine(folder, string.Concat(name.Split(Path.GetInvalidFileNameChars()))), builder.Build());
             }
             return true;
@@ -94,7 +92,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<View> views = new();
         public bool Insert(View view) { views.Add(view); return true; }
-        public int Size => views.Count;
         public IEnumerator GetEnumerator() => views.GetEnumerator();
     }
 
