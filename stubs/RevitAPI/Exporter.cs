@@ -31,15 +31,12 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Stand-in: the angle from project north to true north, in radians.</summary>
         public double Angle { get; set; }
-        public ProjectPosition GetProjectPosition(XYZ point) => new ProjectPosition(point.X, point.Y, point.Z, Angle);
+        public ProjectPosition GetProjectPosition(XYZ point) => new ProjectPosition(Angle);
     }
 
     public partial class ProjectPosition
     {
-        public ProjectPosition(double eastWest, double northSouth, double elevation, double angle) { EastWest = eastWest; NorthSouth = northSouth; Elevation = elevation; Angle = angle; }
-        public double EastWest { get; set; }
-        public double NorthSouth { get; set; }
-        public double Elevation { get; set; }
+        public ProjectPosition(double angle) { Angle = angle; }
         public double Angle { get; set; }
     }
 
@@ -119,7 +116,6 @@ namespace Autodesk.Revit.DB
         public LinkElementId SpatialBoundaryElement { get; }
         public SubfaceType SubfaceType { get; }
         public Face GetSubface() => _face;
-        public Face GetSpatialElementFace() => _face;
     }
 
     public partial class SpatialElementGeometryResults
@@ -260,24 +256,21 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Stand-in: the wall's thickness in feet.</summary>
         public double Width { get; set; }
-        public bool Flipped { get; set; }
         public CurtainGrid CurtainGrid { get; set; }
         public WallType WallType => Document?.GetElement(TypeId) as WallType;
-        /// <summary>The exterior-side normal: left of the location line's direction (unless flipped).</summary>
+        /// <summary>The exterior-side normal: left of the location line's direction.</summary>
         public XYZ Orientation
         {
             get
             {
                 var c = (Location as LocationCurve)?.Curve;
-                var n = c == null ? XYZ.BasisY : XYZ.BasisZ.CrossProduct((c.GetEndPoint(1) - c.GetEndPoint(0)).Normalize());
-                return Flipped ? -n : n;
+                return c == null ? XYZ.BasisY : XYZ.BasisZ.CrossProduct((c.GetEndPoint(1) - c.GetEndPoint(0)).Normalize());
             }
         }
     }
 
     public partial class Floor : HostObject { }
     public partial class RoofBase : HostObject { }
-    public partial class FootPrintRoof : RoofBase { }
     public partial class Ceiling : Element { }
 
     public partial class CompoundStructure
@@ -287,7 +280,6 @@ namespace Autodesk.Revit.DB
         public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) => new CompoundStructure(layers);
         public int LayerCount => _layers.Count;
         public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
-        public double GetWidth() => _layers.Sum(l => l.Width);
     }
 
     public partial class CompoundStructureLayer
@@ -314,7 +306,6 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>In Revit's internal units, W/(m·K).</summary>
         public double ThermalConductivity { get; set; }
-        public string Name { get; set; } = "";
     }
 
     public partial class CurtainGrid
@@ -336,7 +327,6 @@ namespace Autodesk.Revit.DB
     public static partial class InstanceVoidCutUtils
     {
         public static ICollection<ElementId> GetCuttingVoidInstances(Element element) => element.CuttingVoids.ToList();
-        public static void AddInstanceVoidCut(Document document, Element element, Element cuttingInstance) => element.CuttingVoids.Add(cuttingInstance.Id);
     }
 
     public partial class FamilyInstance
@@ -405,8 +395,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Face> _faces;
         internal FaceArray(IEnumerable<Face> faces) { _faces = faces.ToList(); }
         public int Size => _faces.Count;
-        public bool IsEmpty => _faces.Count == 0;
-        public Face get_Item(int index) => _faces[index];
         public IEnumerator<Face> GetEnumerator() => _faces.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -458,8 +446,6 @@ namespace Autodesk.Revit.DB
         }
         public XYZ FaceNormal => Normal;
         public XYZ Origin => Start;
-        public XYZ XVector => AxisU;
-        public XYZ YVector => AxisV;
         public IList<CurveLoop> GetEdgesAsCurveLoops() =>
             Loops.Select(l => CurveLoop.Create(l.Select((p, i) => (Curve)Line.CreateBound(p, l[(i + 1) % l.Count])).ToList())).ToList();
     }
@@ -468,15 +454,13 @@ namespace Autodesk.Revit.DB
     {
         private readonly XYZ _start, _end;
         internal Edge(XYZ start, XYZ end) { _start = start; _end = end; }
-        public Curve AsCurve() => Line.CreateBound(_start, _end);
-        public Curve AsCurveFollowingFace(Face face) => AsCurve();
+        public Curve AsCurveFollowingFace(Face face) => Line.CreateBound(_start, _end);
     }
 
     public partial class EdgeArray : IEnumerable<Edge>
     {
         private readonly List<Edge> _edges;
         internal EdgeArray(IEnumerable<Edge> edges) { _edges = edges.ToList(); }
-        public int Size => _edges.Count;
         public IEnumerator<Edge> GetEnumerator() => _edges.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -485,7 +469,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<EdgeArray> _loops;
         internal EdgeArrayArray(IEnumerable<EdgeArray> loops) { _loops = loops.ToList(); }
-        public int Size => _loops.Count;
         public IEnumerator<EdgeArray> GetEnumerator() => _loops.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
