@@ -100,7 +100,7 @@ namespace BrariVia
         {
             if (!_api.HasSavedSession)
             {
-                var login = new LoginWindow(_api, ApiService.DrawingPublisherApiUrl) { Owner = this };
+                var login = new LoginWindow(_api, _api.Origin) { Owner = this };
                 login.ShowDialog();
                 if (!login.IsLoginSuccessful)
                 {
@@ -242,7 +242,7 @@ namespace BrariVia
                 };
                 UpsertResponse<DjangoRoomResponse> response = await _api.UploadRevitImportAsync(payload);
                 string detail = $"{response.Created?.Count ?? 0} room(s) created, {response.Updated?.Count ?? 0} updated; " +
-                    $"{response.Total} room(s) in the project.";
+                    $"{response.Total} room(s) imported.";
                 StatusText.Text = "Export complete: " + detail;
                 var done = new ExportProgressWindow { Owner = this };
                 done.Show();
