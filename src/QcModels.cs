@@ -5,25 +5,6 @@ using Newtonsoft.Json;
 
 namespace BrariVia
 {
-    /// <summary>
-    /// One QC finding. Also the issue shape of the per-model QC history payload (RevitQcRunPayload.Issues).
-    /// </summary>
-    public class QcIssue
-    {
-        [JsonProperty("check_id")] public string CheckId { get; set; }
-        [JsonProperty("check_name")] public string CheckName { get; set; }
-        [JsonProperty("phase")] public string Phase { get; set; }
-        [JsonProperty("severity")] public string Severity { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("recommendation")] public string Recommendation { get; set; }
-        [JsonProperty("sheet_number")] public string SheetNumber { get; set; }
-        [JsonProperty("sheet_name")] public string SheetName { get; set; }
-        [JsonProperty("view_name")] public string ViewName { get; set; }
-        [JsonProperty("element_id")] public string ElementId { get; set; }
-        [JsonProperty("element_unique_id")] public string ElementUniqueId { get; set; }
-        [JsonProperty("metadata")] public Dictionary<string, object> Metadata { get; set; } = new Dictionary<string, object>();
-    }
-
     public class QcCheckResult
     {
         public string CheckId { get; set; }
