@@ -40,16 +40,15 @@ namespace BrariVia
     /// <summary>Position of a structural link when its baseline was captured in QC settings.</summary>
     public class QcLinkBaseline
     {
-        public string LinkName { get; set; }
         public double OriginX { get; set; }
         public double OriginY { get; set; }
         public double OriginZ { get; set; }
         public DateTime CapturedAtUtc { get; set; }
 
-        public static QcLinkBaseline Capture(string linkName, Transform transform)
+        public static QcLinkBaseline Capture(Transform transform)
         {
             var origin = transform != null ? transform.Origin : XYZ.Zero;
-            return new QcLinkBaseline { LinkName = linkName, OriginX = origin.X, OriginY = origin.Y, OriginZ = origin.Z, CapturedAtUtc = DateTime.UtcNow };
+            return new QcLinkBaseline { OriginX = origin.X, OriginY = origin.Y, OriginZ = origin.Z, CapturedAtUtc = DateTime.UtcNow };
         }
 
         /// <summary>Distance in feet between the captured origin and the origin of <paramref name="current"/>.</summary>

@@ -136,7 +136,7 @@ namespace BrariVia
             foreach (var row in selected)
             {
                 row.Mapped = true;
-                row.Baseline = QcLinkBaseline.Capture(row.Name, row.Link.GetTotalTransform());
+                row.Baseline = QcLinkBaseline.Capture(row.Link.GetTotalTransform());
             }
             LinksDataGrid.Items.Refresh();
             StatusTextBlock.Text = string.Format(CultureInfo.InvariantCulture, "Captured the baseline of {0} link(s). Save to keep it.", selected.Count);

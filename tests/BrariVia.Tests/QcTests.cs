@@ -43,7 +43,7 @@ namespace BrariVia.Tests
                 Link = Doc.Add(new RevitLinkInstance { Name = "Structure.rvt", Category = Cat(BuiltInCategory.OST_RvtLinks), LinkDocument = new Document { Title = "Structure" } });
                 General.ShownElementIds = new HashSet<ElementId> { Link.Id };
                 Settings.StructuralLinkUniqueIds.Add(Link.UniqueId);
-                Settings.StructuralLinkBaselines[Link.UniqueId] = QcLinkBaseline.Capture(Link.Name, Link.GetTotalTransform());
+                Settings.StructuralLinkBaselines[Link.UniqueId] = QcLinkBaseline.Capture(Link.GetTotalTransform());
                 Link.Transform = Transform.CreateTranslation(new XYZ(0.5, 0, 0));
 
                 Ahu = Equipment(BuiltInCategory.OST_MechanicalEquipment, "AHU-1", new XYZ(0, 0, 10), out AhuOutlet);
@@ -219,7 +219,7 @@ namespace BrariVia.Tests
             settings.CheckEnabled["text_all_caps"] = false;
             settings.TagRules["PIPE"] = new QcTagRuleSetting { Enabled = true, RequireTag = true, Strategy = "ALL" };
             settings.StructuralLinkUniqueIds.Add("link-1");
-            settings.StructuralLinkBaselines["link-1"] = QcLinkBaseline.Capture("S", Transform.CreateTranslation(new XYZ(1, 2, 3)));
+            settings.StructuralLinkBaselines["link-1"] = QcLinkBaseline.Capture(Transform.CreateTranslation(new XYZ(1, 2, 3)));
             var path = Path.Combine(Path.GetTempPath(), "qc-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
@@ -255,7 +255,7 @@ namespace BrariVia.Tests
         [Fact]
         public void LinkBaselineDistanceIsTheOriginShiftInFeet()
         {
-            var baseline = QcLinkBaseline.Capture("S", Transform.CreateTranslation(new XYZ(10, 20, 0)));
+            var baseline = QcLinkBaseline.Capture(Transform.CreateTranslation(new XYZ(10, 20, 0)));
             Assert.Equal(5, baseline.DistanceTo(Transform.CreateTranslation(new XYZ(13, 24, 0))), 9);
             Assert.Equal(0, baseline.DistanceTo(Transform.CreateTranslation(new XYZ(10, 20, 0))), 9);
         }
