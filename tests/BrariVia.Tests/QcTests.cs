@@ -14,8 +14,8 @@ namespace BrariVia.Tests
         /// Sheet M-101 holds the ductwork plan with the faults; sheet M-102 holds a plan that shows only the structural link.
         /// Faults: a duct end left open off the AHU, a pipe in the ductwork plan, a lowercase text note, an overridden
         /// dimension, an untagged air terminal, a duplicated generic model, the structural link moved 6 in, a vertical tag
-        /// left orphaned by a column deleted in the link, an unplaced plan that shows model elements, and the air terminal
-        /// a foot above the linked ACT ceiling.
+        /// left orphaned by a column deleted in the link, an unplaced plan that shows model elements, the air terminal
+        /// a foot above the linked ACT ceiling and 6 in off its grid intersection, and a note leader at 34 degrees.
         /// </summary>
         private sealed class QcModel
         {
@@ -28,6 +28,7 @@ namespace BrariVia.Tests
             public Duct OpenDuct;
             public Pipe Pipe;
             public TextNote Note;
+            public Leader Leader;
             public Dimension Dimension;
             public IndependentTag LinkTag;
             public ViewPlan Unplaced;
@@ -75,7 +76,11 @@ namespace BrariVia.Tests
                 Ceiling = linkDoc.Add(new Ceiling { TypeId = act.Id, Category = linkDoc.Settings.Categories.get_Item(BuiltInCategory.OST_Ceilings) });
                 Ceiling.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(15, -5, 8.9), Max = new XYZ(25, 5, 9.1) };
 
-                Note = Doc.Add(new TextNote { Text = "see note 1", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_TextNotes), BoundingBox = Box(0, 0, 4, 1) });
+                Grid.Create(Doc, Line.CreateBound(new XYZ(20, -10, 0), new XYZ(20, 10, 0)));
+                Grid.Create(Doc, Line.CreateBound(new XYZ(10, 0.5, 0), new XYZ(30, 0.5, 0)));
+                Note = Doc.Add(new TextNote { Text = "see note 1", Coord = XYZ.Zero, OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_TextNotes), BoundingBox = Box(0, 0, 4, 1) });
+                Leader = Note.AddLeader(TextNoteLeaderTypes.TNLT_STRAIGHT_L);
+                Leader.End = new XYZ(-3, -2, 0);
                 Dimension = Doc.Add(new Dimension { ValueOverride = "VARIES", OwnerViewId = Ductwork.Id, Category = Cat(BuiltInCategory.OST_Dimensions), BoundingBox = Box(3, 0.5, 8, 1.5) });
             }
 
@@ -87,6 +92,8 @@ namespace BrariVia.Tests
                 OpenEnd.ConnectTo(AhuOutlet);
                 Ductwork.SetCategoryHidden(Cat(BuiltInCategory.OST_PipeCurves).Id, true);
                 Note.Text = "SEE NOTE 1";
+                Leader.Elbow = new XYZ(-2, -2, 0);
+                ((LocationPoint)Terminal.Location).Point = new XYZ(20, 0.5, 10);
                 Dimension.ValueOverride = "";
                 IndependentTag.Create(Doc, Ductwork.Id, new Reference(Terminal), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, new XYZ(20, 3, 0));
                 Doc.Delete(new List<ElementId> { Copy.Id, LinkTag.Id, Unplaced.Id });
@@ -152,8 +159,11 @@ namespace BrariVia.Tests
                 ("ductwork_hide_piping", m.Pipe), ("overridden_dimensions", m.Dimension), ("text_all_caps", m.Note),
                 ("systems_connected", m.Ahu), ("open_ends", m.OpenDuct), ("duplicate_elements", m.Copy),
                 ("missing_tags_by_rule", m.Terminal), ("link_positioning_shifted", m.Link), ("tags_horizontal", m.LinkTag),
-                ("orphaned_tags", m.LinkTag), ("unreferenced_views", m.Unplaced), ("air_terminals_grid", m.Terminal)), Found(run));
-            Assert.Equal("Structure.rvt", run.Issues.Single(i => i.CheckId == "air_terminals_grid").Metadata["ceiling_source"]);
+                ("orphaned_tags", m.LinkTag), ("unreferenced_views", m.Unplaced), ("air_terminals_grid", m.Terminal),
+                ("air_terminals_grid", m.Terminal), ("leader_consistency", m.Note)), Found(run));
+            var terminal = run.Issues.Where(i => i.CheckId == "air_terminals_grid").ToList();
+            Assert.Equal(new[] { "Air terminal elevation differs from nearby ceiling by 12 in.", "Air terminal is 6 in from nearest grid intersection (limit 2 in)." }, terminal.Select(i => i.Message));
+            Assert.All(terminal, i => Assert.Equal("Structure.rvt", i.Metadata["ceiling_source"]));
             Assert.Equal("warning", run.Issues.Single(i => i.CheckId == "unreferenced_views").Severity);
             Assert.Equal(27, run.Checks.Count);
             Assert.Equal(28, steps.Last().CurrentStep);
