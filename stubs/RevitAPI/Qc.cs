@@ -110,7 +110,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<IntersectionResult> _items = new List<IntersectionResult>();
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IntersectionResult get_Item(int index) => _items[index];
         internal void Append(IntersectionResult result) => _items.Add(result);
     }
