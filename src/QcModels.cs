@@ -5,25 +5,6 @@ using Newtonsoft.Json;
 
 namespace BrariVia
 {
-    /// <summary>
-    /// One QC finding. Also the issue shape of the per-model QC history payload (RevitQcRunPayload.Issues).
-    /// </summary>
-    public class QcIssue
-    {
-        [JsonProperty("check_id")] public string CheckId { get; set; }
-        [JsonProperty("check_name")] public string CheckName { get; set; }
-        [JsonProperty("phase")] public string Phase { get; set; }
-        [JsonProperty("severity")] public string Severity { get; set; }
-        [JsonProperty("message")] public string Message { get; set; }
-        [JsonProperty("recommendation")] public string Recommendation { get; set; }
-        [JsonProperty("sheet_number")] public string SheetNumber { get; set; }
-        [JsonProperty("sheet_name")] public string SheetName { get; set; }
-        [JsonProperty("view_name")] public string ViewName { get; set; }
-        [JsonProperty("element_id")] public string ElementId { get; set; }
-        [JsonProperty("element_unique_id")] public string ElementUniqueId { get; set; }
-        [JsonProperty("metadata")] public Dictionary<string, object> Metadata { get; set; } = new Dictionary<string, object>();
-    }
-
     public class QcCheckResult
     {
         public string CheckId { get; set; }
@@ -59,16 +40,15 @@ namespace BrariVia
     /// <summary>Position of a structural link when its baseline was captured in QC settings.</summary>
     public class QcLinkBaseline
     {
-        public string LinkName { get; set; }
         public double OriginX { get; set; }
         public double OriginY { get; set; }
         public double OriginZ { get; set; }
         public DateTime CapturedAtUtc { get; set; }
 
-        public static QcLinkBaseline Capture(string linkName, Transform transform)
+        public static QcLinkBaseline Capture(Transform transform)
         {
             var origin = transform != null ? transform.Origin : XYZ.Zero;
-            return new QcLinkBaseline { LinkName = linkName, OriginX = origin.X, OriginY = origin.Y, OriginZ = origin.Z, CapturedAtUtc = DateTime.UtcNow };
+            return new QcLinkBaseline { OriginX = origin.X, OriginY = origin.Y, OriginZ = origin.Z, CapturedAtUtc = DateTime.UtcNow };
         }
 
         /// <summary>Distance in feet between the captured origin and the origin of <paramref name="current"/>.</summary>
