@@ -1,5 +1,5 @@
 // Stand-in for Autodesk Revit's API (RevitAPI.dll): the document, its transactions, collectors and change events.
-// Transactions keep an undo journal: Commit raises DocumentChanged, RollBack and Document.Undo reverse the journal.
+// Transactions keep an undo journal: Commit raises DocumentChanged, RollBack reverses the journal.
 using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.DB
@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         private readonly Guid _guid = Guid.NewGuid();
         private long _nextId = 100000;
         internal readonly Stack<Frame> OpenFrames = new Stack<Frame>();
-        private readonly Stack<Frame> _undo = new Stack<Frame>();
         private ProjectInfo _projectInfo;
 
         public Document() : this(null) { }
@@ -30,7 +29,6 @@ namespace Autodesk.Revit.DB
         public bool IsLinked { get; set; }
         public bool IsWorkshared { get; set; }
         public bool IsReadOnly { get; set; }
-        public bool IsModified { get; internal set; }
         public Settings Settings { get; }
         public PhaseArray Phases { get; }
         public View ActiveView { get; set; }
@@ -38,7 +36,6 @@ namespace Autodesk.Revit.DB
         public ProjectInfo ProjectInformation => _projectInfo ??= Add(new ProjectInfo { Name = "Project Name", Category = Settings.Categories.get_Item(BuiltInCategory.OST_ProjectInformation) });
 
         internal long NextId() => _nextId++;
-        internal bool IsDeleted(ElementId id) => id != null && _deleted.Contains(id.Value);
         internal IEnumerable<Element> AllElements => _elements.Values.Where(e => !_deleted.Contains(e.Id.Value)).OrderBy(e => e.Id.Value).ToList();
 
         /// <summary>Stand-in: puts an element into the model (an id and a unique id are given); recorded as added inside a transaction.</summary>
@@ -59,7 +56,6 @@ namespace Autodesk.Revit.DB
         public Element GetElement(ElementId id) =>
             id != null && _elements.TryGetValue(id.Value, out Element e) && !_deleted.Contains(id.Value) ? e : null;
         public Element GetElement(string uniqueId) => AllElements.FirstOrDefault(e => e.UniqueId == uniqueId);
-        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
 
         public ICollection<ElementId> Delete(ElementId id) => Delete(new List<ElementId> { id });
         public ICollection<ElementId> Delete(ICollection<ElementId> ids)
@@ -138,25 +134,8 @@ namespace Autodesk.Revit.DB
                 outer.Added.UnionWith(frame.Added); outer.Modified.UnionWith(frame.Modified); outer.Deleted.UnionWith(frame.Deleted);
                 outer.Names.AddRange(frame.Names);
             }
-            else
-            {
-                _undo.Push(frame);
-                IsModified = true;
-            }
             if (frame.IsTransaction)
-                Application.RaiseDocumentChanged(new DocumentChangedEventArgs(this, frame, UndoOperation.TransactionCommitted));
-        }
-
-        /// <summary>Stand-in for Revit's Undo: reverses the last committed transaction and raises DocumentChanged with its names.</summary>
-        public void Undo()
-        {
-            if (_undo.Count == 0) return;
-            Frame frame = _undo.Pop();
-            for (int i = frame.Undo.Count - 1; i >= 0; i--) frame.Undo[i]();
-            var reversed = new Frame(frame.IsTransaction, null);
-            reversed.Names.AddRange(frame.Names);
-            reversed.Added.UnionWith(frame.Deleted); reversed.Deleted.UnionWith(frame.Added); reversed.Modified.UnionWith(frame.Modified);
-            Application.RaiseDocumentChanged(new DocumentChangedEventArgs(this, reversed, UndoOperation.TransactionUndone));
+                Application.RaiseDocumentChanged(new DocumentChangedEventArgs(this, frame));
         }
 
         internal sealed class Frame
@@ -190,7 +169,6 @@ namespace Autodesk.Revit.DB
         private Document.Frame _frame;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         private string _name;
-        public Transaction(Document document) : this(document, null) { }
         public Transaction(Document document, string name) { _document = document; _name = name; }
         public TransactionStatus Start() => Start(_name);
         public TransactionStatus Start(string name)
@@ -214,34 +192,11 @@ namespace Autodesk.Revit.DB
             _document.Close(_frame, false);
             return _status = TransactionStatus.RolledBack;
         }
-        public string GetName() => _name;
-        public void SetName(string name) => _name = name;
         public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-        public bool IsValidObject => true;
         public void Dispose()
         {
             if (_status == TransactionStatus.Started) RollBack();
         }
-    }
-
-    public partial class SubTransaction : IDisposable
-    {
-        private readonly Document _document;
-        private Document.Frame _frame;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
-        public SubTransaction(Document document) { _document = document; }
-        public TransactionStatus Start()
-        {
-            _document.CheckModifiable();
-            _frame = new Document.Frame(false, null);
-            _document.Open(_frame);
-            return _status = TransactionStatus.Started;
-        }
-        public TransactionStatus Commit() { _document.Close(_frame, true); return _status = TransactionStatus.Committed; }
-        public TransactionStatus RollBack() { _document.Close(_frame, false); return _status = TransactionStatus.RolledBack; }
-        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 
     public partial class TransactionGroup : IDisposable
@@ -250,7 +205,6 @@ namespace Autodesk.Revit.DB
         private Document.Frame _frame;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         private string _name;
-        public TransactionGroup(Document document) : this(document, null) { }
         public TransactionGroup(Document document, string name) { _document = document; _name = name; }
         public TransactionStatus Start() => Start(_name);
         public TransactionStatus Start(string name)
@@ -260,35 +214,13 @@ namespace Autodesk.Revit.DB
             _document.Open(_frame);
             return _status = TransactionStatus.Started;
         }
-        public TransactionStatus Commit() { _document.Close(_frame, true); return _status = TransactionStatus.Committed; }
-        public TransactionStatus Assimilate()
-        {
-            var merged = _frame;
-            merged.Names.Clear();
-            merged.Names.Add(_name);
-            return Commit();
-        }
         public TransactionStatus RollBack() { _document.Close(_frame, false); return _status = TransactionStatus.RolledBack; }
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => _status;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 
     public abstract partial class ElementFilter
     {
         public abstract bool PassesElement(Element element);
-        public bool PassesElement(Document document, ElementId id) => PassesElement(document.GetElement(id));
-    }
-
-    public partial class ElementCategoryFilter : ElementFilter
-    {
-        private readonly ElementId _category; private readonly bool _inverted;
-        public ElementCategoryFilter(BuiltInCategory category) : this(new ElementId(category), false) { }
-        public ElementCategoryFilter(BuiltInCategory category, bool inverted) : this(new ElementId(category), inverted) { }
-        public ElementCategoryFilter(ElementId categoryId) : this(categoryId, false) { }
-        public ElementCategoryFilter(ElementId categoryId, bool inverted) { _category = categoryId; _inverted = inverted; }
-        public override bool PassesElement(Element element) => (element.Category?.Id == _category) != _inverted;
     }
 
     public partial class ElementMulticategoryFilter : ElementFilter
@@ -296,7 +228,6 @@ namespace Autodesk.Revit.DB
         private readonly HashSet<long> _categories; private readonly bool _inverted;
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) : this(categories, false) { }
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories, bool inverted) { _categories = categories.Select(c => (long)c).ToHashSet(); _inverted = inverted; }
-        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds) { _categories = categoryIds.Select(c => c.Value).ToHashSet(); }
         public override bool PassesElement(Element element) => (element.Category != null && _categories.Contains(element.Category.Id.Value)) != _inverted;
     }
 
@@ -308,42 +239,11 @@ namespace Autodesk.Revit.DB
         public override bool PassesElement(Element element) => _type.IsInstanceOfType(element) != _inverted;
     }
 
-    public partial class ElementIsElementTypeFilter : ElementFilter
-    {
-        private readonly bool _inverted;
-        public ElementIsElementTypeFilter() : this(false) { }
-        public ElementIsElementTypeFilter(bool inverted) { _inverted = inverted; }
-        public override bool PassesElement(Element element) => (element is ElementType) != _inverted;
-    }
-
     public partial class LogicalOrFilter : ElementFilter
     {
         private readonly List<ElementFilter> _filters;
         public LogicalOrFilter(ElementFilter a, ElementFilter b) { _filters = new List<ElementFilter> { a, b }; }
-        public LogicalOrFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
         public override bool PassesElement(Element element) => _filters.Any(f => f.PassesElement(element));
-    }
-
-    public partial class LogicalAndFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-        public LogicalAndFilter(ElementFilter a, ElementFilter b) { _filters = new List<ElementFilter> { a, b }; }
-        public LogicalAndFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
-        public override bool PassesElement(Element element) => _filters.All(f => f.PassesElement(element));
-    }
-
-    public partial class ElementIdSetFilter : ElementFilter
-    {
-        private readonly HashSet<ElementId> _ids;
-        public ElementIdSetFilter(ICollection<ElementId> ids) { _ids = ids.ToHashSet(); }
-        public override bool PassesElement(Element element) => _ids.Contains(element.Id);
-    }
-
-    public partial class ExclusionFilter : ElementFilter
-    {
-        private readonly HashSet<ElementId> _ids;
-        public ExclusionFilter(ICollection<ElementId> ids) { _ids = ids.ToHashSet(); }
-        public override bool PassesElement(Element element) => !_ids.Contains(element.Id);
     }
 
     /// <summary>Filters the document's elements for real: by class (subclasses included), category, type or not, view, id set.</summary>
@@ -365,13 +265,6 @@ namespace Autodesk.Revit.DB
             _elements = document.AllElements.Where(view.Shows);
         }
 
-        public FilteredElementCollector(Document document, ICollection<ElementId> elementIds)
-        {
-            _document = document;
-            var ids = elementIds.ToHashSet();
-            _elements = document.AllElements.Where(e => ids.Contains(e.Id));
-        }
-
         private FilteredElementCollector Where(Func<Element, bool> predicate) { _elements = _elements.Where(predicate).ToList(); return this; }
         public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
         public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.Id.Value == (long)category);
@@ -379,13 +272,8 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
         public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesElement);
-        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { var set = ids.ToHashSet(); return Where(e => !set.Contains(e.Id)); }
-        public FilteredElementCollector IntersectWith(FilteredElementCollector other) { var set = other.ToElementIds().ToHashSet(); return Where(e => set.Contains(e.Id)); }
-        public FilteredElementCollector UnionWith(FilteredElementCollector other) { _elements = _elements.Union(other._elements).ToList(); return this; }
         public IList<Element> ToElements() => _elements.ToList();
         public ICollection<ElementId> ToElementIds() => _elements.Select(e => e.Id).ToList();
-        public Element FirstElement() => _elements.FirstOrDefault();
-        public ElementId FirstElementId() => _elements.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public int GetElementCount() => _elements.Count();
         public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -400,11 +288,10 @@ namespace Autodesk.Revit.DB.Events
     {
         private readonly Document _document;
         private readonly Document.Frame _frame;
-        internal DocumentChangedEventArgs(Document document, Document.Frame frame, UndoOperation operation)
+        internal DocumentChangedEventArgs(Document document, Document.Frame frame)
         {
-            _document = document; _frame = frame; Operation = operation;
+            _document = document; _frame = frame;
         }
-        public UndoOperation Operation { get; }
         public Document GetDocument() => _document;
         public IList<string> GetTransactionNames() => _frame.Names.ToList();
         public ICollection<ElementId> GetAddedElementIds() => _frame.Added.ToList();
@@ -422,11 +309,9 @@ namespace Autodesk.Revit.ApplicationServices
     public partial class Application
     {
         public string VersionNumber { get; set; } = "2025";
-        public string VersionName { get; set; } = "Autodesk Revit 2025";
         public string Username { get; set; } = "revit-user";
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
         internal void RaiseDocumentChanged(DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
-        public Document NewProjectDocument(string templateFileName) => new Document(this);
     }
 
     /// <summary>What an external application sees at start-up: the same session's events.</summary>
@@ -434,7 +319,6 @@ namespace Autodesk.Revit.ApplicationServices
     {
         private readonly Application _application;
         public ControlledApplication(Application application) { _application = application; }
-        public string VersionNumber => _application.VersionNumber;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged
         {
             add => _application.DocumentChanged += value;

@@ -18,8 +18,6 @@ namespace Autodesk.Revit.DB
         public int CompareTo(ElementId other) => Value.CompareTo(other?.Value ?? long.MinValue);
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public static bool operator <(ElementId a, ElementId b) => a.Value < b.Value;
-        public static bool operator >(ElementId a, ElementId b) => a.Value > b.Value;
         public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
     }
 
@@ -29,7 +27,6 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; }
         public Document Document { get; internal set; }
-        public bool IsValidObject => Document != null && !Document.IsDeleted(Id);
         public virtual string Name { get; set; } = "";
         public Category Category { get; set; }
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
@@ -44,10 +41,8 @@ namespace Autodesk.Revit.DB
         public GeometryElement Geometry { get; set; }
         public virtual GeometryElement get_Geometry(Options options) => Geometry;
         public ParameterSet Parameters => new ParameterSet(_parameters);
-        public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
         public Parameter get_Parameter(BuiltInParameter parameter) =>
             _parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameter);
-        public Parameter get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
         public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
 
@@ -80,7 +75,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Family : Element
     {
-        public Category FamilyCategory { get => Category; set => Category = value; }
     }
 
     public partial class FamilySymbol : ElementType
@@ -120,7 +114,6 @@ namespace Autodesk.Revit.DB
         public bool IsShared { get; set; }
         public Guid GUID { get; set; }
         public bool HasValue => _value != null;
-        public bool UserModifiable => !IsReadOnly;
 
         internal static StorageType StorageOf(object value) => value switch
         {
@@ -159,7 +152,6 @@ namespace Autodesk.Revit.DB
         public bool Set(string value) => Change(StorageType.String, value);
         public bool Set(double value) => Change(StorageType.Double, value);
         public bool Set(int value) => Change(StorageType.Integer, value);
-        public bool Set(ElementId value) => Change(StorageType.ElementId, value);
 
         private bool Change(StorageType kind, object value)
         {
@@ -179,7 +171,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Parameter> _items;
         internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -212,7 +203,6 @@ namespace Autodesk.Revit.DB
     public static partial class SpecTypeId
     {
         public static ForgeTypeId AirFlow => new ForgeTypeId("autodesk.spec.aec.hvac:airFlow-2.0.0");
-        public static ForgeTypeId Length => new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
     }
 
     /// <summary>Revit keeps feet, cubic feet per second and SI thermal units inside; these are the real factors.</summary>
@@ -231,7 +221,6 @@ namespace Autodesk.Revit.DB
             throw new Autodesk.Revit.Exceptions.ArgumentException("The stand-in does not know unit " + id);
         }
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
     }
 
     public partial class Category
@@ -248,7 +237,6 @@ namespace Autodesk.Revit.DB
         public Category Parent { get; internal set; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => Document.StyleOf(this);
-        public bool IsTagCategory => Name.EndsWith("Tags", StringComparison.Ordinal);
         public static Category GetCategory(Document document, BuiltInCategory category) => document.Settings.Categories.get_Item(category);
         public static Category GetCategory(Document document, ElementId categoryId) =>
             document.Settings.Categories.Cast<Category>().Concat(document.Settings.Categories.Cast<Category>().SelectMany(c => c.SubCategories))
@@ -260,10 +248,6 @@ namespace Autodesk.Revit.DB
     public partial class CategoryNameMap : IEnumerable<Category>
     {
         private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Contains(string name) => _items.Any(c => c.Name == name);
-        public Category get_Item(string name) => _items.FirstOrDefault(c => c.Name == name);
         internal void Insert(Category category) => _items.Add(category);
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -308,8 +292,6 @@ namespace Autodesk.Revit.DB
         public Category get_Item(string name) =>
             _items.Values.FirstOrDefault(c => c.Name == name) ??
             Enum.GetValues<BuiltInCategory>().Select(get_Item).FirstOrDefault(c => c?.Name == name);
-
-        public int Size => _items.Count;
 
         public Category NewSubcategory(Category parent, string name)
         {
@@ -361,32 +343,22 @@ namespace Autodesk.Revit.DB
     {
         private readonly Func<IList<Phase>> _phases;
         internal PhaseArray(Func<IList<Phase>> phases) { _phases = phases; }
-        public int Size => _phases().Count;
-        public bool IsEmpty => Size == 0;
-        public Phase get_Item(int index) => _phases()[index];
         public IEnumerator<Phase> GetEnumerator() => _phases().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class ProjectInfo : Element
     {
-        public string Number { get; set; } = "";
-        public string Address { get; set; } = "";
-        public string ClientName { get; set; } = "";
-        public string BuildingName { get; set; } = "";
     }
 
     public partial class Material : Element
     {
         public string MaterialClass { get; set; } = "";
-        public string MaterialCategory { get; set; } = "";
     }
 
     public partial class Options
     {
-        public bool ComputeReferences { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
-        public View View { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
     }
 

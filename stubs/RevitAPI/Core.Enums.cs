@@ -134,5 +134,4 @@ namespace Autodesk.Revit.DB
     public enum StorageType { None, Integer, Double, String, ElementId }
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
-    public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone, TransactionRolledBack, TransactionGroupRolledBack }
 }

@@ -3,12 +3,10 @@ namespace Autodesk.Revit.DB
 {
     public partial class XYZ
     {
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int index] => index == 0 ? X : index == 1 ? Y : Z;
         public static XYZ Zero => new XYZ(0, 0, 0);
         public static XYZ BasisX => new XYZ(1, 0, 0);
         public static XYZ BasisY => new XYZ(0, 1, 0);
@@ -17,65 +15,35 @@ namespace Autodesk.Revit.DB
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
         public static XYZ operator *(XYZ a, double s) => new XYZ(a.X * s, a.Y * s, a.Z * s);
-        public static XYZ operator *(double s, XYZ a) => a * s;
         public static XYZ operator /(XYZ a, double s) => new XYZ(a.X / s, a.Y / s, a.Z / s);
-        public XYZ Add(XYZ o) => this + o;
-        public XYZ Subtract(XYZ o) => this - o;
         public XYZ Multiply(double s) => this * s;
-        public XYZ Divide(double s) => this / s;
         public XYZ Negate() => -this;
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double TripleProduct(XYZ b, XYZ c) => DotProduct(b.CrossProduct(c));
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ o) => (this - o).GetLength();
-        public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public XYZ Normalize() { double l = GetLength(); return l < 1e-12 ? Zero : this / l; }
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
-        public double AngleTo(XYZ o)
-        {
-            double d = Normalize().DotProduct(o.Normalize());
-            return Math.Acos(Math.Max(-1, Math.Min(1, d)));
-        }
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            XYZ a = (this - normal * DotProduct(normal)).Normalize();
-            XYZ b = (right - normal * right.DotProduct(normal)).Normalize();
-            double angle = Math.Atan2(a.CrossProduct(b).DotProduct(normal), a.DotProduct(b));
-            return angle < 0 ? angle + 2 * Math.PI : angle;
-        }
         public override string ToString() => $"({X:0.000000000}, {Y:0.000000000}, {Z:0.000000000})";
     }
 
     public partial class UV
     {
-        public UV() { }
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
-        public static UV operator +(UV a, UV b) => new UV(a.U + b.U, a.V + b.V);
-        public static UV operator -(UV a, UV b) => new UV(a.U - b.U, a.V - b.V);
-        public static UV operator *(UV a, double s) => new UV(a.U * s, a.V * s);
-        public double GetLength() => Math.Sqrt(U * U + V * V);
-        public double DistanceTo(UV o) => (this - o).GetLength();
     }
 
     public partial class Transform
     {
-        public Transform(Transform source)
-        {
-            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
-        }
         private Transform() { }
         public XYZ Origin { get; set; } = XYZ.Zero;
         public XYZ BasisX { get; set; } = XYZ.BasisX;
         public XYZ BasisY { get; set; } = XYZ.BasisY;
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
         public static Transform Identity => new Transform();
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-        public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
         public double Scale => BasisX.GetLength();
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
@@ -96,7 +64,6 @@ namespace Autodesk.Revit.DB
             BasisY = OfVector(right.BasisY),
             BasisZ = OfVector(right.BasisZ)
         };
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
         public Transform Inverse
         {
             get
@@ -113,7 +80,6 @@ namespace Autodesk.Revit.DB
                 return inv;
             }
         }
-        public bool AlmostEqual(Transform o) => Origin.IsAlmostEqualTo(o.Origin) && BasisX.IsAlmostEqualTo(o.BasisX) && BasisY.IsAlmostEqualTo(o.BasisY) && BasisZ.IsAlmostEqualTo(o.BasisZ);
     }
 
     public partial class BoundingBoxXYZ
@@ -121,12 +87,10 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public partial class BoundingBoxUV
     {
-        public BoundingBoxUV() { }
         public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
         public UV Min { get; set; } = new UV(0, 0);
         public UV Max { get; set; } = new UV(0, 0);
@@ -137,13 +101,6 @@ namespace Autodesk.Revit.DB
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
         public XYZ MinimumPoint { get; set; }
         public XYZ MaximumPoint { get; set; }
-        public bool Contains(XYZ p, double tolerance) =>
-            p.X >= MinimumPoint.X - tolerance && p.Y >= MinimumPoint.Y - tolerance && p.Z >= MinimumPoint.Z - tolerance &&
-            p.X <= MaximumPoint.X + tolerance && p.Y <= MaximumPoint.Y + tolerance && p.Z <= MaximumPoint.Z + tolerance;
-        public bool Intersects(Outline o, double tolerance) =>
-            MinimumPoint.X <= o.MaximumPoint.X + tolerance && o.MinimumPoint.X <= MaximumPoint.X + tolerance &&
-            MinimumPoint.Y <= o.MaximumPoint.Y + tolerance && o.MinimumPoint.Y <= MaximumPoint.Y + tolerance &&
-            MinimumPoint.Z <= o.MaximumPoint.Z + tolerance && o.MinimumPoint.Z <= MaximumPoint.Z + tolerance;
     }
 
     public partial class IntersectionResult
@@ -154,51 +111,19 @@ namespace Autodesk.Revit.DB
         public double Distance { get; set; }
     }
 
-    public partial class GeometryObject
-    {
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry { get; set; } = true;
-    }
+    public partial class GeometryObject { }
 
-    /// <summary>A bound or unbound curve; parameters run over [0, Length] for lines and over the angle for arcs.</summary>
+    /// <summary>A bound curve; parameters run over [0, Length] for lines and over the angle for arcs.</summary>
     public abstract partial class Curve : GeometryObject
     {
         public bool IsBound { get; protected set; } = true;
         public abstract double Length { get; }
-        public double ApproximateLength => Length;
         public abstract XYZ GetEndPoint(int index);
         public virtual XYZ Evaluate(double parameter, bool normalized) => normalized ? AtNormalized(parameter) : AtNormalized(ToNormalized(parameter));
         protected abstract XYZ AtNormalized(double t);
-        protected abstract XYZ TangentAtNormalized(double t);
         protected virtual double ToNormalized(double raw) => Length < 1e-12 ? 0 : raw / Length;
-        public double GetEndParameter(int index) => index == 0 ? 0 : Length;
-        public double ComputeNormalizedParameter(double raw) => ToNormalized(raw);
-        public double ComputeRawParameter(double normalized) => normalized * Length;
-        public Transform ComputeDerivatives(double parameter, bool normalized)
-        {
-            double t = normalized ? parameter : ToNormalized(parameter);
-            var frame = Transform.Identity;
-            frame.Origin = AtNormalized(t);
-            frame.BasisX = TangentAtNormalized(t);
-            return frame;
-        }
         public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
         public abstract Curve CreateTransformed(Transform transform);
-        public abstract Curve CreateReversed();
-        public Curve Clone() => CreateTransformed(Transform.Identity);
-        public virtual IntersectionResult Project(XYZ point)
-        {
-            // Closest point by sampling and refining; exact for lines (overridden).
-            double best = 0, bestDistance = double.MaxValue;
-            for (int i = 0; i <= 256; i++)
-            {
-                double t = i / 256.0, d = AtNormalized(t).DistanceTo(point);
-                if (d < bestDistance) { bestDistance = d; best = t; }
-            }
-            XYZ p = AtNormalized(best);
-            return new IntersectionResult { XYZPoint = p, Parameter = best * Length, Distance = p.DistanceTo(point) };
-        }
-        public double Distance(XYZ point) => Project(point).Distance;
     }
 
     public partial class Line : Curve
@@ -211,24 +136,11 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small for Revit's tolerance.");
             return new Line(endpoint1, endpoint2, true);
         }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, origin + direction.Normalize(), false);
-        public XYZ Origin => _start;
-        public XYZ Direction => (_end - _start).Normalize();
         public override double Length => IsBound ? _start.DistanceTo(_end) : double.PositiveInfinity;
         public override XYZ GetEndPoint(int index) => index == 0 ? _start : _end;
         protected override XYZ AtNormalized(double t) => _start + (_end - _start) * t;
-        protected override XYZ TangentAtNormalized(double t) => _end - _start;
         public override IList<XYZ> Tessellate() => new List<XYZ> { _start, _end };
         public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(_start), transform.OfPoint(_end), IsBound);
-        public override Curve CreateReversed() => new Line(_end, _start, IsBound);
-        public override IntersectionResult Project(XYZ point)
-        {
-            XYZ d = _end - _start;
-            double t = d.DotProduct(point - _start) / d.DotProduct(d);
-            if (IsBound) t = Math.Max(0, Math.Min(1, t));
-            XYZ p = _start + d * t;
-            return new IntersectionResult { XYZPoint = p, Parameter = t * _start.DistanceTo(_end), Distance = p.DistanceTo(point) };
-        }
     }
 
     public partial class Arc : Curve
@@ -243,33 +155,12 @@ namespace Autodesk.Revit.DB
         public double Radius { get; }
         public XYZ XDirection { get; }
         public XYZ YDirection { get; }
-        public XYZ Normal => XDirection.CrossProduct(YDirection).Normalize();
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
             new Arc(center, radius, startAngle, endAngle, xAxis, yAxis);
-        public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
-        {
-            // Circumcentre of the three points, in their plane.
-            XYZ a = end0 - pointOnArc, b = end1 - pointOnArc, n = a.CrossProduct(b);
-            if (n.GetLength() < 1e-12) throw new Autodesk.Revit.Exceptions.ArgumentException("The points are collinear.");
-            XYZ center = pointOnArc + (b * a.DotProduct(a) - a * b.DotProduct(b)).CrossProduct(n) / (2 * n.DotProduct(n));
-            double radius = center.DistanceTo(end0);
-            XYZ normal = n.Normalize();
-            if (normal.DotProduct((pointOnArc - end0).CrossProduct(end1 - pointOnArc)) < 0) normal = -normal;
-            XYZ x = (end0 - center).Normalize(), y = normal.CrossProduct(x);
-            double Angle(XYZ p) { double v = Math.Atan2((p - center).DotProduct(y), (p - center).DotProduct(x)); return v < 0 ? v + 2 * Math.PI : v; }
-            double endAngle = Angle(end1);
-            if (Angle(pointOnArc) > endAngle) { normal = -normal; y = normal.CrossProduct(x); endAngle = Angle(end1); }
-            return new Arc(center, radius, 0, endAngle, x, y);
-        }
         private XYZ At(double angle) => Center + XDirection * (Radius * Math.Cos(angle)) + YDirection * (Radius * Math.Sin(angle));
         public override double Length => Radius * Math.Abs(_end - _start);
         public override XYZ GetEndPoint(int index) => At(index == 0 ? _start : _end);
         protected override XYZ AtNormalized(double t) => At(_start + (_end - _start) * t);
-        protected override XYZ TangentAtNormalized(double t)
-        {
-            double a = _start + (_end - _start) * t;
-            return (YDirection * Math.Cos(a) - XDirection * Math.Sin(a)) * (Radius * (_end - _start));
-        }
         protected override double ToNormalized(double raw) => (raw - _start) / (_end - _start);
         public override IList<XYZ> Tessellate()
         {
@@ -278,8 +169,6 @@ namespace Autodesk.Revit.DB
         }
         public override Curve CreateTransformed(Transform t) =>
             new Arc(t.OfPoint(Center), Radius * t.Scale, _start, _end, t.OfVector(XDirection), t.OfVector(YDirection));
-        public override Curve CreateReversed() =>
-            new Arc(Center, Radius, 0, _end - _start, (GetEndPoint(1) - Center).Normalize(), -Normal.CrossProduct((GetEndPoint(1) - Center).Normalize()));
     }
 
     public partial class CurveLoop : IEnumerable<Curve>
@@ -287,9 +176,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Curve> _curves = new List<Curve>();
         public static CurveLoop Create(IList<Curve> curves) { var loop = new CurveLoop(); foreach (Curve c in curves) loop.Append(c); return loop; }
         public void Append(Curve curve) => _curves.Add(curve);
-        public int NumberOfCurves() => _curves.Count;
-        public double GetExactLength() => _curves.Sum(c => c.Length);
-        public bool IsOpen() => _curves.Count == 0 || !_curves[^1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), 1e-6);
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -297,7 +183,6 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.Exceptions
 {
-    public class ApplicationException : System.Exception { public ApplicationException(string message = null) : base(message) { } }
     public class ArgumentException : System.ArgumentException { public ArgumentException(string message = null) : base(message) { } }
     public class ArgumentsInconsistentException : ArgumentException { public ArgumentsInconsistentException(string message = null) : base(message) { } }
     public class InvalidOperationException : System.InvalidOperationException { public InvalidOperationException(string message = null) : base(message) { } }
@@ -305,5 +190,4 @@ namespace Autodesk.Revit.Exceptions
     {
         public ModificationOutsideTransactionException() : base("Attempt to modify the model outside of transaction.") { }
     }
-    public class OperationCanceledException : System.OperationCanceledException { public OperationCanceledException(string message = null) : base(message) { } }
 }

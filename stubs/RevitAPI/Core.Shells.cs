@@ -9,22 +9,6 @@ namespace Autodesk.Revit.DB
         public Element Host { get; set; }
         public FamilyInstance SuperComponent { get; set; }
         public MEPModel MEPModel { get; set; }
-        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
-        public XYZ HandOrientation { get; set; } = XYZ.BasisX;
-        public bool Mirrored { get; set; }
-        public bool FacingFlipped { get; set; }
-        public bool HandFlipped { get; set; }
-        public ICollection<ElementId> GetSubComponentIds() =>
-            Document == null ? new List<ElementId>() : Document.AllElements.OfType<FamilyInstance>().Where(f => f.SuperComponent == this).Select(f => f.Id).ToList();
-        public Transform GetTransform()
-        {
-            var t = Transform.Identity;
-            t.Origin = (Location as LocationPoint)?.Point ?? XYZ.Zero;
-            t.BasisX = HandOrientation.Normalize();
-            t.BasisY = FacingOrientation.Normalize();
-            t.BasisZ = t.BasisX.CrossProduct(t.BasisY);
-            return t;
-        }
     }
 
     public partial class MEPModel
@@ -54,15 +38,11 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate { get; set; }
         public string Title => Name;
         public bool CanBePrinted => !IsTemplate && ViewType is not ViewType.ProjectBrowser and not ViewType.SystemBrowser and not ViewType.Internal;
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
         public BoundingBoxXYZ CropBox { get; set; }
         public bool CropBoxActive { get; set; }
         public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV(0, 0, 1, 1);
-        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
-        public XYZ ViewDirection { get; set; } = -XYZ.BasisZ;
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
         public XYZ RightDirection { get; set; } = XYZ.BasisX;
-        public XYZ Origin { get; set; } = XYZ.Zero;
         public HashSet<ElementId> HiddenCategoryIds { get; } = new HashSet<ElementId>();
         public HashSet<ElementId> HiddenElementIds { get; } = new HashSet<ElementId>();
         /// <summary>Stand-in: when set, only these model elements are in the view (its crop and range, decided by the model's author).</summary>
@@ -77,8 +57,6 @@ namespace Autodesk.Revit.DB
             Document?.Journal(() => { if (was) HiddenCategoryIds.Add(categoryId); else HiddenCategoryIds.Remove(categoryId); });
             Document?.NoteModified(Id);
         }
-        public void HideElements(ICollection<ElementId> ids) { Document?.CheckModifiable(); foreach (var id in ids) HiddenElementIds.Add(id); }
-        public void UnhideElements(ICollection<ElementId> ids) { Document?.CheckModifiable(); foreach (var id in ids) HiddenElementIds.Remove(id); }
 
         /// <summary>Stand-in: whether this view shows the element (FilteredElementCollector(doc, viewId) uses it).</summary>
         public bool Shows(Element e)
@@ -121,7 +99,6 @@ namespace Autodesk.Revit.DB
     {
         public string Number { get; set; } = "";
         public virtual double Area { get; set; }
-        public double Perimeter { get; set; }
         public Level Level => Document?.GetElement(LevelId) as Level;
     }
 
@@ -136,7 +113,6 @@ namespace Autodesk.Revit.DB
     public partial class SpatialElementBoundaryOptions
     {
         public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-        public bool StoreFreeBoundaryFaces { get; set; }
     }
 
     public enum Domain { DomainUndefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
@@ -159,28 +135,22 @@ namespace Autodesk.Revit.DB
         public double Height { get; set; }
         public double Flow { get; set; }
         public FlowDirectionType Direction { get; set; }
-        public Transform CoordinateSystem { get; set; } = Transform.Identity;
         public MEPSystem MEPSystem { get; set; }
         public bool IsConnected => _refs.Count > 0;
         public ConnectorSet AllRefs => new ConnectorSet(_refs);
-        public bool IsConnectedTo(Connector other) => _refs.Contains(other);
         public void ConnectTo(Connector other)
         {
             if (!_refs.Contains(other)) _refs.Add(other);
             if (!other._refs.Contains(this)) other._refs.Add(this);
         }
-        public void DisconnectFrom(Connector other) { _refs.Remove(other); other._refs.Remove(this); }
         public ConnectorManager ConnectorManager => (Owner as MEPCurve)?.ConnectorManager ?? (Owner as FamilyInstance)?.MEPModel?.ConnectorManager;
     }
 
     public partial class ConnectorSet : IEnumerable<Connector>
     {
         private readonly List<Connector> _items;
-        public ConnectorSet() { _items = new List<Connector>(); }
         internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Insert(Connector connector) => _items.Add(connector);
         public IEnumerator<Connector> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -191,7 +161,6 @@ namespace Autodesk.Revit.DB
         public ConnectorManager(Element owner) { Owner = owner; }
         public Element Owner { get; }
         public ConnectorSet Connectors => new ConnectorSet(_connectors);
-        public ConnectorSet UnusedConnectors => new ConnectorSet(_connectors.Where(c => !c.IsConnected));
         /// <summary>Stand-in: gives the element a connector.</summary>
         public Connector Add(XYZ origin)
         {
@@ -204,7 +173,6 @@ namespace Autodesk.Revit.DB
 
     public partial class MEPSystem : Element
     {
-        public ElementId BaseEquipmentConnectorId { get; set; }
     }
 
     public partial class MEPCurve : Element
@@ -215,7 +183,6 @@ namespace Autodesk.Revit.DB
         public double Diameter { get; set; }
         public double Width { get; set; }
         public double Height { get; set; }
-        public ElementId ReferenceLevelId => LevelId;
     }
 
     public partial class RevitLinkInstance : Element
@@ -224,7 +191,6 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; set; } = Transform.Identity;
         public Document GetLinkDocument() => LinkDocument;
         public Transform GetTotalTransform() => Transform;
-        public Transform GetTransform() => Transform;
     }
 
     public partial class RevitLinkType : ElementType { }
@@ -234,7 +200,6 @@ namespace Autodesk.Revit.DB
         private readonly List<GeometryObject> _objects;
         public GeometryElement() { _objects = new List<GeometryObject>(); }
         public GeometryElement(IEnumerable<GeometryObject> objects) { _objects = objects.ToList(); }
-        public void Add(GeometryObject geometry) => _objects.Add(geometry);
         public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -277,9 +242,6 @@ namespace Autodesk.Revit.DB
     public partial class ElementSet : IEnumerable<Element>
     {
         private readonly List<Element> _items = new List<Element>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Element element) { if (_items.Contains(element)) return false; _items.Add(element); return true; }
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -287,8 +249,6 @@ namespace Autodesk.Revit.DB
     public partial class CategorySet : IEnumerable<Category>
     {
         private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Category category) { if (_items.Contains(category)) return false; _items.Add(category); return true; }
         public bool Contains(Category category) => _items.Contains(category);
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();

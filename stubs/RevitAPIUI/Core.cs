@@ -27,22 +27,17 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; }
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
-        public View ActiveGraphicalView => Document.ActiveView;
         /// <summary>Stand-in: the element ids each ShowElements call zoomed to, in order.</summary>
         public List<ICollection<ElementId>> Shown { get; } = new List<ICollection<ElementId>>();
         public void ShowElements(ICollection<ElementId> ids) => Shown.Add(ids.ToList());
         public void ShowElements(ElementId id) => Shown.Add(new List<ElementId> { id });
-        public void ShowElements(Element element) => Shown.Add(new List<ElementId> { element.Id });
         public void RequestViewChange(View view) => Document.ActiveView = view;
-        public void RefreshActiveView() { }
     }
 
     public partial class ExternalCommandData
     {
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
-        public View View => Application.ActiveUIDocument?.ActiveView;
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
     }
 
     public interface IExternalCommand
@@ -75,7 +70,6 @@ namespace Autodesk.Revit.UI
         private bool _disposed;
         private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler ?? throw new ArgumentNullException(nameof(handler)));
-        public bool IsPending => false;
         public ExternalEventRequest Raise()
         {
             if (_disposed) return ExternalEventRequest.Denied;
@@ -115,7 +109,6 @@ namespace Autodesk.Revit.UI
         public string MainContent { get; set; } = "";
         public string ExpandedContent { get; set; } = "";
         public string FooterText { get; set; } = "";
-        public string VerificationText { get; set; } = "";
         public TaskDialogIcon MainIcon { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Ok;
         public TaskDialogResult DefaultButton { get; set; }

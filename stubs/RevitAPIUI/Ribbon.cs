@@ -34,11 +34,8 @@ namespace Autodesk.Revit.UI
     public partial class RibbonPanel
     {
         private readonly List<RibbonItem> _items = new List<RibbonItem>();
-        internal RibbonPanel(string name) { Name = name; Title = name; }
+        internal RibbonPanel(string name) { Name = name; }
         public string Name { get; }
-        public string Title { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
         public IList<RibbonItem> GetItems() => _items.ToList();
 
         public RibbonItem AddItem(RibbonItemData itemData)
@@ -90,8 +87,6 @@ namespace Autodesk.Revit.UI
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
     }
 
     public partial class PushButton : RibbonItem
