@@ -100,7 +100,7 @@ namespace BrariVia
         {
             if (!_api.HasSavedSession)
             {
-                var login = new LoginWindow(_api, ApiService.DrawingPublisherApiUrl) { Owner = this };
+                var login = new LoginWindow(_api, _api.Origin) { Owner = this };
                 login.ShowDialog();
                 if (!login.IsLoginSuccessful)
                 {
