@@ -128,8 +128,6 @@ namespace Autodesk.Revit.UI
             new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
         public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) =>
             new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons, TaskDialogResult defaultButton) =>
-            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons, DefaultButton = defaultButton }.Show();
     }
 }
 
