@@ -14,7 +14,6 @@ namespace BrariViaServer
     {
         public sealed class Session
         {
-            public string Id { get; init; }
             public string Username { get; init; }
             public string Refresh { get; init; }
             public DateTimeOffset ExpiresAt { get; init; }
@@ -44,7 +43,7 @@ namespace BrariViaServer
                 if (username != settings["BrariVia:Account:Username"] || password != settings["BrariVia:Account:Password"])
                     return Results.Json(new { detail = "No active account found with the given credentials" }, statusCode: 401);
                 var expires = DateTimeOffset.FromUnixTimeSeconds(Now().AddDays(settings.GetValue("BrariVia:SessionDays", 30)).ToUnixTimeSeconds());
-                var session = new Session { Id = Guid.NewGuid().ToString("N"), Username = username, Refresh = Token(), ExpiresAt = expires };
+                var session = new Session { Username = username, Refresh = Token(), ExpiresAt = expires };
                 sessions[session.Refresh] = session;
                 return Results.Json(Reply(session));
             });
@@ -70,7 +69,6 @@ namespace BrariViaServer
             string header = context.HttpContext.Request.Headers.Authorization;
             var session = header != null && header.StartsWith("Bearer ", StringComparison.Ordinal) ? AccessSession(header.Substring(7)) : null;
             if (session == null) return TokenNotValid();
-            context.HttpContext.Items["username"] = session.Username;
             return await next(context);
         }
 
