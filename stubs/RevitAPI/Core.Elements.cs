@@ -328,7 +328,6 @@ namespace Autodesk.Revit.DB
     public partial class GraphicsStyle : Element
     {
         public Category GraphicsStyleCategory { get; set; }
-        public GraphicsStyleType GraphicsStyleType { get; set; }
     }
 
     public partial class Level : Element

@@ -36,7 +36,6 @@ namespace Autodesk.Revit.DB
         public int Scale { get; set; } = 96;
         public Level GenLevel { get; set; }
         public bool IsTemplate { get; set; }
-        public string Title => Name;
         public bool CanBePrinted => !IsTemplate && ViewType is not ViewType.ProjectBrowser and not ViewType.SystemBrowser and not ViewType.Internal;
         public BoundingBoxXYZ CropBox { get; set; }
         public bool CropBoxActive { get; set; }
@@ -131,8 +130,6 @@ namespace Autodesk.Revit.DB
         public Domain Domain { get; set; } = Domain.DomainHvac;
         public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
         public double Radius { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
         public double Flow { get; set; }
         public FlowDirectionType Direction { get; set; }
         public MEPSystem MEPSystem { get; set; }
@@ -179,10 +176,7 @@ namespace Autodesk.Revit.DB
     {
         public MEPCurve() { ConnectorManager = new ConnectorManager(this); }
         public ConnectorManager ConnectorManager { get; }
-        public MEPSystem MEPSystem { get; set; }
         public double Diameter { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
     }
 
     public partial class RevitLinkInstance : Element
