@@ -314,9 +314,8 @@ namespace Autodesk.Revit.DB
 
     public partial class LocationPoint : Location
     {
-        public LocationPoint(XYZ point, double rotation = 0) { Point = point; Rotation = rotation; }
+        public LocationPoint(XYZ point) { Point = point; }
         public XYZ Point { get; set; }
-        public double Rotation { get; set; }
     }
 
     public partial class LocationCurve : Location
