@@ -203,6 +203,7 @@ namespace Autodesk.Revit.DB
     public static partial class SpecTypeId
     {
         public static ForgeTypeId AirFlow => new ForgeTypeId("autodesk.spec.aec.hvac:airFlow-2.0.0");
+        public static ForgeTypeId Length => new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
     }
 
     /// <summary>Revit keeps feet, cubic feet per second and SI thermal units inside; these are the real factors.</summary>
