@@ -22,7 +22,7 @@ namespace BrariVia
 {
     public sealed class PlumbingExportWindow : Window
     {
-        private const string ServerOrigin = "https://service.example";
+        private static readonly string ServerOrigin = ApiService.ServerOrigin("https://service.example");
         private readonly PlumbingDocumentContext context;
         private readonly PlumbingExternalEvent handler;
         private readonly ApiService api = new ApiService();
