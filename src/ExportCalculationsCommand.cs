@@ -79,8 +79,9 @@ namespace BrariVia
                         {
                             Parameter parameter = space.LookupParameter(name);
                             object value = property.GetValue(record);
-                            if (parameter == null || (number && value == null)) continue;
-                            if (number) parameter.Set(Convert.ToDouble(value, CultureInfo.InvariantCulture));
+                            if (parameter == null) continue;
+                            if (number && value == null) parameter.ClearValue();
+                            else if (number) parameter.Set(Convert.ToDouble(value, CultureInfo.InvariantCulture));
                             else parameter.Set(Text(value));
                         }
                         updated++;
@@ -143,7 +144,7 @@ namespace BrariVia
                 foreach (var (name, _, number) in missing)
                 {
                     Definition definition = group.Definitions.get_Item(name)
-                        ?? group.Definitions.Create(new ExternalDefinitionCreationOptions(name, number ? SpecTypeId.Number : SpecTypeId.String.Text));
+                        ?? group.Definitions.Create(new ExternalDefinitionCreationOptions(name, number ? SpecTypeId.Number : SpecTypeId.String.Text) { HideWhenNoValue = true });
                     doc.ParameterBindings.Insert(definition, new InstanceBinding(categories), GroupTypeId.Mechanical);
                 }
             }

@@ -1,6 +1,6 @@
 // Stand-in for Autodesk Revit's API (RevitAPI.dll): shared parameter files with their groups and definitions, the
-// document's parameter bindings (binding a definition gives every element of the bound categories that parameter),
-// and the fields a schedule can take from its category's elements.
+// document's parameter bindings (binding a definition gives every element of the bound categories that parameter,
+// those added later too), and the fields a schedule can take from its category's elements.
 namespace Autodesk.Revit.ApplicationServices
 {
     using Autodesk.Revit.DB;
@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
             if (get_Item(options.Name) != null) throw new Autodesk.Revit.Exceptions.ArgumentException("A definition named " + options.Name + " already exists.");
-            var definition = new ExternalDefinition(options.Name, Guid.NewGuid()) { DataType = options.Type };
+            var definition = new ExternalDefinition(options.Name, Guid.NewGuid()) { DataType = options.Type, HideWhenNoValue = options.HideWhenNoValue };
             _items.Add(definition);
             return definition;
         }
@@ -66,12 +66,25 @@ namespace Autodesk.Revit.DB
         public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType) { Name = name; Type = dataType; }
         public string Name { get; set; }
         public ForgeTypeId Type { get; set; }
+        public bool HideWhenNoValue { get; set; }
     }
 
     public partial class ExternalDefinition : Definition
     {
         internal ExternalDefinition(string name, Guid guid) : base(name) { GUID = guid; }
         public Guid GUID { get; }
+        public bool HideWhenNoValue { get; set; }
+    }
+
+    public partial class Parameter
+    {
+        /// <summary>Leaves the parameter with no value; as in Revit, only a shared parameter whose definition hides when it has no value.</summary>
+        public bool ClearValue()
+        {
+            if (IsReadOnly || !IsShared || Definition is not ExternalDefinition { HideWhenNoValue: true })
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only, not shared, or its definition does not hide when it has no value.");
+            return Change(StorageType, null);
+        }
     }
 
     public static partial class SpecTypeId
@@ -126,12 +139,18 @@ namespace Autodesk.Revit.DB
             if (Contains(key) || Items.Any(i => i.Key.Name == key.Name)) return false;
             var entry = (key, item);
             Items.Add(entry);
-            var added = new List<Parameter>();
-            if (item is InstanceBinding binding)
-                foreach (Element element in _document.AllElements.Where(e => e is not ElementType && e.Category != null && binding.Categories.Contains(e.Category)))
-                    added.Add(element.AddParameter(Parameter(element, key)));
+            var added = _document.AllElements.SelectMany(element => Bind(element, entry)).ToList();
             _document.Journal(() => { Items.Remove(entry); added.ForEach(p => p.Element.RemoveParameter(p)); });
             return true;
+        }
+
+        /// <summary>Gives an element the instance parameters bound to its category; Document.Add calls it for an element added later.</summary>
+        internal IEnumerable<Parameter> Bind(Element element) => Items.SelectMany(entry => Bind(element, entry)).ToList();
+
+        private static IEnumerable<Parameter> Bind(Element element, (Definition Key, Binding Binding) entry)
+        {
+            if (entry.Binding is InstanceBinding binding && element is not ElementType && element.Category != null && binding.Categories.Contains(element.Category))
+                yield return element.AddParameter(Parameter(element, entry.Key));
         }
 
         internal static Parameter Parameter(Element element, Definition key)

@@ -45,6 +45,7 @@ namespace Autodesk.Revit.DB
             element.Id = new ElementId(NextId());
             element.UniqueId = $"{_guid}-{element.Id.Value:x8}";
             _elements[element.Id.Value] = element;
+            _bindings?.Bind(element);
             if (OpenFrames.Count > 0)
             {
                 OpenFrames.Peek().Added.Add(element.Id);

@@ -66,10 +66,18 @@ namespace BrariVia.Tests
                 Enumerable.Range(0, definition.GetFieldCount()).Select(i => definition.GetField(i).GetName()));
             Assert.Equal("BrariVia zone_names", definition.GetField(2).GetName());
 
-            calculations.SetRoom(project, Record(first.UniqueId, 900, "Neutral"));
+            // The server drops the first space's occupancy, and a space added since the first run gets its record.
+            JsonObject changed = Record(first.UniqueId, 900, "Neutral");
+            changed["expected_occupancy"] = null;
+            calculations.SetRoom(project, changed);
+            Space fourth = AddSpace(model, "104");
+            calculations.SetRoom(project, Record(fourth.UniqueId, 610, "Positive"));
             Assert.Equal(Result.Succeeded, model.Run("BrariVia.ExportCalculationsCommand", out _));
+            Assert.StartsWith("Updated 3 space(s) from 4 calculation record(s).", TaskDialog.Log.Last().MainInstruction);
             Assert.DoesNotContain("Created", TaskDialog.Log.Last().MainInstruction);
             Assert.Equal((900.0, "Neutral"), (first.LookupParameter("BrariVia cooling_load_cfm").AsDouble(), first.LookupParameter("BrariVia hcai_air_balance").AsString()));
+            Assert.False(first.LookupParameter("BrariVia expected_occupancy").HasValue);
+            Assert.Equal((610.0, "Positive"), (fourth.LookupParameter("BrariVia cooling_load_cfm").AsDouble(), fourth.LookupParameter("BrariVia hcai_air_balance").AsString()));
             Assert.Single(Schedules(doc));
             Assert.Single(first.GetParameters("BrariVia cooling_load_cfm"));
         }
