@@ -1,7 +1,8 @@
 // Stand-in for BrariVia's web server (not on this machine): the sheet publisher's routes under /api/cli/proxy/.
 // Open change requests, publication targets (sheet histories, bindings, packages), equipment targets by kind,
-// publications (idempotent by key, one receipt per sheet), sheet uploads checked against their SHA-256, finalize,
-// publication status and change-request status with the checks this server runs on what it was sent.
+// publications (idempotent by key, one receipt per sheet, each sheet's package kept once finalized), sheet uploads
+// checked against their SHA-256, finalize, publication status and change-request status with the checks this server
+// runs on what it was sent.
 // In-memory, one state per server instance.
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -20,6 +21,7 @@ public sealed class PublishRoutes : IServerArea
     readonly List<ChangeRequest> requests = new();
     readonly List<History> histories = new();
     readonly List<(int Project, string Kind, string Label)> equipment = new();
+    readonly List<(int Project, int Id, string Code, string Name)> packages = new();
     CoreRoutes store;
 
     sealed class Publication
@@ -31,19 +33,30 @@ public sealed class PublishRoutes : IServerArea
     {
         public string UniqueId, Number, Title, SheetId, Status = "awaiting_upload", Alignment = "pending", Error, Workspace,
             UploadId, VersionId, PdfSha, ModelSha;
-        public double Width, Height; public byte[] Pdf; public JsonObject Model;
+        public double Width, Height; public byte[] Pdf; public JsonObject Model; public bool SetsPackage; public int? Package;
     }
     sealed class ChangeRequest
     {
         public int Project, Number, Model; public string State = "open", ChecksState = "pending", Processing = "waiting";
         public DateTime Created = DateTime.UtcNow; public JsonArray Versions = new(), Checks = new();
     }
-    sealed class History { public string Id, Number, Title, UniqueId, Category = ""; public int Project, Model; public bool Pdf; }
+    sealed class History { public string Id, Number, Title, UniqueId, Category = ""; public int Project, Model; public bool Pdf; public int? Package; }
 
     /// <summary>A terminal unit or AHU of the project (the server's equipment schedule; tests seed it).</summary>
     public void AddEquipmentTarget(int project, string kind, string label)
     {
         lock (gate) equipment.Add((project, kind, label));
+    }
+
+    /// <summary>A package the project's sheets can be published in (the web app's package list; tests seed it); returns its id.</summary>
+    public int AddPackage(int project, string code, string name)
+    {
+        lock (gate)
+        {
+            int id = packages.Count + 1;
+            packages.Add((project, id, code, name));
+            return id;
+        }
     }
 
     public void Map(ServerApp server, RouteGroupBuilder app)
@@ -67,9 +80,9 @@ public sealed class PublishRoutes : IServerArea
                 var own = histories.Where(h => h.Project == project && (model_id is null || h.Model == model_id)).ToList();
                 return Results.Json(new JsonObject
                 {
-                    ["sheets"] = new JsonArray(own.Select(h => (JsonNode)new JsonObject { ["id"] = h.Id, ["number"] = h.Number, ["title"] = h.Title, ["pdf_history"] = h.Pdf, ["package_id"] = null, ["category"] = h.Category }).ToArray()),
-                    ["bindings"] = new JsonArray(own.Where(h => h.UniqueId != null).Select(h => (JsonNode)new JsonObject { ["unique_id"] = h.UniqueId, ["sheet_id"] = h.Id, ["number"] = h.Number, ["package_id"] = null }).ToArray()),
-                    ["packages"] = new JsonArray()
+                    ["sheets"] = new JsonArray(own.Select(h => (JsonNode)new JsonObject { ["id"] = h.Id, ["number"] = h.Number, ["title"] = h.Title, ["pdf_history"] = h.Pdf, ["package_id"] = h.Package, ["category"] = h.Category }).ToArray()),
+                    ["bindings"] = new JsonArray(own.Where(h => h.UniqueId != null).Select(h => (JsonNode)new JsonObject { ["unique_id"] = h.UniqueId, ["sheet_id"] = h.Id, ["number"] = h.Number, ["package_id"] = h.Package }).ToArray()),
+                    ["packages"] = new JsonArray(packages.Where(p => p.Project == project).Select(p => (JsonNode)new JsonObject { ["id"] = p.Id, ["code"] = p.Code, ["name"] = p.Name }).ToArray())
                 });
             }
         });
@@ -145,6 +158,9 @@ public sealed class PublishRoutes : IServerArea
         foreach (var sheet in sheets)
             if (sheet["sheet_id"] is JsonNode history && !histories.Any(h => h.Project == project && h.Id == (string)history))
                 return Problem(400, "Unknown sheet history: " + history);
+            else if (((JsonObject)sheet).TryGetPropertyValue("package_id", out var package) && package is not null
+                && !(package is JsonValue value && value.TryGetValue(out int id) && packages.Any(p => p.Project == project && p.Id == id)))
+                return Problem(400, "Unknown package: " + package.ToJsonString());
         ChangeRequest change;
         var target = body["change_request_id"];
         if (target?.GetValueKind() == System.Text.Json.JsonValueKind.String && (string)target == "new")
@@ -163,7 +179,8 @@ public sealed class PublishRoutes : IServerArea
             publication.Sheets.Add(new Receipt
             {
                 UniqueId = (string)sheet["unique_id"], Number = (string)sheet["number"] ?? "", Title = (string)sheet["title"] ?? "", SheetId = (string)sheet["sheet_id"],
-                Width = (double?)sheet["width_points"] ?? 0, Height = (double?)sheet["height_points"] ?? 0
+                Width = (double?)sheet["width_points"] ?? 0, Height = (double?)sheet["height_points"] ?? 0,
+                SetsPackage = ((JsonObject)sheet).ContainsKey("package_id"), Package = (int?)sheet["package_id"]
             });
         publications[publication.Id] = publication;
         keys[key] = publication.Id;
@@ -210,6 +227,7 @@ public sealed class PublishRoutes : IServerArea
             var history = histories.FirstOrDefault(h => h.Project == project && h.Id == sheet.SheetId);
             if (history is null) histories.Add(history = new History { Id = Guid.NewGuid().ToString("D"), Project = project });
             history.Model = publication.Model; history.Number = sheet.Number; history.Title = sheet.Title; history.UniqueId = sheet.UniqueId; history.Pdf = true;
+            if (sheet.SetsPackage) history.Package = sheet.Package;
             var page = Regex.Match(System.Text.Encoding.Latin1.GetString(sheet.Pdf), @"/MediaBox\s*\[\s*([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)");
             double Box(int i) => double.Parse(page.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
             bool aligned = page.Success && Math.Abs(Box(3) - Box(1) - sheet.Width) <= 2 && Math.Abs(Box(4) - Box(2) - sheet.Height) <= 2;

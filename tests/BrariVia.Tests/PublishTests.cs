@@ -237,7 +237,14 @@ namespace BrariVia.Tests
             int project = (int)((JArray)await api.DrawingRequestAsync("GET", "projects/", null, CancellationToken.None))[0]["id"];
             string identity = PlumbingScanner.Identity(m.Doc);
             int model = (int)(await api.PlumbingRequestAsync("POST", "revit-models/", new JObject { ["project"] = project, ["identity"] = identity, ["discipline"] = "mechanical", ["display_name"] = "Clinic MEP" }))["id"];
-            fixture.Server.Area<BrariViaServer.PublishRoutes>().AddEquipmentTarget(project, "ahu", "AHU-1");
+            var routes = fixture.Server.Area<BrariViaServer.PublishRoutes>();
+            routes.AddEquipmentTarget(project, "ahu", "AHU-1");
+            int mechanical = routes.AddPackage(project, "M", "Mechanical");
+            routes.AddPackage(project, "P", "Plumbing");
+            string targetsPath = $"projects/{project}/drawings/publication-targets/?model_id={model}";
+            var packages = new PublicationPackages();
+            packages.Load(project, (JObject)await api.DrawingRequestAsync("GET", targetsPath, null, CancellationToken.None));
+            Assert.Equal(new[] { "No package", "M · Mechanical", "P · Plumbing" }, packages.Choices.Select(c => c.Name));
             var ahu = await api.DrawingTargetsAsync(project, "ahu", CancellationToken.None);
             Assert.Equal("AHU-1", (string)Assert.Single(ahu)["label"]);
             Assert.Empty(await api.DrawingTargetsAsync(project, "terminal_unit", CancellationToken.None));
@@ -248,6 +255,8 @@ namespace BrariVia.Tests
             var second = m.Capture(folder, false, model);
             second.Sheet["unique_id"] = second.File["unique_id"] = "sheet-102";
             second.Sheet["number"] = "M-102";
+            packages.WriteSheet(first.Sheet, mechanical);
+            packages.WriteSheet(second.Sheet, null);
             var packet = Packet(first.Sheet, first.File, project, model, identity);
             ((JArray)packet["request"]["sheets"]).Add(second.Sheet);
             ((JArray)packet["files"]).Add(second.File);
@@ -259,6 +268,11 @@ namespace BrariVia.Tests
             var created = await api.DrawingRequestAsync("POST", path, (JObject)packet["request"], CancellationToken.None);
             Assert.Equal((string)created["id"], (string)(await api.DrawingRequestAsync("POST", path, (JObject)packet["request"], CancellationToken.None))["id"]);
             packet["publication_id"] = created["id"];
+            var stray = (JObject)packet["request"].DeepClone();
+            stray["key"] = Guid.NewGuid().ToString("D");
+            stray["sheets"][0]["package_id"] = 999;
+            var unknown = await Assert.ThrowsAsync<InvalidOperationException>(() => api.DrawingRequestAsync("POST", path, stray, CancellationToken.None));
+            Assert.StartsWith("Drawing API 400", unknown.Message);
             var status = await api.DrawingRequestAsync("GET", path + created["id"] + "/", null, CancellationToken.None);
             Assert.Empty(PublicationUploadPlan.ReceivedSheets(packet, status));
             Assert.Equal(2, ((JArray)status["sheets"]).Count);
@@ -289,8 +303,12 @@ namespace BrariVia.Tests
             // The change request is open for this model, and the sheets now have histories bound to their unique ids.
             var open = await api.DrawingRequestAsync("GET", $"projects/{project}/drawings/change-requests/?state=open&model_id={model}&offset=0", null, CancellationToken.None);
             Assert.Equal((model, (int)done["change_request_number"]), ((int)open["model_id"], (int)open["change_requests"].Single()["number"]));
-            var targets = (JObject)await api.DrawingRequestAsync("GET", $"projects/{project}/drawings/publication-targets/?model_id={model}", null, CancellationToken.None);
-            Assert.NotEqual("new", PublicationPlanning.History(targets, m.Sheet.UniqueId, "M-101"));
+            var targets = (JObject)await api.DrawingRequestAsync("GET", targetsPath, null, CancellationToken.None);
+            string history = PublicationPlanning.History(targets, m.Sheet.UniqueId, "M-101");
+            Assert.NotEqual("new", history);
+            // Each sheet keeps the package it was published in: by its binding, and by its history for a sheet not bound.
+            Assert.Equal(new int?[] { mechanical, null, mechanical },
+                new[] { packages.ForSheet(targets, m.Sheet.UniqueId, null), packages.ForSheet(targets, "sheet-102", null), packages.ForSheet(targets, "unbound", history) });
         }
 
         [Fact]
