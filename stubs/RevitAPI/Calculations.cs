@@ -139,19 +139,17 @@ namespace Autodesk.Revit.DB
             if (Contains(key) || Items.Any(i => i.Key.Name == key.Name)) return false;
             var entry = (key, item);
             Items.Add(entry);
-            var added = _document.AllElements.SelectMany(element => Bind(element, entry)).ToList();
+            var added = _document.AllElements.Select(element => Bind(element, entry)).Where(p => p != null).ToList();
             _document.Journal(() => { Items.Remove(entry); added.ForEach(p => p.Element.RemoveParameter(p)); });
             return true;
         }
 
         /// <summary>Gives an element the instance parameters bound to its category; Document.Add calls it for an element added later.</summary>
-        internal IEnumerable<Parameter> Bind(Element element) => Items.SelectMany(entry => Bind(element, entry)).ToList();
+        internal void Bind(Element element) => Items.ForEach(entry => Bind(element, entry));
 
-        private static IEnumerable<Parameter> Bind(Element element, (Definition Key, Binding Binding) entry)
-        {
-            if (entry.Binding is InstanceBinding binding && element is not ElementType && element.Category != null && binding.Categories.Contains(element.Category))
-                yield return element.AddParameter(Parameter(element, entry.Key));
-        }
+        private static Parameter Bind(Element element, (Definition Key, Binding Binding) entry) =>
+            entry.Binding is InstanceBinding binding && element is not ElementType && element.Category != null && binding.Categories.Contains(element.Category)
+                ? element.AddParameter(Parameter(element, entry.Key)) : null;
 
         internal static Parameter Parameter(Element element, Definition key)
         {
