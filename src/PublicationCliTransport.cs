@@ -85,6 +85,7 @@ namespace BrariVia
             for (int attempt = 0; ; attempt++)
             {
                 await gate.WaitAsync(cancellation).ConfigureAwait(false);
+                bool held = true;
                 try
                 {
                     using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation))
@@ -111,7 +112,7 @@ namespace BrariVia
                                 if ((int)response.StatusCode == 401 && attempt == 0)
                                 {
                                     session = null;
-                                    gate.Release();
+                                    held = false; gate.Release();
                                     continue;
                                 }
                                 if ((int)response.StatusCode == 412)
@@ -124,7 +125,7 @@ namespace BrariVia
                                          response.StatusCode == HttpStatusCode.GatewayTimeout ||
                                          (int)response.StatusCode == 429))
                                     {
-                                        gate.Release();
+                                        held = false; gate.Release();
                                         await delay(TimeSpan.FromSeconds(1.5), timeout.Token).ConfigureAwait(false);
                                         continue;
                                     }
@@ -142,7 +143,7 @@ namespace BrariVia
                         {
                             if (versionReservation && attempt == 0)
                             {
-                                gate.Release();
+                                held = false; gate.Release();
                                 await delay(TimeSpan.FromSeconds(1.5), timeout.Token).ConfigureAwait(false);
                                 continue;
                             }
@@ -151,7 +152,7 @@ namespace BrariVia
                         }
                     }
                 }
-                finally { if (gate.CurrentCount == 0) gate.Release(); }
+                finally { if (held) gate.Release(); }
             }
         }
 

@@ -345,6 +345,48 @@ namespace BrariVia.Tests
             await Assert.ThrowsAsync<PublicationUploadException>(() => transport.SendAsync("GET", "projects/1/drawings/publications/p/", null));
         }
 
+        [Fact]
+        public async Task AVersionReservationRetryWaitsForTheGateAnotherRequestHolds()
+        {
+            var handler = new GateHandler();
+            var retry = new TaskCompletionSource();
+            using var transport = new PublicationCliTransport("http://127.0.0.1:9/", _ => Task.FromResult(new PublicationCliSession { Token = "t", ExpiresAt = DateTimeOffset.MaxValue }),
+                handler, delay: (_, _) => retry.Task);
+            var reservation = transport.SendAsync("POST", "sheet-publications/projects/drafting/versions", null);
+            await handler.Reservations.WaitAsync(TimeSpan.FromSeconds(10));
+            var other = transport.SendAsync("GET", "projects/1/", null);
+            await handler.Held.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            retry.SetResult();
+            await Task.WhenAny(handler.Retried.Task, Task.Delay(500));
+            handler.Release.SetResult();
+            await Task.WhenAll(reservation, other).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(1, handler.MostInFlight);
+        }
+
+        /// <summary>Answers the first version reservation 503 and holds any other request until released.</summary>
+        sealed class GateHandler : HttpMessageHandler
+        {
+            public readonly SemaphoreSlim Reservations = new SemaphoreSlim(0);
+            public readonly TaskCompletionSource Held = new(), Release = new(), Retried = new();
+            int inFlight, reservations;
+            public int MostInFlight;
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
+            {
+                MostInFlight = Math.Max(MostInFlight, Interlocked.Increment(ref inFlight));
+                try
+                {
+                    if (request.RequestUri.AbsolutePath.EndsWith("/versions"))
+                    {
+                        if (Interlocked.Increment(ref reservations) == 1) { Reservations.Release(); return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable); }
+                        Retried.TrySetResult();
+                    }
+                    else { Held.SetResult(); await Release.Task; }
+                    return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{}") };
+                }
+                finally { Interlocked.Decrement(ref inFlight); }
+            }
+        }
+
         sealed class SlowHandler : HttpMessageHandler
         {
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
