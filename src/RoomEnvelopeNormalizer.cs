@@ -295,10 +295,11 @@ namespace BrariVia
                     if(diagnostics.TryGetValue(candidate.DiagnosticId,out var existing))existing.OccurrenceCount++;
                     else diagnostics.Add(candidate.DiagnosticId,candidate);
                 }
+                double? Measured(EnvelopeGeometry frame){try{return Area(frame.Polygons);}catch(Exception){return null;}}
                 if(observation.DiagnosticAreaBasis=="COVERAGE_DIFFERENCE")
                 {
-                    if(observation.MeasuredFrame!=null)add("BOUNDARY_GAP",observation.MeasuredFrame,"COVERAGE_DIFFERENCE",Area(observation.MeasuredFrame.Polygons));
-                    if(observation.ExcessFrame!=null)add("BOUNDARY_EXCESS",observation.ExcessFrame,"COVERAGE_DIFFERENCE",Area(observation.ExcessFrame.Polygons));
+                    if(observation.MeasuredFrame!=null)add("BOUNDARY_GAP",observation.MeasuredFrame,"COVERAGE_DIFFERENCE",Measured(observation.MeasuredFrame));
+                    if(observation.ExcessFrame!=null)add("BOUNDARY_EXCESS",observation.ExcessFrame,"COVERAGE_DIFFERENCE",Measured(observation.ExcessFrame));
                     if(observation.MeasuredFrame==null&&observation.ExcessFrame==null)add("BOUNDARY_COVERAGE_UNAVAILABLE",null,"UNKNOWN",null);
                 }
                 else

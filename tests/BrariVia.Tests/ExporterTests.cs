@@ -169,6 +169,12 @@ namespace BrariVia.Tests
             // The legacy orientation is the wall's facing: the south wall runs west but faces south.
             var orientation = typeof(Command).GetMethod("GetSurfaceOrientation", BindingFlags.NonPublic | BindingFlags.Static);
             Assert.Equal("S", orientation.Invoke(null, new object[] { m.South, "WALL" }));
+
+            // Coverage frames that cannot be measured give the unavailable diagnostic instead of aborting the export.
+            var unmeasured = new EnvelopeGeometry { Polygons = new List<EnvelopePolygon> { new EnvelopePolygon { Holes = null } } };
+            var diagnostic = Assert.Single(RoomEnvelopeNormalizer.BuildBoundaryDiagnostics(new[] { new MissingBoundaryObservation
+                { DiagnosticAreaBasis = "COVERAGE_DIFFERENCE", MeasuredFrame = new EnvelopeGeometry { Polygons = null }, ExcessFrame = unmeasured } }));
+            Assert.Equal(("BOUNDARY_COVERAGE_UNAVAILABLE", "UNAVAILABLE", 2), (diagnostic.Code, diagnostic.MeasurementStatus, diagnostic.OccurrenceCount));
         }
 
         [Fact]
