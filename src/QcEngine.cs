@@ -43,8 +43,16 @@ namespace BrariVia
 
         internal QcRunResult RunPublicationSheet(string runLabel, long sheetId, Action<QcProgressUpdate> progress)
         {
+            var selectedSheetIds = _settings.SelectedSheetIds;
             _settings.SelectedSheetIds = new List<long> { sheetId };
-            return RunCore(runLabel, progress, _publicationChecks);
+            try
+            {
+                return RunCore(runLabel, progress, _publicationChecks);
+            }
+            finally
+            {
+                _settings.SelectedSheetIds = selectedSheetIds;
+            }
         }
 
         private QcRunResult RunCore(string runLabel, Action<QcProgressUpdate> progress, PublicationQcCache publicationChecks)

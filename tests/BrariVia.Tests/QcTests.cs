@@ -195,7 +195,8 @@ namespace BrariVia.Tests
             // M-102 shows only the link: what remains are the cached document-wide findings.
             var second = engine.RunPublicationSheet("Publication M-102", m.Sheet2.Id.Value, null);
             Assert.Equal(Expected(("link_positioning_shifted", m.Link), ("unreferenced_views", m.Unplaced)), Found(second));
-            Assert.Equal(new List<long> { m.Sheet2.Id.Value }, m.Settings.SelectedSheetIds);
+            // The sheet runs leave the settings as they were: a full run on the same engine scans every sheet.
+            Assert.Equal(Found(first), Found(engine.Run("Full model", null)));
 
             // The cache lives per engine (one publish): a moved-back link is seen by the next publish only.
             m.Link.Transform = Transform.Identity;
