@@ -474,7 +474,7 @@ namespace BrariVia
                         continue;
                     }
 
-                    if (IsTagOrphaned(tag) || GetTaggedElementIds(tag).Count == 0)
+                    if (IsTagOrphaned(tag) || tag.GetTaggedElementIds().Count == 0)
                     {
                         issues.Add(BuildIssue(context, tag, "Tag appears orphaned/disconnected.", "Retag host element or remove orphan tag."));
                     }

@@ -40,11 +40,11 @@ namespace Autodesk.Revit.DB
         public bool IsOrphaned => TaggedElement(Document, _reference) == null;
         public string TagText => TaggedElement(Document, _reference)?.LookupParameter(Label)?.AsValueString() ?? "";
 
-        /// <summary>The host-model element the tag's reference names (for a linked element, its link instance).</summary>
+        /// <summary>The host-model element the tag's reference names; none for an element of a linked model.</summary>
         public ISet<ElementId> GetTaggedLocalElementIds()
         {
             var ids = new HashSet<ElementId>();
-            if (_reference != null && Document?.GetElement(_reference.ElementId) != null) ids.Add(_reference.ElementId);
+            if (_reference != null && _reference.LinkedElementId == ElementId.InvalidElementId && Document?.GetElement(_reference.ElementId) != null) ids.Add(_reference.ElementId);
             return ids;
         }
 

@@ -16,6 +16,7 @@ namespace BrariVia.Tests
         /// dimension, an untagged air terminal, a duplicated generic model, the structural link moved 6 in, a vertical tag
         /// left orphaned by a column deleted in the link, an unplaced plan that shows model elements, the air terminal
         /// a foot above the linked ACT ceiling and 6 in off its grid intersection, and a note leader at 34 degrees.
+        /// A horizontal tag of a column that stays in the link is no fault.
         /// </summary>
         private sealed class QcModel
         {
@@ -71,6 +72,8 @@ namespace BrariVia.Tests
                     linkDoc.Delete(column.Id);
                     t.Commit();
                 }
+                var kept = linkDoc.Add(new FamilyInstance { Category = linkDoc.Settings.Categories.get_Item(BuiltInCategory.OST_Columns) });
+                IndependentTag.Create(Doc, Ductwork.Id, new Reference(kept).CreateLinkReference(Link), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, new XYZ(40, 40, 0));
                 Unplaced = Plan("LEVEL 2 - DUCTWORK PLAN");
                 var act = linkDoc.Add(new ElementType { Name = "2x2 ACT" });
                 Ceiling = linkDoc.Add(new Ceiling { TypeId = act.Id, Category = linkDoc.Settings.Categories.get_Item(BuiltInCategory.OST_Ceilings) });
