@@ -41,16 +41,17 @@ public sealed class SheetPdfFrame
         double rawError = Math.Max(Math.Abs(rawSheetWidth - mediaWidth), Math.Abs(rawSheetHeight - mediaHeight));
         double visibleError = Rotation % 180 == 0 ? rawError : Math.Max(Math.Abs(rawSheetWidth - mediaHeight), Math.Abs(rawSheetHeight - mediaWidth));
         if (!CustomPaper && Math.Min(rawError, visibleError) > 2) throw new InvalidOperationException("The PDF paper size differs from the Revit sheet. Use sheet size and 100 percent zoom.");
-        PaperMapping = rawError <= visibleError ? "raw" : "visible";
+        string mapping = rawError <= visibleError ? "raw" : "visible";
         if (CustomPaper)
         {
             if (!double.IsFinite(ZoomPercent) || ZoomPercent is < 10 or > 200) throw new ArgumentException("PDF zoom must be between 10 and 200 percent.");
-            double printableWidth = PaperMapping == "visible" && Rotation % 180 != 0 ? mediaHeight : mediaWidth;
-            double printableHeight = PaperMapping == "visible" && Rotation % 180 != 0 ? mediaWidth : mediaHeight;
+            double printableWidth = mapping == "visible" && Rotation % 180 != 0 ? mediaHeight : mediaWidth;
+            double printableHeight = mapping == "visible" && Rotation % 180 != 0 ? mediaWidth : mediaHeight;
             PrintScale = FitToPaper
                 ? Math.Min(printableWidth / rawSheetWidth, printableHeight / rawSheetHeight)
                 : ZoomPercent / 100;
         }
+        PaperMapping = mapping;
     }
 
     public SheetPoint Normalize(SheetPoint point)
