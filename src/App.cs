@@ -291,7 +291,7 @@ namespace BrariVia
             {
                 var asm = Assembly.GetExecutingAssembly();
 
-                var stream = asm.GetManifestResourceStream(resourceName);
+                using var stream = asm.GetManifestResourceStream(resourceName);
                 if (stream == null) return null;
 
                 var bitmap = new BitmapImage();
