@@ -213,12 +213,14 @@ namespace BrariVia
             Newtonsoft.Json.Linq.JObject printSettings)
         {
             var folder=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(pdfPath),"export-"+Guid.NewGuid().ToString("N"));System.IO.Directory.CreateDirectory(folder);
+            try{
             using(var options=PublicationPdfSettings.ExportOptions(printSettings))
             if(!SheetPublicationSession.ExportWithoutModelChanges(doc,()=>doc.Export(folder,new List<Autodesk.Revit.DB.ElementId>{sheet.Id},options),progress))
                 throw new InvalidOperationException("Revit could not export "+sheet.SheetNumber+". Review its printable title block and close any PDF export in progress.");
             var files=System.IO.Directory.GetFiles(folder,"*.pdf");
             if(files.Length!=1)throw new InvalidOperationException("Revit did not produce exactly one PDF for "+sheet.SheetNumber+".");
-            System.IO.File.Move(files[0],pdfPath,false);System.IO.Directory.Delete(folder);
+            System.IO.File.Move(files[0],pdfPath,false);
+            }finally{System.IO.Directory.Delete(folder,true);}
         }
         static Newtonsoft.Json.Linq.JArray Matrix(Autodesk.Revit.DB.Transform t)=>new Newtonsoft.Json.Linq.JArray(t.BasisX.X,t.BasisY.X,t.BasisZ.X,t.Origin.X,t.BasisX.Y,t.BasisY.Y,t.BasisZ.Y,t.Origin.Y,t.BasisX.Z,t.BasisY.Z,t.BasisZ.Z,t.Origin.Z,0,0,0,1);
         static List<Autodesk.Revit.DB.XYZ> Deduplicate(IEnumerable<Autodesk.Revit.DB.XYZ> points)
