@@ -281,7 +281,7 @@ namespace BrariVia
                 ["category"]=Category(element),["category_name"]=Text(element.Category?.Name,255),["family"]=Text(type?.FamilyName),
                 ["type"]=Text(type?.Name),["mark"]=Text(Param(element,Autodesk.Revit.DB.BuiltInParameter.ALL_MODEL_MARK),255),["name"]=Text(element.Name),
                 ["system_name"]=Param(element,Autodesk.Revit.DB.BuiltInParameter.RBS_SYSTEM_NAME_PARAM),
-                ["system_classification"]=Text(Param(element,Autodesk.Revit.DB.BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM),255),
+                ["system_classification"]=Text(Param(element,Autodesk.Revit.DB.BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM) is {Length:>0} duct?duct:Param(element,Autodesk.Revit.DB.BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM),255),
                 ["level"]=Text(source.Document.GetElement(element.LevelId)?.Name,255),
                 ["phase_name"]=Text(source.Phase.Name,255),["space_ref"]=null,["properties"]=properties,
                 ["ports"]=ports,["off_sheet"]=true};
