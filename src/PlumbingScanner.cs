@@ -97,7 +97,7 @@ public static class PlumbingScanner
         foreach (var link in selectedLinks)
             if (link.Loaded && (!link.SourceModelId.HasValue || string.IsNullOrWhiteSpace(link.OccurrenceKey) || string.IsNullOrWhiteSpace(link.PhaseKey)))
                 throw new InvalidOperationException("Every selected architectural occurrence requires a registered model, canonical occurrence key and explicit source phase.");
-        if (selectedLinks.GroupBy(l => new { l.SourceModelId, l.OccurrenceKey }).Any(g => g.Count() > 1))
+        if (selectedLinks.Where(l => l.Loaded).GroupBy(l => new { l.SourceModelId, l.OccurrenceKey }).Any(g => g.Count() > 1))
             throw new InvalidOperationException("Repeated link placements require different canonical occurrence keys.");
         var fixtures = new JArray(); var errors = new JArray();
         foreach (var fixture in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_PlumbingFixtures).WhereElementIsNotElementType().ToElements())
