@@ -41,7 +41,7 @@ namespace BrariVia
             CopyAgentPromptButton.Click += (_, __) =>
             {
                 try { Clipboard.SetText(_agentPrompt ?? ""); }
-                catch (Exception ex) { GuidanceTextBlock.Text = "Could not copy the agent prompt: " + ex.Message; }
+                catch (Exception ex) { GuidanceTextBlock.Text = "Could not copy the agent prompt: " + ex.Message; GuidanceTextBlock.Visibility = System.Windows.Visibility.Visible; }
             };
             BindResult();
         }
