@@ -70,7 +70,7 @@ namespace BrariVia
         [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<long> SelectedSheetIds { get; set; } = new List<long>();
 
-        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Reuse)]
         public Dictionary<string, bool> CheckEnabled { get; set; } = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
         [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
