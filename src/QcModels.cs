@@ -85,7 +85,7 @@ namespace BrariVia
         [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> StructuralLinkUniqueIds { get; set; } = new List<string>();
 
-        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Reuse)]
         public Dictionary<string, QcLinkBaseline> StructuralLinkBaselines { get; set; } = new Dictionary<string, QcLinkBaseline>(StringComparer.OrdinalIgnoreCase);
 
         // Plan names are matched case-insensitively as substrings, in this order.
