@@ -1,61 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using System.IO;
-using System.IO.Compression;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
-using System.Data;
-using System.Net.Http.Headers;
-using System.Runtime.InteropServices;
-using System.Security.Authentication;
-using System.Security.Cryptography;
-using System.Windows.Input;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Selection;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Plumbing;
-using System.Windows.Controls;
-
-public class DjangoRoomResponse
-{
-    [JsonProperty("id")]
-    public int Id { get; set; }
-    
-    [JsonProperty("name")]
-    public string Name { get; set; }
-    
-    [JsonProperty("number")]
-    public string Number { get; set; }
-    
-    [JsonProperty("area")]
-    public double Area { get; set; }
-    
-    [JsonProperty("zones")]
-    public List<int> Zones { get; set; }
-    
-    [JsonProperty("project")]
-    public ProjectInfo Project { get; set; }
-}
-
-public class ProjectInfo
-{
-    [JsonProperty("id")]
-    public int Id { get; set; }
-    
-    [JsonProperty("name")]
-    public string Name { get; set; }
-    
-    [JsonProperty("project_name")]
-    public string ProjectName { get; set; }
-}
 
 namespace BrariVia
 {
