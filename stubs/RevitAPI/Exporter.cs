@@ -40,7 +40,6 @@ namespace Autodesk.Revit.DB
         public double Angle { get; set; }
     }
 
-    // Same as [publish]'s Publish.cs RevitLinkType phase map: when both are merged, keep one.
     public partial class RevitLinkType
     {
         public Dictionary<ElementId, ElementId> PhaseMap { get; } = new();
@@ -99,7 +98,6 @@ namespace Autodesk.Revit.DB
 
     public enum SubfaceType { Top, Bottom, Side }
 
-    // Same as [publish]'s Publish.cs LinkElementId: when both are merged, keep one.
     public partial class LinkElementId
     {
         public LinkElementId(ElementId hostElementId) { HostElementId = hostElementId; }
