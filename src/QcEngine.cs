@@ -187,7 +187,7 @@ namespace BrariVia
             {
                 new QcCheckDefinition("structural_model_loaded_shown", "Structural model loaded + shown", "easy", true, CheckStructuralModelLoadedShown),
                 new QcCheckDefinition("insulation_hidden", "Insulation hidden", "easy", true, CheckInsulationHidden),
-                new QcCheckDefinition("footings_hidden", "Footings shown", "easy", true, CheckFootingsHidden),
+                new QcCheckDefinition("footings_hidden", "Footings shown", "easy", true, CheckFootingsShown),
                 new QcCheckDefinition("plumbing_pressure_hide_gravity_vents", "Pressure plans hide gravity and vents", "easy", true, CheckPressurePlansHideGravityAndVents),
                 new QcCheckDefinition("plumbing_gravity_hide_pressure", "Gravity plans hide pressure systems", "easy", true, CheckGravityPlansHidePressureSystems),
                 new QcCheckDefinition("ductwork_hide_piping", "Ductwork plans hide piping", "easy", true, CheckDuctworkPlansHidePiping),
@@ -314,7 +314,7 @@ namespace BrariVia
             return issues;
         }
 
-        private List<QcIssue> CheckFootingsHidden()
+        private List<QcIssue> CheckFootingsShown()
         {
             var issues = new List<QcIssue>();
             var footingCategory = TryGetCategory(BuiltInCategory.OST_StructuralFoundation);
@@ -799,11 +799,11 @@ namespace BrariVia
         private List<QcIssue> CheckAnnotationOverlaps()
         {
             var issues = new List<QcIssue>();
-            var thresholdPercent = 0.10; // 10%
-            var overlapPercent = Math.Max(0d, _settings.AnnotationOverlapPercent) / 100d;
-            if (overlapPercent <= 0d)
+            var defaultOverlapThreshold = 0.10; // 10%
+            var overlapThreshold = Math.Max(0d, _settings.AnnotationOverlapPercent) / 100d;
+            if (overlapThreshold <= 0d)
             {
-                overlapPercent = thresholdPercent;
+                overlapThreshold = defaultOverlapThreshold;
             }
 
             foreach (var context in _sheetViews)
@@ -834,7 +834,7 @@ namespace BrariVia
                         }
 
                         var overlapRatio = ComputeBoundingBoxOverlapRatio2d(firstBox, secondBox, firstArea, secondArea);
-                        if (overlapRatio <= overlapPercent)
+                        if (overlapRatio <= overlapThreshold)
                         {
                             continue;
                         }
@@ -1565,9 +1565,9 @@ namespace BrariVia
             return candidates;
         }
 
-        private void AddCeilingCandidate(List<CeilingCandidate> data, Ceiling ceiling, Transform transform, string source)
+        private void AddCeilingCandidate(List<CeilingCandidate> candidates, Ceiling ceiling, Transform transform, string source)
         {
-            if (data == null || ceiling == null)
+            if (candidates == null || ceiling == null)
             {
                 return;
             }
@@ -1588,7 +1588,7 @@ namespace BrariVia
             }
 
             var typeName = GetElementTypeName(ceiling);
-            data.Add(new CeilingCandidate
+            candidates.Add(new CeilingCandidate
             {
                 MinX = hostBox.Min.X,
                 MinY = hostBox.Min.Y,
@@ -2085,11 +2085,11 @@ namespace BrariVia
                 return true;
             }
 
-            var leftRect = GetDoubleParameter(left, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
-            var rightRect = GetDoubleParameter(right, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
-            if (leftRect.HasValue || rightRect.HasValue)
+            var leftDiameter = GetDoubleParameter(left, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
+            var rightDiameter = GetDoubleParameter(right, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
+            if (leftDiameter.HasValue || rightDiameter.HasValue)
             {
-                return AreNearlyEqual(leftRect, rightRect, 0.0001);
+                return AreNearlyEqual(leftDiameter, rightDiameter, 0.0001);
             }
 
             var leftW = GetDoubleParameter(left, BuiltInParameter.RBS_CURVE_WIDTH_PARAM);
