@@ -142,7 +142,7 @@ namespace BrariVia
 
     public static class QcSettingsStore
     {
-        private const string LastRunFileName = "last_context.json";
+        private const string LastContextFileName = "last_context.json";
 
         public static string RootFolder
         {
@@ -166,7 +166,7 @@ namespace BrariVia
         {
             get
             {
-                return Path.Combine(RootFolder, LastRunFileName);
+                return Path.Combine(RootFolder, LastContextFileName);
             }
         }
 
