@@ -6,7 +6,7 @@ namespace BrariVia;
 public sealed class PublicationQcCache
 {
     readonly Dictionary<string, string> results = new(StringComparer.Ordinal);
-    public List<QcIssue> Run(string checkId, System.Func<List<QcIssue>> execute)
+    public List<QcIssue> Run(string checkId, Func<List<QcIssue>> execute)
     {
         if (checkId != "unreferenced_views" && checkId != "link_positioning_shifted")
             return execute();

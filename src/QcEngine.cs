@@ -1022,7 +1022,7 @@ namespace BrariVia
                         continue;
                     }
 
-                    System.Collections.Generic.IList<Leader> leaders;
+                    IList<Leader> leaders;
                     try
                     {
                         leaders = note.GetLeaders();

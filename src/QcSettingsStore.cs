@@ -47,7 +47,7 @@ namespace BrariVia
             string modelText = SanitizeFileSegment(
                 Path.GetFileNameWithoutExtension(ModelName ?? string.Empty));
 
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             if (!string.IsNullOrWhiteSpace(projectText))
             {
                 parts.Add(projectText);
