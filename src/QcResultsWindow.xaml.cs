@@ -41,7 +41,7 @@ namespace BrariVia
             CopyAgentPromptButton.Click += (_, __) =>
             {
                 try { Clipboard.SetText(_agentPrompt ?? ""); }
-                catch (Exception ex) { GuidanceTextBlock.Text = "Could not copy the agent prompt: " + ex.Message; GuidanceTextBlock.Visibility = System.Windows.Visibility.Visible; }
+                catch (Exception ex) { GuidanceTextBlock.Text = "Could not copy the agent prompt: " + ex.Message; GuidanceTextBlock.Visibility = Visibility.Visible; }
             };
             BindResult();
         }
@@ -72,18 +72,18 @@ namespace BrariVia
                 : string.Format(CultureInfo.InvariantCulture, "CSV: {0}", _result.CsvPath);
             GuidanceTextBlock.Text = _guidance ?? "";
             GuidanceTextBlock.Visibility = string.IsNullOrWhiteSpace(_guidance)
-                ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+                ? Visibility.Collapsed : Visibility.Visible;
             CopyAgentPromptButton.Visibility = string.IsNullOrWhiteSpace(_agentPrompt)
-                ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+                ? Visibility.Collapsed : Visibility.Visible;
 
             if (_summary != null)
             {
                 MetaTextBlock.Text = $"Checks: {_result.Checks.Count} · Findings: {_result.Issues.Count} · Updated {DateTime.Now:t}";
-                UploadTextBlock.Visibility = System.Windows.Visibility.Collapsed;
+                UploadTextBlock.Visibility = Visibility.Collapsed;
                 ChecksDataGrid.Columns[0].Header = "Requirement";
-                ChecksDataGrid.Columns[3].Visibility = System.Windows.Visibility.Collapsed;
+                ChecksDataGrid.Columns[3].Visibility = Visibility.Collapsed;
                 IssuesDataGrid.Columns[1].Width = new System.Windows.Controls.DataGridLength(150);
-                IssuesDataGrid.Columns[5].Visibility = System.Windows.Visibility.Collapsed;
+                IssuesDataGrid.Columns[5].Visibility = Visibility.Collapsed;
                 var id = (System.Windows.Controls.DataGridTextColumn)IssuesDataGrid.Columns[6];
                 id.Header = "Element UniqueId"; id.Width = new System.Windows.Controls.DataGridLength(135);
                 id.Binding = new System.Windows.Data.Binding("ElementUniqueId");
@@ -123,7 +123,7 @@ namespace BrariVia
             SummaryTextBlock.Text = (_summary ?? "Drawing check results") + " · Update unavailable";
             GuidanceTextBlock.Text = message +
                 " Last received findings are shown; refresh server status to retry.";
-            GuidanceTextBlock.Visibility = System.Windows.Visibility.Visible;
+            GuidanceTextBlock.Visibility = Visibility.Visible;
         }
 
         private void UpdateNavigation()
@@ -244,7 +244,7 @@ namespace BrariVia
             if (_canOpenIssue?.Invoke(selected) == false)
             {
                 GuidanceTextBlock.Text = "This finding has no verified navigation target in the captured model. Inspect its evidence in BrariVia.";
-                GuidanceTextBlock.Visibility = System.Windows.Visibility.Visible;
+                GuidanceTextBlock.Visibility = Visibility.Visible;
                 return;
             }
 
