@@ -878,7 +878,7 @@ namespace BrariVia
 
                 var ceilings = _ceilingCache ?? (_ceilingCache = GetCeilingCandidates());
 
-                var grids = GetGridIntersections(context.View);
+                var intersections = GetGridIntersections(context.View);
                 foreach (var terminal in terminals)
                 {
                     var point = GetElementPoint(terminal, context.View);
@@ -912,15 +912,15 @@ namespace BrariVia
                         continue;
                     }
 
-                    if (grids.Count == 0)
+                    if (intersections.Count == 0)
                     {
                         continue;
                     }
 
                     var nearest = double.MaxValue;
-                    for (var i = 0; i < grids.Count; i++)
+                    for (var i = 0; i < intersections.Count; i++)
                     {
-                        var dist = Distance2d(point, grids[i]);
+                        var dist = Distance2d(point, intersections[i]);
                         if (dist < nearest)
                         {
                             nearest = dist;
