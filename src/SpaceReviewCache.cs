@@ -8,12 +8,12 @@ internal static class SpaceReviewCache
 {
     private const int CurrentSchemaVersion = 2;
 
-    public static bool TryLoad(string revitFileName, out List<SpaceReviewItem> reviewItems, out DateTime savedAtUtc)
+    public static bool TryLoad(string snapshotKey, out List<SpaceReviewItem> reviewItems, out DateTime savedAtUtc)
     {
         reviewItems = new List<SpaceReviewItem>();
         savedAtUtc = DateTime.MinValue;
 
-        string cachePath = GetCachePath(revitFileName);
+        string cachePath = GetCachePath(snapshotKey);
         if (string.IsNullOrWhiteSpace(cachePath) || !File.Exists(cachePath))
             return false;
 
@@ -21,7 +21,7 @@ internal static class SpaceReviewCache
         {
             var document = JsonConvert.DeserializeObject<SpaceReviewCacheDocument>(File.ReadAllText(cachePath));
             if (document is null || document.SchemaVersion != CurrentSchemaVersion ||
-                !string.Equals(document.ModelKey, NormalizeModelKey(revitFileName), StringComparison.OrdinalIgnoreCase))
+                !string.Equals(document.ModelKey, NormalizeModelKey(snapshotKey), StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -40,9 +40,9 @@ internal static class SpaceReviewCache
         }
     }
 
-    public static void Save(string revitFileName, IEnumerable<SpaceReviewItem> reviewItems)
+    public static void Save(string snapshotKey, IEnumerable<SpaceReviewItem> reviewItems)
     {
-        string cachePath = GetCachePath(revitFileName);
+        string cachePath = GetCachePath(snapshotKey);
         if (string.IsNullOrWhiteSpace(cachePath))
             return;
 
@@ -54,7 +54,7 @@ internal static class SpaceReviewCache
             var document = new SpaceReviewCacheDocument
             {
                 SchemaVersion = CurrentSchemaVersion,
-                ModelKey = NormalizeModelKey(revitFileName),
+                ModelKey = NormalizeModelKey(snapshotKey),
                 SavedAtUtc = DateTime.UtcNow,
                 Items = (reviewItems ?? Enumerable.Empty<SpaceReviewItem>())
                     .Where(item => item is not null)
@@ -85,9 +85,9 @@ internal static class SpaceReviewCache
         }
     }
 
-    private static string? GetCachePath(string revitFileName)
+    private static string? GetCachePath(string snapshotKey)
     {
-        string modelKey = NormalizeModelKey(revitFileName);
+        string modelKey = NormalizeModelKey(snapshotKey);
         if (string.IsNullOrWhiteSpace(modelKey))
             return null;
 
@@ -96,9 +96,9 @@ internal static class SpaceReviewCache
         return Path.Combine(root, hash + ".json");
     }
 
-    private static string NormalizeModelKey(string? revitFileName)
+    private static string NormalizeModelKey(string? snapshotKey)
     {
-        return (revitFileName ?? string.Empty).Trim().ToLowerInvariant();
+        return (snapshotKey ?? string.Empty).Trim().ToLowerInvariant();
     }
 
     private sealed class SpaceReviewCacheDocument
