@@ -76,7 +76,7 @@ namespace BrariVia
         {
             SheetPublicationSession.Changed(args);
             if (!args.GetTransactionNames().Contains(
-                "Delete selected MEP spaces from BrariVia",
+                DeleteSelectedSpacesCommand.TransactionName,
                 StringComparer.Ordinal)) return;
             try
             {
