@@ -96,7 +96,7 @@ namespace BrariVia
                     .Concat(new FilteredElementCollector(doc).OwnedByView(view.Id).OfClass(typeof(TextNote)).ToElementIds()).ToList();
                 if (old.Count > 0) doc.Delete(old);
             }
-            view.Scale = 48;
+            view.Scale = RiserDrawingMath.ViewScale;
 
             var styles = new LineStyles(doc);
             var textTypes = new Dictionary<string, ElementId>();
@@ -128,7 +128,7 @@ namespace BrariVia
                         typeId = TextType(doc, RiserDrawingMath.Points(height) / 72.0, typeName);
                         textTypes[typeName] = typeId;
                     }
-                    var point = RiserDrawingMath.ToModel(prim.Value<double>("x"), prim.Value<double>("y"), diagramHeight, 48);
+                    var point = RiserDrawingMath.ToModel(prim.Value<double>("x"), prim.Value<double>("y"), diagramHeight, RiserDrawingMath.ViewScale);
                     var options = new TextNoteOptions(typeId)
                     {
                         HorizontalAlignment = RiserDrawingMath.Horizontal((string)prim["anchor"]) == "Left"
@@ -187,8 +187,8 @@ namespace BrariVia
 
         private static void Line(Document doc, View view, double height, double tolerance, GraphicsStyle style, double x1, double y1, double x2, double y2)
         {
-            var start = RiserDrawingMath.ToModel(x1, y1, height, 48);
-            var end = RiserDrawingMath.ToModel(x2, y2, height, 48);
+            var start = RiserDrawingMath.ToModel(x1, y1, height, RiserDrawingMath.ViewScale);
+            var end = RiserDrawingMath.ToModel(x2, y2, height, RiserDrawingMath.ViewScale);
             if (!RiserDrawingMath.LongEnough(start.Item1, start.Item2, end.Item1, end.Item2, tolerance)) return;
             DetailCurve curve = doc.Create.NewDetailCurve(view, Autodesk.Revit.DB.Line.CreateBound(new XYZ(start.Item1, start.Item2, 0), new XYZ(end.Item1, end.Item2, 0)));
             if (style != null) curve.LineStyle = style;
@@ -200,7 +200,7 @@ namespace BrariVia
             TextNoteType type = types.FirstOrDefault(item => item.Name == name)
                 ?? (types.FirstOrDefault() ?? throw new InvalidOperationException("This model has no text types.")).Duplicate(name) as TextNoteType;
             SetTextParameter(type, BuiltInParameter.TEXT_SIZE, RiserDrawingMath.TextSizeFeet(paperInches));
-            SetTextParameter(type, BuiltInParameter.TEXT_FONT, "Arial");
+            SetTextParameter(type, BuiltInParameter.TEXT_FONT, RiserDrawingMath.TextFont);
             SetTextParameter(type, BuiltInParameter.TEXT_WIDTH_SCALE, 1.0);
             SetTextParameter(type, BuiltInParameter.TEXT_BACKGROUND, 1);
             return type.Id;
