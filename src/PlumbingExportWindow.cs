@@ -469,7 +469,7 @@ namespace BrariVia
                 PlumbingReviewRow item = rows.First(r => r.UniqueId == (string)change["element_unique_id"]);
                 item.Change = (string)change["action"];
                 item.Initialize((int?)change["room_id"], (bool)change["excluded"]);
-                item.Notes = (string)string.Join("; ", ((JArray)change["conflicts"]).Values<string>()) + " " + (string)change["unresolved_reason"];
+                item.Notes = string.Join("; ", ((JArray)change["conflicts"]).Values<string>()) + " " + (string)change["unresolved_reason"];
             }
             grid.Items.Refresh(); reviewDirty = false;
             status.Text = $"Import #{staged["id"]} staged. Review the change column and conflicts. {((JArray)staged["missing_fixture_ids"]).Count} existing fixtures will be marked missing: {string.Join(", ", ((JArray)staged["missing_fixture_ids"]).Values<int>())}. Commit applies this reviewed change set atomically.";
