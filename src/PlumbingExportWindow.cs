@@ -406,7 +406,7 @@ namespace BrariVia
                 foreach (UIView view in uidoc.GetOpenUIViews().OrderBy(v => v.ViewId == uidoc.ActiveView.Id ? 0 : 1))
                 {
                     if (doc.GetElement(view.ViewId) is not View target || target.IsTemplate || target is ViewSheet) continue;
-                    if (target is View3D isometric && isometric.IsPerspective) continue;
+                    if (target is View3D view3D && view3D.IsPerspective) continue;
                     if (!FilteredElementCollector.IsViewValidForElementIteration(doc, target.Id)) continue;
                     using var visible = new FilteredElementCollector(doc, target.Id).WhereElementIsNotElementType();
                     if (element.Category != null) visible.OfCategoryId(element.Category.Id);
@@ -451,7 +451,7 @@ namespace BrariVia
             if (staged == null)
                 staged = await api.PlumbingRequestAsync("POST", $"projects/{ProjectId}/plumbing/imports/", new JObject { ["payload"] = payload.DeepClone(), ["idempotency_key"] = retryKey });
             if ((string)staged["status"] != "pending") throw new InvalidOperationException("This scan is no longer pending. Scan again.");
-            var row = new JObject();
+            var changes = new JObject();
             foreach (PlumbingReviewRow item in rows)
             {
                 var change = new JObject();
@@ -461,9 +461,9 @@ namespace BrariVia
                     change["assignment_provenance"] = "Reviewed in Revit plumbing export against fixture location";
                 }
                 if (item.ExclusionChanged) change["excluded"] = item.Excluded;
-                if (change.Count > 0) row[item.UniqueId] = change;
+                if (change.Count > 0) changes[item.UniqueId] = change;
             }
-            staged = await api.PlumbingRequestAsync("POST", $"projects/{ProjectId}/plumbing/review/{staged["id"]}/", new JObject { ["fixtures"] = row });
+            staged = await api.PlumbingRequestAsync("POST", $"projects/{ProjectId}/plumbing/review/{staged["id"]}/", new JObject { ["fixtures"] = changes });
             foreach (JToken change in (JArray)staged["fixtures"])
             {
                 PlumbingReviewRow item = rows.First(r => r.UniqueId == (string)change["element_unique_id"]);
