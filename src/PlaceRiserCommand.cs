@@ -31,8 +31,8 @@ namespace BrariVia
                 PlumbingScanner.Identity(doc) + "|" + doc.PathName,
                 string.IsNullOrWhiteSpace(doc.PathName) ? doc.Title : doc.PathName,
                 PlumbingScanner.ReadPreferences(doc));
-            var owner = new System.Windows.Interop.WindowInteropHelper(window);
-            owner.Owner = data.Application.MainWindowHandle;
+            var interop = new System.Windows.Interop.WindowInteropHelper(window);
+            interop.Owner = data.Application.MainWindowHandle;
             if (window.ShowDialog() != true || window.Document == null) return Result.Cancelled;
 
             JObject document = window.Document;
