@@ -68,8 +68,8 @@ namespace BrariVia
             var contextKey = Reference(host, doc, element, link).Identity;
             if (candidates.TryGetValue(contextKey, out var cached)) return cached;
             var ids = new HashSet<ElementId>();
-            if (element is HostObject host0)
-                foreach (var id in host0.FindInserts(true, true, true, true))
+            if (element is HostObject hostObject)
+                foreach (var id in hostObject.FindInserts(true, true, true, true))
                     ids.Add(id);
             try
             {
@@ -124,7 +124,7 @@ namespace BrariVia
                 if (isCurtainPanel && !materials.Any(m => string.Equals(m.MaterialClass, "Glass", StringComparison.OrdinalIgnoreCase)))
                     throw new InvalidOperationException(
                         $"OPAQUE_CURTAIN_PANEL: Panel {inst.Id} needs a distinct spandrel construction; its area has not been converted into glazing. Legacy host retained for review.");
-                var id = Command.BuildOpeningFromElement(inst, doc, isDoor ? "DOOR" : "WINDOW");
+                var opening = Command.BuildOpeningFromElement(inst, doc, isDoor ? "DOOR" : "WINDOW");
                 var polygons = new PathsD();
                 int doorFaces = 0; bool doorMaterialsOpaque = true;
                 var solidOptions = new Options { DetailLevel = ViewDetailLevel.Fine, IncludeNonVisibleObjects = false };
@@ -150,7 +150,7 @@ namespace BrariVia
                         assemblyKey = Reference(host, doc, withParent.SuperComponent, link).Identity;
                     var piece = new EnvelopeOpeningPiece
                     {
-                        Opening = id,
+                        Opening = opening,
                         Source = source,
                         AssemblyKey = assemblyKey,
                         Geometry = new OpeningPolygonGeometry
