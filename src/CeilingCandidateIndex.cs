@@ -65,7 +65,7 @@ internal sealed class CeilingCandidateIndex
         {
             try
             {
-                var condensed = false;
+                var indexed = false;
                 foreach (var (solid, solidTransform) in Solids(element.get_Geometry(options), transform))
                     foreach (Face face in solid.Faces)
                     {
@@ -100,9 +100,9 @@ internal sealed class CeilingCandidateIndex
                             MinX = points.Min(p => p[0]), MaxX = points.Max(p => p[0]),
                             MinY = points.Min(p => p[1]), MaxY = points.Max(p => p[1])
                         });
-                        condensed = true;
+                        indexed = true;
                     }
-                if (!condensed)
+                if (!indexed)
                     RecordUnreadable(element, transform);
             }
             catch (Exception ex)
@@ -179,8 +179,8 @@ internal sealed class CeilingCandidateIndex
 
     internal List<(Candidate Candidate, double Height)> Find(double[] point, double floor)
     {
-        int cell = (int)Math.Floor(point[0] / CellSize), y = (int)Math.Floor(point[1] / CellSize);
-        cells.TryGetValue((cell, y), out var list);
+        int x = (int)Math.Floor(point[0] / CellSize), y = (int)Math.Floor(point[1] / CellSize);
+        cells.TryGetValue((x, y), out var list);
         double maxHeight = RoomGeometryMath.CeilingSearchHeight(floor, storyElevations);
         return (list ?? new List<Candidate>()).Concat(largeCandidates).Where(c => c.Covers(point))
             .Select(c => (Candidate: c, Height: c.Elevation(point) - floor))
