@@ -68,8 +68,8 @@ public sealed class NormalizedRoomIdentity
         {
             var mechanical = Reference(document, space, "host", "space", "native_space");
             result["mechanical"] = mechanical;
-            ElementId phaseUid = space.get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsElementId();
-            if (phaseUid == null || document.GetElement(phaseUid) is not Phase phase) { result["status"] = "host_phase_unavailable"; return result; }
+            ElementId phaseId = space.get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsElementId();
+            if (phaseId == null || document.GetElement(phaseId) is not Phase phase) { result["status"] = "host_phase_unavailable"; return result; }
             XYZ location = (space.Location as LocationPoint)?.Point;
             var points = new List<XYZ>();
             if (location != null)
@@ -117,7 +117,7 @@ public sealed class NormalizedRoomIdentity
                 }
                 foreach (Occurrence occurrence in occurrences)
                 {
-                    if (!occurrence.Phases.TryGetValue(phase.Id, out ElementId linkPhaseUid) || occurrence.Document.GetElement(linkPhaseUid) is not Phase linkPhase) continue;
+                    if (!occurrence.Phases.TryGetValue(phase.Id, out ElementId linkPhaseId) || occurrence.Document.GetElement(linkPhaseId) is not Phase linkPhase) continue;
                     foreach (XYZ point in points)
                     {
                         XYZ p = occurrence.FromHost.OfPoint(point);
