@@ -33,13 +33,13 @@ namespace BrariVia
             {
                 string root = Path.GetDirectoryName(typeof(EnvelopeValidationCommand).Assembly.Location);
                 string requestFile = Path.Combine(root, "normalization-validation-request.json");
-                var request = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(requestFile));
+                var request = JObject.Parse(File.ReadAllText(requestFile));
                 string output = Path.GetFullPath((string)request["output_directory"]);
                 Directory.CreateDirectory(output);
                 Document doc = data.Application.ActiveUIDocument?.Document
                     ?? throw new InvalidOperationException("Open a model before running normalization validation.");
                 var requested = new HashSet<string>(
-                    ((Newtonsoft.Json.Linq.JArray)request["space_ids"] ?? new Newtonsoft.Json.Linq.JArray())
+                    ((JArray)request["space_ids"] ?? new JArray())
                     .Select(v => v.ToString()));
                 var all = new FilteredElementCollector(doc).OfClass(typeof(SpatialElement))
                     .OfType<Space>().Where(s => s.Area > 0).ToList();
@@ -56,13 +56,13 @@ namespace BrariVia
                     .FirstOrDefault(a => a.GetName().Name == "BrariVia")?
                     .GetType("BrariVia.Command")?.GetMethod("ExtractSurfaceData",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                var legacy = new Newtonsoft.Json.Linq.JArray();
+                var legacy = new JArray();
                 if (request["include_legacy"]?.Value<bool?>() != false && legacyMethod != null && legacyMethod.GetParameters().Length == 5)
                     foreach (var space in selectedRooms)
-                        legacy.Add(new Newtonsoft.Json.Linq.JObject
+                        legacy.Add(new JObject
                         {
                             ["space_id"] = space.Id.Value,
-                            ["surfaces"] = Newtonsoft.Json.Linq.JToken.FromObject(
+                            ["surfaces"] = JToken.FromObject(
                                 legacyMethod.Invoke(null, new object[] { doc, space, all, new OpeningGeometryExtractor(), null }))
                         });
                 File.WriteAllText(Path.Combine(output, "legacy-baseline.json"), legacy.ToString());
@@ -85,12 +85,12 @@ namespace BrariVia
                     }
                 };
                 File.WriteAllText(Path.Combine(output, "normalized-export.json"), JsonConvert.SerializeObject(export, Formatting.Indented));
-                var summary = new Newtonsoft.Json.Linq.JObject
+                var summary = new JObject
                 {
                     ["model"] = doc.Title,
                     ["space_count"] = all.Count,
                     ["selected_count"] = versioned.Count,
-                    ["rooms"] = Newtonsoft.Json.Linq.JArray.FromObject(versioned.Select(s => new
+                    ["rooms"] = JArray.FromObject(versioned.Select(s => new
                     {
                         s.SpaceElementId,
                         s.Name,
@@ -106,15 +106,15 @@ namespace BrariVia
                     }))
                 };
                 File.WriteAllText(Path.Combine(output, "validation-summary.json"), summary.ToString());
-                var probeHostIds = (request["cutout_probe_host_ids"] as Newtonsoft.Json.Linq.JArray)?
+                var probeHostIds = (request["cutout_probe_host_ids"] as JArray)?
                     .Select(v => v.ToString()).Where(id => !string.IsNullOrWhiteSpace(id)).Distinct().ToList();
                 if (probeHostIds != null && probeHostIds.Count > 0)
                 {
-                    Newtonsoft.Json.Linq.JToken probeReport;
+                    JToken probeReport;
                     try { probeReport = CutoutEvidenceProbe.Collect(doc, selectedRooms, probeHostIds); }
                     catch (Exception probeError)
-                    { probeReport = new Newtonsoft.Json.Linq.JObject { ["status"] = "probe_failed", ["error"] = probeError.ToString() }; }
-                    File.WriteAllText(Path.Combine(output, "cutout-probe.json"), probeReport.ToString(Newtonsoft.Json.Formatting.Indented));
+                    { probeReport = new JObject { ["status"] = "probe_failed", ["error"] = probeError.ToString() }; }
+                    File.WriteAllText(Path.Combine(output, "cutout-probe.json"), probeReport.ToString(Formatting.Indented));
                 }
                 TaskDialog.Show("BrariVia local normalization validation",
                     $"Read-only export complete: {versioned.Count} rooms.\n{output}");

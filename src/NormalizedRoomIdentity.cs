@@ -80,7 +80,7 @@ public sealed class NormalizedRoomIdentity
             }
 
             var candidates = new List<Dictionary<string, object>>();
-            Autodesk.Revit.DB.Architecture.Room native = null;
+            Room native = null;
             try { native = space.Room; } catch (Exception) { }
             if (native is not null && native.Document.Equals(document))
             {
@@ -112,7 +112,7 @@ public sealed class NormalizedRoomIdentity
             {
                 foreach (XYZ point in points)
                 {
-                    Autodesk.Revit.DB.Architecture.Room room = document.GetRoomAtPoint(point, phase);
+                    Room room = document.GetRoomAtPoint(point, phase);
                     if (room != null && room.Area > 0) candidates.Add(Reference(document, room, "host", "room", "host_phase_spatial"));
                 }
                 foreach (Occurrence occurrence in occurrences)
@@ -123,7 +123,7 @@ public sealed class NormalizedRoomIdentity
                         XYZ p = occurrence.FromHost.OfPoint(point);
                         foreach (XYZ q in new[] { p, p + new XYZ(.01, 0, 0), p - new XYZ(.01, 0, 0), p + new XYZ(0, .01, 0), p - new XYZ(0, .01, 0) })
                         {
-                            Autodesk.Revit.DB.Architecture.Room room = occurrence.Document.GetRoomAtPoint(q, linkPhase);
+                            Room room = occurrence.Document.GetRoomAtPoint(q, linkPhase);
                             if (room != null && room.Area > 0) candidates.Add(Reference(occurrence.Document, room, occurrence.Hint, "room", "native_link_phase_map_spatial"));
                         }
                     }
@@ -140,7 +140,7 @@ public sealed class NormalizedRoomIdentity
         return result;
     }
 
-    private static string Value(Dictionary<string, object> source, string key) => source.TryGetValue(key, out object value) ? System.Convert.ToString(value) : "";
+    private static string Value(Dictionary<string, object> source, string key) => source.TryGetValue(key, out object value) ? Convert.ToString(value) : "";
     private static string Key(Dictionary<string, object> source) => string.Join("\u001f", new[] { "source_identity","source_kind","element_unique_id","occurrence_hint","phase_key" }.Select(key => Value(source, key)));
 
     public static Dictionary<string, object> SelectArchitectural(IEnumerable<Dictionary<string, object>> candidates, string associatedNumber, out string status)
@@ -163,7 +163,7 @@ public sealed class NormalizedRoomIdentity
     {
         public Document Document;
         public Transform FromHost;
-        public System.Collections.Generic.IDictionary<ElementId, ElementId> Phases;
+        public IDictionary<ElementId, ElementId> Phases;
         public string Hint;
     }
 }

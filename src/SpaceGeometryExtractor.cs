@@ -218,7 +218,7 @@ namespace BrariVia
                 || category == (long)BuiltInCategory.OST_MEPSpaceSeparationLines;
         }
 
-        internal static List<double[]> Sample(Autodesk.Revit.DB.Curve curve, List<string> warnings)
+        internal static List<double[]> Sample(Curve curve, List<string> warnings)
         {
             int chords = 1;
             if (curve is Arc arc)
