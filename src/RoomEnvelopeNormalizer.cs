@@ -637,12 +637,12 @@ namespace BrariVia
                     surface.RevitLayerStack=parent.RevitLayerStack;
                     surface.RevitUValueParam=parent.RevitUValueParam; surface.RevitUValueEstimated=parent.RevitUValueEstimated; surface.UValueSource=parent.UValueSource; surface.UValueUnit=parent.UValueUnit;
                     surface.Notes=parent.Notes ?? ""; surface.NormalizationIssues=parentMembers.SelectMany(p=>p.Surface.NormalizationIssues ?? new()).Distinct(StringComparer.Ordinal).OrderBy(issue=>issue,StringComparer.Ordinal).ToList();
-                    var members2=parentMembers.SelectMany(p=>p.Openings.Select(o=>(Member:p,Opening:o)));
-                    PathsD opacity=new PathsD();
-                    foreach(var group2 in members2.GroupBy(x=>Encode(new object[]{x.Opening.AssemblyKey,x.Opening.Opening.OpeningType,x.Opening.Opening.UValue,x.Opening.Opening.UValueUnit,x.Opening.Opening.Shgc,x.Opening.Opening.VisibleTransmittance,x.Opening.Source.ConstructionSignature,x.Opening.Geometry.AreaBasis})).OrderBy(g=>g.Key,StringComparer.Ordinal))
+                    var openingMembers=parentMembers.SelectMany(p=>p.Openings.Select(o=>(Member:p,Opening:o)));
+                    PathsD openingCoverage=new PathsD();
+                    foreach(var assemblyGroup in openingMembers.GroupBy(x=>Encode(new object[]{x.Opening.AssemblyKey,x.Opening.Opening.OpeningType,x.Opening.Opening.UValue,x.Opening.Opening.UValueUnit,x.Opening.Opening.Shgc,x.Opening.Opening.VisibleTransmittance,x.Opening.Source.ConstructionSignature,x.Opening.Geometry.AreaBasis})).OrderBy(g=>g.Key,StringComparer.Ordinal))
                     {
                         var all=new PathsD();var bySource=new SortedDictionary<string,(EnvelopeSource Source,PathsD Paths)>(StringComparer.Ordinal);HvacOpening representative=null;
-                        foreach(var item in group2.OrderBy(x=>x.Opening.Source.Identity,StringComparer.Ordinal).ThenBy(x=>Encode(x.Opening.Geometry),StringComparer.Ordinal).ThenBy(x=>Encode(x.Opening.Opening),StringComparer.Ordinal))
+                        foreach(var item in assemblyGroup.OrderBy(x=>x.Opening.Source.Identity,StringComparer.Ordinal).ThenBy(x=>Encode(x.Opening.Geometry),StringComparer.Ordinal).ThenBy(x=>Encode(x.Opening.Opening),StringComparer.Ordinal))
                         {
                             var p=Clipper.Intersect(Union(Paths(item.Opening.Geometry.Polygons.Select(p=>new EnvelopePolygon{Outer=p.Outer.Select(v=>Project(frame,ModelPoint(item.Member.Geometry,v))).ToList(),Holes=p.Holes.Select(h=>h.Select(v=>Project(frame,ModelPoint(item.Member.Geometry,v))).ToList()).ToList()}))),fragment,FillRule.NonZero,Precision);
                             if(Math.Abs(Clipper.Area(p))<1e-8)continue;representative??=item.Opening.Opening;all.AddRange(p);
@@ -650,8 +650,8 @@ namespace BrariVia
                             bySource[item.Opening.Source.Identity].Paths.AddRange(p);
                         }
                         all=Union(all);double area=Math.Abs(Clipper.Area(all));if(area<1e-8)continue;
-                        if(Math.Abs(Clipper.Area(Intersect(opacity,all)))>1e-6)throw new InvalidOperationException("OPENING_OVERLAP: Distinct assemblies/constructions overlap. Resolve their classifications before export.");opacity.AddRange(all);opacity=Union(opacity);
-                        var o=JsonConvert.DeserializeObject<HvacOpening>(Encode(representative));o.GeometryData=new OpeningPolygonGeometry{AreaBasis=group2.First().Opening.Geometry.AreaBasis,Polygons=Polygons(all)};o.AreaFt2=Q(area);o.SourceElements=new();o.OpeningKey=Key(new object[]{spaceIdentity,surface.SurfaceKey,o.OpeningType,o.GeometryData.Polygons});
+                        if(Math.Abs(Clipper.Area(Intersect(openingCoverage,all)))>1e-6)throw new InvalidOperationException("OPENING_OVERLAP: Distinct assemblies/constructions overlap. Resolve their classifications before export.");openingCoverage.AddRange(all);openingCoverage=Union(openingCoverage);
+                        var o=JsonConvert.DeserializeObject<HvacOpening>(Encode(representative));o.GeometryData=new OpeningPolygonGeometry{AreaBasis=assemblyGroup.First().Opening.Geometry.AreaBasis,Polygons=Polygons(all)};o.AreaFt2=Q(area);o.SourceElements=new();o.OpeningKey=Key(new object[]{spaceIdentity,surface.SurfaceKey,o.OpeningType,o.GeometryData.Polygons});
                         var previous=new PathsD();
                         foreach(var entry in bySource)
                         {
