@@ -153,7 +153,7 @@ internal static class RoomEnvelopeExtractor
             if (element is RevitLinkInstance) throw new InvalidOperationException("NESTED_LINK_OCCURRENCE: The complete linked-element occurrence path cannot be resolved. No partial identity was normalized.");
             if (face is not PlanarFace pf) throw new InvalidOperationException("NONPLANAR_FACE: Curved/nonplanar geometry retained on the explicit legacy path.");
             var n = pf.FaceNormal.Normalize();
-            var probePoints = new List<(bool Inside, bool Outside)>();
+            var exposures = new List<(bool Inside, bool Outside)>();
             var samples = new List<XYZ>();
             try
             {
@@ -178,9 +178,9 @@ internal static class RoomEnvelopeExtractor
             foreach (var sample in samples)
                 foreach (var delta in new[] { 0.025, 0.05, 0.1 })
                 {
-                    try { probePoints.Add((space.IsPointInSpace(sample + n * delta), space.IsPointInSpace(sample - n * delta))); } catch { /* Degenerate sample. */ }
+                    try { exposures.Add((space.IsPointInSpace(sample + n * delta), space.IsPointInSpace(sample - n * delta))); } catch { /* Degenerate sample. */ }
                 }
-            var oriented = RoomEnvelopeNormalizer.OrientOutward(new[] { n.X, n.Y, n.Z }, probePoints);
+            var oriented = RoomEnvelopeNormalizer.OrientOutward(new[] { n.X, n.Y, n.Z }, exposures);
             var normal = new XYZ(oriented[0], oriented[1], oriented[2]);
             RoomEnvelopeNormalizer.ApplyOutwardWallOrientation(surface, oriented);
             var origin = pf.Origin;

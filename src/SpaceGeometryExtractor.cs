@@ -73,11 +73,11 @@ namespace BrariVia
                         string boundaryIdentity = "";
                         if (resolved && !(boundary is RevitLinkInstance))
                         {
-                            try { var e = OpeningGeometryExtractor.Reference(doc, sourceDoc, boundary, boundaryLink);
-                                if (RoomEnvelopeNormalizer.CompleteSourceIdentity(e)) boundaryIdentity = e.Identity; }
+                            try { var source = OpeningGeometryExtractor.Reference(doc, sourceDoc, boundary, boundaryLink);
+                                if (RoomEnvelopeNormalizer.CompleteSourceIdentity(source)) boundaryIdentity = source.Identity; }
                             catch { }
                         }
-                        var sc = new HvacBoundarySegment
+                        var hvacSegment = new HvacBoundarySegment
                         {
                             BoundaryElementKey = ElementKey(boundary, boundaryLink),
                             ElementResolved = resolved,
@@ -87,7 +87,7 @@ namespace BrariVia
                             CurveType = c is Arc ? "ARC" : "LINE",
                             ArcRadiusFt = (c as Arc)?.Radius
                         };
-                        curves.Add(new GeometryCurve { Points = Sample(c, geometry.Warnings), Segment = sc });
+                        curves.Add(new GeometryCurve { Points = Sample(c, geometry.Warnings), Segment = hvacSegment });
                     }
                     groups.Add(curves);
                 }
