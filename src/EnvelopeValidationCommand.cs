@@ -99,7 +99,7 @@ namespace BrariVia
                         s.Volume,
                         GeometrySegments = s.Geometry?.Segments.Count,
                         Fragments = s.Surfaces.Count,
-                        Versioned = s.Surfaces.Count(f => f.NormalizationVersion == 1),
+                        Versioned = s.Surfaces.Count(f => f.NormalizationVersion == RoomEnvelopeNormalizer.Version),
                         FragmentAreaTotal = s.Surfaces.Sum(f => f.AreaFt2),
                         OpeningTotal = s.Surfaces.Sum(f => f.Openings.Sum(o => o.AreaFt2)),
                         Issues = s.Surfaces.SelectMany(f => f.NormalizationIssues).Distinct().ToList()

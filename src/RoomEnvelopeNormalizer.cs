@@ -499,7 +499,7 @@ namespace BrariVia
         }
         public static HvacSurface SelectMeasuredSurface(IEnumerable<HvacSurface> candidates,HvacSpaceGeometry room,HvacBoundarySegment segment)
         {
-            var matches=candidates.Where(s=>s.NormalizationVersion!=1
+            var matches=candidates.Where(s=>s.NormalizationVersion!=Version
                 ?(!string.IsNullOrWhiteSpace(segment.BoundarySourceIdentity)&&s.MeasuredWires.Any(e=>e.SourceIdentity==segment.BoundarySourceIdentity&&MatchesSegmentGeometry(e.Geometry,room,segment)))
                 :MatchesSegment(s,room,segment)).ToList();
             return matches.Count==1?matches[0]:null;
@@ -545,7 +545,7 @@ namespace BrariVia
                     var a=loop.Vertices[segment.SegmentIndex];var b=loop.Vertices[(segment.SegmentIndex+1)%loop.Vertices.Count];double length=RoomGeometryMath.Distance(a,b);
                     var cuts=new List<double>{0,1};
                     if(length>0&&segment.CurveType=="LINE"&&byElement.TryGetValue(segment.BoundaryElementKey,out var candidates))
-                        foreach(var surface in candidates.Where(s=>s.NormalizationVersion==1))
+                        foreach(var surface in candidates.Where(s=>s.NormalizationVersion==Version))
                             foreach(var span in SegmentCoverage(surface,geometry,segment))
                                 foreach(var end in new[]{span.Start,span.End})
                                     if(end*length>.002&&(1-end)*length>.002)cuts.Add(end);
@@ -619,7 +619,7 @@ namespace BrariVia
                     var surface=Copy(members[0].Surface);
                     surface.GeometryData=new EnvelopeGeometry{Origin=frame.Origin,Normal=frame.Normal,AxisU=frame.AxisU,AxisV=frame.AxisV,Polygons=new(){polygon}};
                     surface.Notes??=""; surface.RevitLinkName??=""; surface.RevitSurfaceTypeName??=""; surface.RevitConstructionName??="";
-                    surface.NormalizationVersion=1;surface.AreaBasis="GROSS";surface.OpeningScope="ROOM_CLIPPED";surface.AreaFt2=Q(Area(new[]{polygon}));
+                    surface.NormalizationVersion=Version;surface.AreaBasis="GROSS";surface.OpeningScope="ROOM_CLIPPED";surface.AreaFt2=Q(Area(new[]{polygon}));
                     surface.SourceElements=new(); surface.Openings=new();
                     surface.SurfaceKey=Key(new object[]{spaceIdentity,surface.SurfaceType,frame.Origin.Select(Q),frame.Normal.Select(Q),polygon});
                     PathsD claimed=new PathsD();List<EnvelopePiece> parentMembers=new();
@@ -666,7 +666,7 @@ namespace BrariVia
                     output.Add(surface);
                 }
             }
-            var normalized=output.Where(s=>s.NormalizationVersion==1)
+            var normalized=output.Where(s=>s.NormalizationVersion==Version)
                 .OrderBy(s=>s.SurfaceType,StringComparer.Ordinal).ThenBy(s=>s.Orientation,StringComparer.Ordinal)
                 .ThenBy(s=>Encode(s.GeometryData),StringComparer.Ordinal).ToList();
             if(normalized.GroupBy(s=>s.SurfaceKey).Any(g=>g.Count()>1))

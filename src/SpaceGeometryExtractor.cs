@@ -134,7 +134,7 @@ namespace BrariVia
             }
 
             var exportedByBoundary = rawSurfaces.Where(static s => s.SurfaceType == "WALL")
-                .SelectMany(static s => (s.NormalizationVersion == 1
+                .SelectMany(static s => (s.NormalizationVersion == RoomEnvelopeNormalizer.Version
                         ? s.BoundaryElementKeys : new HashSet<string>(new[] { s.BoundaryElementKey }))
                     .Where(static k => !string.IsNullOrEmpty(k)).Select(k => (k, s)))
                 .GroupBy(static item => item.k)
@@ -166,7 +166,7 @@ namespace BrariVia
                 geometry.Warnings.Add("SURFACE_UNRESOLVED: Some outline edges could not be joined to a Revit surface; review linked models and wall boundaries.");
 
             RoomEnvelopeNormalizer.CoalesceOutline(geometry, rawSurfaces
-                .Where(static s => s.NormalizationVersion == 1).Select(static s => s.SurfaceKey).ToHashSet());
+                .Where(static s => s.NormalizationVersion == RoomEnvelopeNormalizer.Version).Select(static s => s.SurfaceKey).ToHashSet());
 
             var representative = RoomGeometryMath.RepresentativePoint(geometry.Loops);
             var point = new[]
