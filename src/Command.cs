@@ -289,9 +289,9 @@ namespace BrariVia
                     for (int i = missingBeforeFace; i < missingFaces.Count; i++)
                         missingFaces[i].RelatedParentSources = parentSources.ToList();
                 }
-                string key = ((Element)space).UniqueId + "|" +
+                string key = space.UniqueId + "|" +
                     hostDocument.GetElement(
-                        ((Element)space).get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsElementId())?.UniqueId;
+                        space.get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsElementId())?.UniqueId;
                 foreach (var surface in RoomEnvelopeNormalizer.Normalize(key, pieces))
                 {
                     if (surface.NormalizationVersion == 1)
@@ -310,12 +310,12 @@ namespace BrariVia
             }
             catch (Exception ex)
             {
-                LogMessage($"Spatial surface normalization Space {((Element)space).Id}: {ex.Message}");
+                LogMessage($"Spatial surface normalization Space {space.Id}: {ex.Message}");
                 var fallback = ExtractSurfaceDataFromBoundarySegmentsFallback(
                     hostDocument, space, allSpaces);
                 if (fallback.Count == 0)
                     throw new InvalidOperationException(
-                        $"Space {((Element)space).Id} has no recoverable envelope after {ex.Message}", ex);
+                        $"Space {space.Id} has no recoverable envelope after {ex.Message}", ex);
                 foreach (var surface in fallback)
                     surface.NormalizationIssues.Add("NORMALIZATION_FALLBACK: " + ex.Message);
                 return fallback;
@@ -411,7 +411,7 @@ namespace BrariVia
             catch (Exception ex)
             {
                 throw new InvalidOperationException(
-                    $"BOUNDARY_FALLBACK_FAILED: Space {((Element)space).Id} fallback extraction is incomplete: {ex.Message}",
+                    $"BOUNDARY_FALLBACK_FAILED: Space {space.Id} fallback extraction is incomplete: {ex.Message}",
                     ex);
             }
             return surfaceMap.Values.Select(FinalizeSurfaceForExport).ToList();
@@ -889,7 +889,7 @@ namespace BrariVia
                 spaceDepartment = space.get_Parameter(BuiltInParameter.ROOM_DEPARTMENT)?.AsString() ?? string.Empty;
             }
 
-            var hvacSpaceGeometry = null as HvacSpaceGeometry;
+            HvacSpaceGeometry hvacSpaceGeometry = null;
             if (ceilingIndex != null)
             {
                 try
@@ -905,7 +905,7 @@ namespace BrariVia
                 catch (Exception ex)
                 {
                     throw new InvalidOperationException(
-                        $"Room geometry failed for Space {((Element)space).Id} ({internalSpaceNumber}): {ex.Message}",
+                        $"Room geometry failed for Space {space.Id} ({internalSpaceNumber}): {ex.Message}",
                         ex);
                 }
                 hvacSpaceGeometry.Warnings.AddRange(
@@ -932,7 +932,7 @@ namespace BrariVia
             {
                 Geometry = hvacSpaceGeometry,
                 SpaceElementId = ElementIdToString(space.Id),
-                SpaceUniqueId = ((Element)space).UniqueId ?? string.Empty,
+                SpaceUniqueId = space.UniqueId ?? string.Empty,
                 LevelElementId = ElementIdToString(level?.Id ?? space.LevelId),
                 LevelName = level?.Name ?? string.Empty,
                 PhaseName = spacePhaseName,
@@ -944,9 +944,9 @@ namespace BrariVia
                     ["normalized_references"] = roomIdentities.Capture(space),
                     ["space_name"] = resolvedSpaceName,
                     ["space_number"] = internalSpaceNumber,
-                    ["associated_room_name"] = ((Element)space).get_Parameter(
+                    ["associated_room_name"] = space.get_Parameter(
                         BuiltInParameter.ROOM_ASSOCIATED_ROOM_NAME)?.AsString() ?? "",
-                    ["associated_room_number"] = ((Element)space).get_Parameter(
+                    ["associated_room_number"] = space.get_Parameter(
                         BuiltInParameter.ROOM_ASSOCIATED_ROOM_NUMBER)?.AsString() ?? "",
                     ["room_match_source"] = roomMatch?.MatchSource ?? "none",
                     ["room_document"] = roomMatch?.LinkName ?? "",
