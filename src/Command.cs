@@ -106,8 +106,8 @@ namespace BrariVia
 
         private static List<HvacSurface> ExtractSurfaceData(
             Document hostDocument,
-            Autodesk.Revit.DB.Mechanical.Space space,
-            List<Autodesk.Revit.DB.Mechanical.Space> allSpaces,
+            Space space,
+            List<Space> allSpaces,
             OpeningGeometryExtractor openingExtractor,
             out List<MissingBoundaryObservation> missingFaces)
         {
@@ -328,8 +328,8 @@ namespace BrariVia
 
         private static List<HvacSurface> ExtractSurfaceDataFromBoundarySegmentsFallback(
             Document hostDocument,
-            Autodesk.Revit.DB.Mechanical.Space space,
-            List<Autodesk.Revit.DB.Mechanical.Space> allSpaces)
+            Space space,
+            List<Space> allSpaces)
         {
             var surfaceMap = new Dictionary<string, HvacSurface>(StringComparer.OrdinalIgnoreCase);
             try
@@ -417,7 +417,7 @@ namespace BrariVia
             return surfaceMap.Values.Select(FinalizeSurfaceForExport).ToList();
         }
 
-        internal static List<SpaceReviewItem> CollectSpaceReviewItemsWithProgress(Autodesk.Revit.DB.Document doc, ExportProgressWindow progressWindow)
+        internal static List<SpaceReviewItem> CollectSpaceReviewItemsWithProgress(Document doc, ExportProgressWindow progressWindow)
         {
             var spaces = GetAllSpaces(doc);
             if (spaces.Count == 0)
@@ -462,7 +462,7 @@ namespace BrariVia
         }
 
         internal static List<HvacSpace> BuildExportSpacesWithProgress(
-            Autodesk.Revit.DB.Document doc,
+            Document doc,
             IEnumerable<SpaceReviewItem> selectedItems,
             ExportProgressWindow progressWindow,
             CeilingCandidateIndex ceilingIndex = null)
@@ -501,7 +501,7 @@ namespace BrariVia
         }
 
         internal static SpaceRenameResult RenameSpacesFromRoomMatches(
-            Autodesk.Revit.DB.Document doc,
+            Document doc,
             IEnumerable<SpaceReviewItem> reviewItems,
             ExportProgressWindow progressWindow)
         {
@@ -580,7 +580,7 @@ namespace BrariVia
         }
 
         internal static int DeleteZeroAreaSpaces(
-            Autodesk.Revit.DB.Document doc,
+            Document doc,
             IEnumerable<SpaceReviewItem> reviewItems,
             ExportProgressWindow progressWindow)
         {
@@ -588,7 +588,7 @@ namespace BrariVia
         }
 
         internal static int DeleteReviewedSpaces(
-            Autodesk.Revit.DB.Document doc,
+            Document doc,
             IEnumerable<SpaceReviewItem> reviewItems,
             ExportProgressWindow progressWindow)
         {
@@ -597,8 +597,8 @@ namespace BrariVia
 
 
         internal static void RefreshSpaceReviewAfterRibbonChange(
-            Autodesk.Revit.DB.Document doc,
-            IEnumerable<Autodesk.Revit.DB.ElementId> changedIds)
+            Document doc,
+            IEnumerable<ElementId> changedIds)
         {
             var snapshotKey = doc.PathName + "|" + doc.ProjectInformation.UniqueId;
             var isWindowOpen = _exportWindow?.IsLoaded == true && Equals(_exportDocument, doc);
@@ -620,7 +620,7 @@ namespace BrariVia
             var updated = items.Where(item => !ids.Contains(item.SpaceElementId)).ToList();
             foreach (var id in ids)
             {
-                if (!(doc.GetElement(new ElementId(id)) is Autodesk.Revit.DB.Mechanical.Space space))
+                if (!(doc.GetElement(new ElementId(id)) is Space space))
                     continue;
                 var refreshed = BuildSpaceReviewItem(doc, space, 4);
                 if (previousByUnique.TryGetValue(space.UniqueId, out var previous))
@@ -633,7 +633,7 @@ namespace BrariVia
         }
 
         private static int DeleteSpaces(
-            Autodesk.Revit.DB.Document doc,
+            Document doc,
             IEnumerable<SpaceReviewItem> reviewItems,
             ExportProgressWindow progressWindow,
             bool requireZeroArea)
@@ -708,16 +708,16 @@ namespace BrariVia
             return deletedCount;
         }
 
-        private static List<Autodesk.Revit.DB.Mechanical.Space> GetAllSpaces(Autodesk.Revit.DB.Document doc)
+        private static List<Space> GetAllSpaces(Document doc)
         {
             return new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_MEPSpaces)
                 .WhereElementIsNotElementType()
-                .Cast<Autodesk.Revit.DB.Mechanical.Space>()
+                .Cast<Space>()
                 .ToList();
         }
 
-        private static string BuildSpaceProgressLabel(Autodesk.Revit.DB.Mechanical.Space space)
+        private static string BuildSpaceProgressLabel(Space space)
         {
             var roomName = space.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString();
             var roomNumber = space.get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString();
@@ -740,8 +740,8 @@ namespace BrariVia
         }
 
         private static SpaceReviewItem BuildSpaceReviewItem(
-            Autodesk.Revit.DB.Document doc,
-            Autodesk.Revit.DB.Mechanical.Space space,
+            Document doc,
+            Space space,
             int spaceIndex)
         {
             var roomName = GetSpaceName(space);
@@ -751,7 +751,7 @@ namespace BrariVia
             LogSpaceDebugInfo(space, spaceIndex, detailedLog);
 
             RoomMatchInfo roomMatch = FindRoomMatch(doc, space, detailedLog);
-            var level = doc.GetElement(space.LevelId) as Autodesk.Revit.DB.Level;
+            var level = doc.GetElement(space.LevelId) as Level;
             var rawArea = space.Area;
             var rawVolume = space.Volume;
             var measuredHeight = CalculateSpaceHeight(rawArea, rawVolume, space.UnboundedHeight);
@@ -814,10 +814,10 @@ namespace BrariVia
         }
 
         private static HvacSpace BuildHvacSpace(
-            Autodesk.Revit.DB.Document doc,
-            Autodesk.Revit.DB.Mechanical.Space space,
+            Document doc,
+            Space space,
             int spaceIndex,
-            List<Autodesk.Revit.DB.Mechanical.Space> allSpaces,
+            List<Space> allSpaces,
             CeilingCandidateIndex ceilingIndex,
             NormalizedRoomIdentity roomIdentities,
             OpeningGeometryExtractor openingExtractor = null)
@@ -878,7 +878,7 @@ namespace BrariVia
             }
 
             // Get level information
-            var level = doc.GetElement(space.LevelId) as Autodesk.Revit.DB.Level;
+            var level = doc.GetElement(space.LevelId) as Level;
             var resolvedSpaceName = GetSpaceName(space);
             var spacePhaseName = GetElementParameterName(doc, space, BuiltInParameter.ROOM_PHASE);
             var spaceCreatedPhaseName = GetElementParameterName(doc, space, BuiltInParameter.ROOM_PHASE_ON);
@@ -976,7 +976,7 @@ namespace BrariVia
             return hvacSpace;
         }
 
-        private static void LogSpaceDebugInfo(Autodesk.Revit.DB.Mechanical.Space space, int spaceIndex, bool detailedLog)
+        private static void LogSpaceDebugInfo(Space space, int spaceIndex, bool detailedLog)
         {
             if (detailedLog)
             {
@@ -1011,11 +1011,11 @@ namespace BrariVia
             }
         }
 
-        private static RoomMatchInfo FindRoomMatch(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.Mechanical.Space space, bool detailedLog)
+        private static RoomMatchInfo FindRoomMatch(Document doc, Space space, bool detailedLog)
         {
             var spaceRoomName = space.get_Parameter(BuiltInParameter.ROOM_ASSOCIATED_ROOM_NAME)?.AsString();
             var spaceRoomNumber = space.get_Parameter(BuiltInParameter.ROOM_ASSOCIATED_ROOM_NUMBER)?.AsString();
-            Autodesk.Revit.DB.Architecture.Room associatedRoom = null;
+            Room associatedRoom = null;
 
             try { associatedRoom = space.Room; }
             catch (Exception ex)
@@ -1041,12 +1041,12 @@ namespace BrariVia
             };
         }
 
-        private static string GetSpaceName(Autodesk.Revit.DB.Mechanical.Space space)
+        private static string GetSpaceName(Space space)
         {
             return space?.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? string.Empty;
         }
 
-        private static string GetSpaceDisplayNumber(Autodesk.Revit.DB.Mechanical.Space space)
+        private static string GetSpaceDisplayNumber(Space space)
         {
             var roomNumber = space?.get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString();
             if (!string.IsNullOrWhiteSpace(roomNumber))
@@ -1105,7 +1105,7 @@ namespace BrariVia
             return string.Empty;
         }
 
-        private static string GetElementParameterName(Autodesk.Revit.DB.Document doc, Element element, BuiltInParameter parameterId)
+        private static string GetElementParameterName(Document doc, Element element, BuiltInParameter parameterId)
         {
             var parameter = element?.get_Parameter(parameterId);
             if (parameter == null)
@@ -1129,7 +1129,7 @@ namespace BrariVia
         }
 
         private static string DetermineRevitSyncStatus(
-            Autodesk.Revit.DB.Mechanical.Space space,
+            Space space,
             string name,
             string number,
             double rawArea,
@@ -1225,7 +1225,7 @@ namespace BrariVia
             }
         }
 
-        private static Autodesk.Revit.DB.Mechanical.Space ResolveReviewedSpace(Autodesk.Revit.DB.Document doc, SpaceReviewItem item)
+        private static Space ResolveReviewedSpace(Document doc, SpaceReviewItem item)
         {
             if (doc == null || item == null)
             {
@@ -1234,7 +1234,7 @@ namespace BrariVia
 
             if (!string.IsNullOrWhiteSpace(item.SpaceUniqueId))
             {
-                return doc.GetElement(item.SpaceUniqueId) as Autodesk.Revit.DB.Mechanical.Space;
+                return doc.GetElement(item.SpaceUniqueId) as Space;
             }
 
             if (item.SpaceElementId <= 0L)
@@ -1242,7 +1242,7 @@ namespace BrariVia
                 return null;
             }
 
-            return doc.GetElement(new ElementId(item.SpaceElementId)) as Autodesk.Revit.DB.Mechanical.Space;
+            return doc.GetElement(new ElementId(item.SpaceElementId)) as Space;
         }
 
         internal static bool TryResolveBoundaryElement(
@@ -1597,8 +1597,8 @@ namespace BrariVia
 
         private static string ClassifyBoundaryCondition(
             Document elementDocument,
-            Autodesk.Revit.DB.Mechanical.Space currentSpace,
-            List<Autodesk.Revit.DB.Mechanical.Space> allSpaces,
+            Space currentSpace,
+            List<Space> allSpaces,
             Element boundingElement,
             string surfaceType,
             Face boundaryFace,
@@ -1616,9 +1616,9 @@ namespace BrariVia
         }
 
         private static bool HasAdjacentSpaceAcrossFace(
-            Autodesk.Revit.DB.Mechanical.Space currentSpace,
+            Space currentSpace,
             Face face,
-            List<Autodesk.Revit.DB.Mechanical.Space> allSpaces,
+            List<Space> allSpaces,
             string surfaceType,
             Element boundingElement)
         {
@@ -1682,9 +1682,9 @@ namespace BrariVia
         }
 
         private static bool HasAdjacentSpaceAcrossElement(
-            Autodesk.Revit.DB.Mechanical.Space currentSpace,
+            Space currentSpace,
             Element element,
-            List<Autodesk.Revit.DB.Mechanical.Space> allSpaces)
+            List<Space> allSpaces)
         {
             if (currentSpace == null || element == null || allSpaces == null || allSpaces.Count <= 1)
             {
@@ -2068,11 +2068,11 @@ namespace BrariVia
         private static string DetermineSurfaceType(Element element)
         {
             // Simplified: Default to ROOF/FLOOR/WALL based on element type
-            if (element is Autodesk.Revit.DB.Wall)
+            if (element is Wall)
                 return "WALL";
-            if (element is Autodesk.Revit.DB.Floor)
+            if (element is Floor)
                 return "FLOOR";
-            if (element is Autodesk.Revit.DB.RoofBase)
+            if (element is RoofBase)
                 return "ROOF";
             return "WALL";
         }
@@ -2084,7 +2084,7 @@ namespace BrariVia
             try
             {
                 // Try to get orientation from wall curve
-                var wall = element as Autodesk.Revit.DB.Wall;
+                var wall = element as Wall;
                 if (wall != null)
                 {
                     var locationCurve = wall.Location as LocationCurve;
