@@ -429,13 +429,13 @@ namespace BrariVia
             progressWindow?.BeginDeterminate(spaces.Count, "Collecting MEP spaces...", $"Processing 0 of {spaces.Count} spaces...");
 
             var items = new List<SpaceReviewItem>(spaces.Count);
-            var spaceNumber = 0;
+            var spaceIndex = 0;
             foreach (var space in spaces)
             {
-                spaceNumber++;
+                spaceIndex++;
                 var progressLabel = BuildSpaceProgressLabel(space);
-                progressWindow?.UpdateProgress(spaceNumber, $"Processing {progressLabel} ({spaceNumber}/{spaces.Count})");
-                items.Add(BuildSpaceReviewItem(doc, space, spaceNumber));
+                progressWindow?.UpdateProgress(spaceIndex, $"Processing {progressLabel} ({spaceIndex}/{spaces.Count})");
+                items.Add(BuildSpaceReviewItem(doc, space, spaceIndex));
             }
 
             progressWindow?.SetStatus("Review list ready", $"Loaded {items.Count} space(s) for review.");
@@ -744,8 +744,8 @@ namespace BrariVia
             Space space,
             int spaceIndex)
         {
-            var roomName = GetSpaceName(space);
-            var roomNumber = GetSpaceDisplayNumber(space);
+            var spaceName = GetSpaceName(space);
+            var spaceNumber = GetSpaceDisplayNumber(space);
             var detailedLog = spaceIndex <= 3;
 
             LogSpaceDebugInfo(space, spaceIndex, detailedLog);
@@ -763,14 +763,14 @@ namespace BrariVia
                 LevelElementId = ElementIdToLong(level?.Id ?? space.LevelId),
                 LevelName = level?.Name ?? string.Empty,
                 ZoneName = space.Zone?.Name ?? "Not in a zone",
-                CurrentSpaceName = roomName,
-                CurrentSpaceNumber = roomNumber,
+                CurrentSpaceName = spaceName,
+                CurrentSpaceNumber = spaceNumber,
                 InternalNumber = space.Number ?? string.Empty,
                 Area = RoundSpaceMeasurement(rawArea),
                 Volume = RoundSpaceMeasurement(rawVolume),
                 Height = measuredHeight,
                 RoomMatch = roomMatch,
-                IsDefaultName = IsDefaultSpaceName(roomName),
+                IsDefaultName = IsDefaultSpaceName(spaceName),
                 HasZeroArea = rawArea <= 0,
                 CanRenameNameParameter = CanWriteBuiltInStringParameter(space, BuiltInParameter.ROOM_NAME),
                 CanRenameNumberParameter = CanWriteBuiltInStringParameter(space, BuiltInParameter.ROOM_NUMBER),
@@ -862,8 +862,8 @@ namespace BrariVia
                 out missingRoomFaces);
 
             var exportedSurfaces = surfaces;
-            var rawSurfaces = exportedSurfaces?.Count ?? 0;
-            if (rawSurfaces > 0)
+            var rawSurfaceCount = exportedSurfaces?.Count ?? 0;
+            if (rawSurfaceCount > 0)
             {
                 exportedSurfaces = exportedSurfaces.Where(IsExposedSurfaceBoundary).ToList();
             }
@@ -874,7 +874,7 @@ namespace BrariVia
             }
             else if (detailedLog)
             {
-                LogMessage($"  Extracted {exportedSurfaces.Count} surfaces for this space (raw: {rawSurfaces}).");
+                LogMessage($"  Extracted {exportedSurfaces.Count} surfaces for this space (raw: {rawSurfaceCount}).");
             }
 
             // Get level information
@@ -1444,16 +1444,16 @@ namespace BrariVia
 
             try
             {
-                var valueProp = GetPropertyValue(elementId, "Value");
-                if (valueProp != null)
+                var value = GetPropertyValue(elementId, "Value");
+                if (value != null)
                 {
-                    return Convert.ToString(valueProp, CultureInfo.InvariantCulture) ?? string.Empty;
+                    return Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
                 }
 
-                var intValueProp = GetPropertyValue(elementId, "IntegerValue");
-                if (intValueProp != null)
+                var integerValue = GetPropertyValue(elementId, "IntegerValue");
+                if (integerValue != null)
                 {
-                    return Convert.ToString(intValueProp, CultureInfo.InvariantCulture) ?? string.Empty;
+                    return Convert.ToString(integerValue, CultureInfo.InvariantCulture) ?? string.Empty;
                 }
             }
             catch { }
