@@ -928,7 +928,7 @@ namespace BrariVia
                         "UNRESOLVED_BOUNDARY_SOURCE: A room face lacks provenance; export room geometry to review its scope before calculating.");
             }
 
-            var hvacSpace = new HvacSpace
+            return new HvacSpace
             {
                 Geometry = hvacSpaceGeometry,
                 SpaceElementId = ElementIdToString(space.Id),
@@ -972,8 +972,6 @@ namespace BrariVia
                 ZoneName = space.Zone?.Name ?? "Not in a zone",
                 Surfaces = exportedSurfaces
             };
-
-            return hvacSpace;
         }
 
         private static void LogSpaceDebugInfo(Space space, int spaceIndex, bool detailedLog)
