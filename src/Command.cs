@@ -294,7 +294,7 @@ namespace BrariVia
                         space.get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsElementId())?.UniqueId;
                 foreach (var surface in RoomEnvelopeNormalizer.Normalize(key, pieces))
                 {
-                    if (surface.NormalizationVersion == 1)
+                    if (surface.NormalizationVersion == RoomEnvelopeNormalizer.Version)
                     {
                         surface.BoundaryElementKeys = pieces
                             .Where(p => surface.SourceElements.Any(r => r.Identity == p.Source.Identity))
@@ -668,7 +668,7 @@ namespace BrariVia
             int deletedCount = 0;
             var transactionName = requireZeroArea
                 ? "Delete zero-area MEP spaces from BrariVia"
-                : "Delete selected MEP spaces from BrariVia";
+                : DeleteSelectedSpacesCommand.TransactionName;
             using (var transaction = new Transaction(doc, transactionName))
             {
                 transaction.Start();
@@ -1523,7 +1523,7 @@ namespace BrariVia
                 }
             }
 
-            if (surface.NormalizationVersion == 1) return surface;
+            if (surface.NormalizationVersion == RoomEnvelopeNormalizer.Version) return surface;
             if (surface.NormalizationIssues.Count == 0)
                 surface.NormalizationIssues.Add("LEGACY_GEOMETRY: Exact face/opening polygons unavailable; host-wide compatibility path retained.");
             surface.AreaFt2 = Math.Round(surface.AreaFt2, 2);
