@@ -233,7 +233,7 @@ namespace BrariVia
         static void Warn(Newtonsoft.Json.Linq.JObject payload,string text){var a=(Newtonsoft.Json.Linq.JArray)payload["warnings"];if(a.Count<1000&&!a.Values<string>().Contains(text))a.Add(Text(text,1000));}
         static string Category(Autodesk.Revit.DB.Element e)
         {
-            switch((Autodesk.Revit.DB.BuiltInCategory)(long)(e.Category?.Id.Value??0)){
+            switch((Autodesk.Revit.DB.BuiltInCategory)(e.Category?.Id.Value??0)){
                 case Autodesk.Revit.DB.BuiltInCategory.OST_DuctTerminal:return "air_terminal";
                 case Autodesk.Revit.DB.BuiltInCategory.OST_DuctCurves:
                 case Autodesk.Revit.DB.BuiltInCategory.OST_FlexDuctCurves:return "duct";
@@ -362,16 +362,16 @@ namespace BrariVia
                         fragmentPoints.AddRange(projected);
                     }
                 if(fragmentPoints.Count==0)continue;
-                if(((Newtonsoft.Json.Linq.JArray)segments).Count>256||((Newtonsoft.Json.Linq.JArray)outlines).Count>128)
+                if(segments.Count>256||outlines.Count>128)
                     throw new InvalidOperationException("An element's visible boundary exceeds the publication geometry limit.");
                 var fragment=new Newtonsoft.Json.Linq.JObject{["region_id"]=region.Id,["bbox"]=RawBounds(fragmentPoints),
                     ["source_to_sheet"]=Matrix(region.ToSheet.Multiply(region.Projection).Multiply(source.ToHost))};
-                if(((Newtonsoft.Json.Linq.JArray)segments).Count>0)fragment["segments"]=segments;
-                if(((Newtonsoft.Json.Linq.JArray)outlines).Count>0)fragment["outlines"]=outlines;
+                if(segments.Count>0)fragment["segments"]=segments;
+                if(outlines.Count>0)fragment["outlines"]=outlines;
                 fragments.Add(fragment);
                 points.AddRange(fragmentPoints);
             }
-            if(((Newtonsoft.Json.Linq.JArray)fragments).Count==0)return null;
+            if(fragments.Count==0)return null;
             return new Newtonsoft.Json.Linq.JObject{["fragments"]=fragments,["source_to_host"]=Matrix(source.ToHost),["bbox"]=RawBounds(points)};
         }
         static void CaptureAnnotations(Autodesk.Revit.DB.View view,string viewport,List<PublicationSource> sources,
@@ -401,7 +401,7 @@ namespace BrariVia
                             owner=sources.FirstOrDefault(s=>s.Link?.UniqueId==instance?.UniqueId);
                             target=owner?.Document.GetElement(linked.LinkedElementId);
                         }else target=source.Document.GetElement(linked.HostElementId);
-                        if(target!=null&&owner!=null){var declared=Declare(target,owner,elements,queue);if(((Newtonsoft.Json.Linq.JArray)refs).Count<100)refs.Add(declared["source"].DeepClone());}
+                        if(target!=null&&owner!=null){var declared=Declare(target,owner,elements,queue);if(refs.Count<100)refs.Add(declared["source"].DeepClone());}
                     }
                 foreach(var region in regions)
                 {
@@ -441,7 +441,7 @@ namespace BrariVia
                     var uid=source.Link==null?element.UniqueId:"linked:"+element.UniqueId+":"+source.Link.Id.Value;
                     var annotation=new Newtonsoft.Json.Linq.JObject{["unique_id"]=Text(uid,255),["viewport_id"]=viewport,
                         ["region_id"]=region.Id,["kind"]=(element is Autodesk.Revit.DB.TextNote?"text":"tag"),
-                        ["text"]=Text(text,20000),["bbox"]=RawBounds(sheet),["element_refs"]=((Newtonsoft.Json.Linq.JToken)refs).DeepClone(),["position_method"]=anchor.HasValue?"tag_head":"text_box"};
+                        ["text"]=Text(text,20000),["bbox"]=RawBounds(sheet),["element_refs"]=refs.DeepClone(),["position_method"]=anchor.HasValue?"tag_head":"text_box"};
                     if(anchor.HasValue)annotation["alignment_anchor"]=P(Sheet(region,anchor.Value));
                     ((Newtonsoft.Json.Linq.JArray)payload["annotations"]).Add(annotation);
                 }
@@ -508,8 +508,8 @@ namespace BrariVia
                         var bKey=SheetPublicationPacket.SourceKey(b)+":"+other.Id;
                         var edgeKey=string.CompareOrdinal(aKey,bKey)<0?aKey+"\u001e"+bKey:bKey+"\u001e"+aKey;
                         if(!seen.Add(edgeKey))continue;
-                        if(((Newtonsoft.Json.Linq.JArray)edges).Count>=MaxConnections)throw new InvalidOperationException("The sheet network exceeds 100,000 physical connections.");
-                        edges.Add(new Newtonsoft.Json.Linq.JObject{["from"]=a,["from_connector"]=connector.Id.ToString(),["to"]=((Newtonsoft.Json.Linq.JToken)b).DeepClone(),
+                        if(edges.Count>=MaxConnections)throw new InvalidOperationException("The sheet network exceeds 100,000 physical connections.");
+                        edges.Add(new Newtonsoft.Json.Linq.JObject{["from"]=a,["from_connector"]=connector.Id.ToString(),["to"]=b.DeepClone(),
                             ["to_connector"]=other.Id.ToString(),["domain"]=Domain(connector),["direction"]=EdgeDirection(connector,other)});
                     }
                 }
@@ -571,7 +571,7 @@ namespace BrariVia
                 if(target["space_ref"] is Newtonsoft.Json.Linq.JToken existing&&existing.Type==Newtonsoft.Json.Linq.JTokenType.Object)
                     continue;
                 if(!new[]{"equipment","air_terminal"}.Contains((string)target["category"]))continue;
-                var contextKey=ContextKey((Newtonsoft.Json.Linq.JToken)target["source"]);
+                var contextKey=ContextKey(target["source"]);
                 if(!contexts.TryGetValue(contextKey,out var source))continue;
                 if(!hasSpatialData.TryGetValue(contextKey,out bool hasSpaces))
                 {
@@ -619,7 +619,7 @@ namespace BrariVia
                 if(Geometry(element,view.View,roomSource,view.Regions,payload) is Newtonsoft.Json.Linq.JObject geometry)
                 {
                     elements[roomKey]["off_sheet"]=false;
-                    occurrences.Add(new Newtonsoft.Json.Linq.JObject{["element"]=((Newtonsoft.Json.Linq.JToken)room).DeepClone(),
+                    occurrences.Add(new Newtonsoft.Json.Linq.JObject{["element"]=room.DeepClone(),
                         ["viewport_id"]=viewportId,["bbox"]=geometry["bbox"].DeepClone(),["geometry"]=geometry});
                 }
             }
