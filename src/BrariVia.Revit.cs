@@ -86,8 +86,8 @@ namespace BrariVia
             var sheet=doc.GetElement(sheetUid) as Autodesk.Revit.DB.ViewSheet??throw new InvalidOperationException("The selected sheet was removed. Reload the sheet schedule.");
             var outline=sheet.Outline;
             var sheetInfo=new Newtonsoft.Json.Linq.JObject{["unique_id"]=sheet.UniqueId,["number"]=Text(sheet.SheetNumber,100),["title"]=Text(sheet.Name,500),
-                ["revision"]="",["width_points"]=(outline.Max.U-outline.Min.U)*864,
-                ["height_points"]=(outline.Max.V-outline.Min.V)*864,["rotation"]=0};
+                ["revision"]="",["width_points"]=(outline.Max.U-outline.Min.U)*SheetPublicationMath.PointsPerFoot,
+                ["height_points"]=(outline.Max.V-outline.Min.V)*SheetPublicationMath.PointsPerFoot,["rotation"]=0};
             var revisionId=sheet.GetAllRevisionIds().LastOrDefault();
             if(revisionId!=null&&doc.GetElement(revisionId) is Autodesk.Revit.DB.Revision revision)
             {
