@@ -96,8 +96,8 @@ namespace BrariVia
                 sheetInfo["revision_description"]=Text(revision.Description,1000);
                 sheetInfo["revision_date"]=Text(revision.RevisionDate,100);
             }
-            var tb=new Autodesk.Revit.DB.FilteredElementCollector(doc,sheet.Id).OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_TitleBlocks).WhereElementIsNotElementType().OfType<Autodesk.Revit.DB.FamilyInstance>().FirstOrDefault();
-            sheetInfo["title_block_type"]=Text(tb==null?"":(tb.Symbol?.FamilyName+" : "+tb.Symbol?.Name),500);
+            var titleBlock=new Autodesk.Revit.DB.FilteredElementCollector(doc,sheet.Id).OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_TitleBlocks).WhereElementIsNotElementType().OfType<Autodesk.Revit.DB.FamilyInstance>().FirstOrDefault();
+            sheetInfo["title_block_type"]=Text(titleBlock==null?"":(titleBlock.Symbol?.FamilyName+" : "+titleBlock.Symbol?.Name),500);
             var payload=new Newtonsoft.Json.Linq.JObject{["sheet"]=sheetInfo,["viewports"]=new Newtonsoft.Json.Linq.JArray(),["elements"]=new Newtonsoft.Json.Linq.JArray(),
                 ["occurrences"]=new Newtonsoft.Json.Linq.JArray(),["connections"]=new Newtonsoft.Json.Linq.JArray(),["annotations"]=new Newtonsoft.Json.Linq.JArray(),["warnings"]=new Newtonsoft.Json.Linq.JArray(),
                 ["_sheet_outline_ft"]=new Newtonsoft.Json.Linq.JArray(outline.Min.U,outline.Min.V,outline.Max.U,outline.Max.V)};
@@ -197,8 +197,8 @@ namespace BrariVia
             using(var overrides=view.GetLinkOverrides(link.Id)??view.GetLinkOverrides(type.Id))
             {
                 var visibility=overrides?.LinkVisibilityType.ToString()??"ByHostView";
-                var current=visibility=="Custom"?overrides.GetPhaseType().ToString():visibility;
-                var source=PublicationPhaseSelection.Choose(visibility,current);
+                var phaseDisplay=visibility=="Custom"?overrides.GetPhaseType().ToString():visibility;
+                var source=PublicationPhaseSelection.Choose(visibility,phaseDisplay);
                 if(source=="linked_view")
                 {
                     var linkedView=linked.GetElement(overrides.LinkedViewId) as Autodesk.Revit.DB.View;
@@ -230,7 +230,7 @@ namespace BrariVia
             if(values.Count>1&&values[0].DistanceTo(values[values.Count-1])<1e-9)values.RemoveAt(values.Count-1);
             return values;
         }
-        static void Warn(Newtonsoft.Json.Linq.JObject payload,string text){var a=(Newtonsoft.Json.Linq.JArray)payload["warnings"];if(a.Count<1000&&!a.Values<string>().Contains(text))a.Add(Text(text,1000));}
+        static void Warn(Newtonsoft.Json.Linq.JObject payload,string text){var warnings=(Newtonsoft.Json.Linq.JArray)payload["warnings"];if(warnings.Count<1000&&!warnings.Values<string>().Contains(text))warnings.Add(Text(text,1000));}
         static string Category(Autodesk.Revit.DB.Element e)
         {
             switch((Autodesk.Revit.DB.BuiltInCategory)(e.Category?.Id.Value??0)){
@@ -251,7 +251,7 @@ namespace BrariVia
         }
         static Newtonsoft.Json.Linq.JObject Declare(Autodesk.Revit.DB.Element element,PublicationSource source,Dictionary<string,Newtonsoft.Json.Linq.JObject> all,Queue<(Autodesk.Revit.DB.Element,PublicationSource)> queue)
         {
-            var key=source.Reference(element);var sourceKey=SheetPublicationPacket.SourceKey(key);
+            var reference=source.Reference(element);var sourceKey=SheetPublicationPacket.SourceKey(reference);
             if(all.TryGetValue(sourceKey,out var declared))return declared;
             if(all.Count>=MaxElements)throw new InvalidOperationException("This sheet's network exceeds 50,000 source elements. Publish a smaller sheet selection or isolate the model view.");
             var fixture=element as Autodesk.Revit.DB.FamilyInstance;
@@ -277,7 +277,7 @@ namespace BrariVia
                 ports.Add(port);
             }
             PublicationConnectorFlows.CompleteAirflow(properties,ports);
-            declared=new Newtonsoft.Json.Linq.JObject{["source"]=key,["element_id"]=element.Id.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            declared=new Newtonsoft.Json.Linq.JObject{["source"]=reference,["element_id"]=element.Id.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 ["category"]=Category(element),["category_name"]=Text(element.Category?.Name,255),["family"]=Text(type?.FamilyName),
                 ["type"]=Text(type?.Name),["mark"]=Text(Param(element,Autodesk.Revit.DB.BuiltInParameter.ALL_MODEL_MARK),255),["name"]=Text(element.Name),
                 ["system_name"]=Param(element,Autodesk.Revit.DB.BuiltInParameter.RBS_SYSTEM_NAME_PARAM),
@@ -384,7 +384,7 @@ namespace BrariVia
                 new Autodesk.Revit.DB.ElementClassFilter(typeof(Autodesk.Revit.DB.IndependentTag)),
                 new Autodesk.Revit.DB.ElementClassFilter(typeof(Autodesk.Revit.DB.TextNote)))).WhereElementIsNotElementType())
             {
-                string text=element is Autodesk.Revit.DB.TextNote note2?note2.Text:
+                string text=element is Autodesk.Revit.DB.TextNote textNote?textNote.Text:
                     (element as Autodesk.Revit.DB.IndependentTag)?.TagText;
                 if(string.IsNullOrWhiteSpace(text))continue;
                 var refs=new Newtonsoft.Json.Linq.JArray();
