@@ -169,11 +169,11 @@ public static class SheetPublicationPacket
     private static JArray Box(JToken box, SheetPdfFrame frame)
     {
         if (box == null) return null;
-        var actualLeft = (double)box[0]; var oppositeY = (double)box[1];
-        var actualRight = (double)box[2]; var actualTop = (double)box[3];
+        var left = (double)box[0]; var bottom = (double)box[1];
+        var right = (double)box[2]; var top = (double)box[3];
         return Bounds([
-            frame.Normalize(new(actualLeft, oppositeY)), frame.Normalize(new(actualLeft, actualTop)),
-            frame.Normalize(new(actualRight, oppositeY)), frame.Normalize(new(actualRight, actualTop))]);
+            frame.Normalize(new(left, bottom)), frame.Normalize(new(left, top)),
+            frame.Normalize(new(right, bottom)), frame.Normalize(new(right, top))]);
     }
 
     private static JArray Union(IEnumerable<JToken> boxes) =>
