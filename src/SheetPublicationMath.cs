@@ -89,8 +89,8 @@ public static class SheetPublicationMath
             double denominator = Cross(d, edge);
             if (Math.Abs(denominator) <= Epsilon) continue; // Parallel or degenerate curve chord.
             double t = Cross(origin - start, edge) / denominator;
-            double direction = Cross(origin - start, d) / denominator;
-            if (t >= -Epsilon && t <= 1 + Epsilon && direction >= -Epsilon && direction <= 1 + Epsilon) cuts.Add(Math.Clamp(t, 0, 1));
+            double edgePosition = Cross(origin - start, d) / denominator;
+            if (t >= -Epsilon && t <= 1 + Epsilon && edgePosition >= -Epsilon && edgePosition <= 1 + Epsilon) cuts.Add(Math.Clamp(t, 0, 1));
         }
         double[] sorted = cuts.Distinct().OrderBy(t => t).ToArray();
         var pieces = new List<(SheetPoint Start, SheetPoint End, double From, double To)>();
