@@ -14,12 +14,12 @@ namespace BrariVia
             string processing = (bool?)status["pipeline_configured"] == false ? "Not configured" : Human(checksState);
             var result = new QcRunResult { Label = "Change request #" + status["number"], StartedAtUtc = DateTime.TryParse((string)status["created_at"], out DateTime created) ? created.ToUniversalTime() : DateTime.UtcNow, UploadStatus = "Current · " + Human(state) + " · Checks: " + processing };
             var versions = (status["versions"] as JArray ?? new JArray()).OfType<JObject>().ToDictionary(item => (string)item["id"], StringComparer.Ordinal);
-            foreach (JObject request in checks.OfType<JObject>())
+            foreach (JObject checkRun in checks.OfType<JObject>())
             {
-                string resultStatus = (string)request["status"] ?? "unknown";
-                string phase = (bool?)request["required"] == true ? "Required" : "Advisory";
-                JArray findings = request["findings"] as JArray ?? request["result"]?["findings"] as JArray ?? new JArray();
-                var check = new QcCheckResult { CheckId = (string)request["rule_key"], CheckName = (string)request["name"], Phase = phase, Passed = resultStatus == "passed" || resultStatus == "not_applicable", ResultStatus = Human(resultStatus), Notes = (string)request["summary"] ?? (string)request["error"] ?? "" };
+                string resultStatus = (string)checkRun["status"] ?? "unknown";
+                string phase = (bool?)checkRun["required"] == true ? "Required" : "Advisory";
+                JArray findings = checkRun["findings"] as JArray ?? checkRun["result"]?["findings"] as JArray ?? new JArray();
+                var check = new QcCheckResult { CheckId = (string)checkRun["rule_key"], CheckName = (string)checkRun["name"], Phase = phase, Passed = resultStatus == "passed" || resultStatus == "not_applicable", ResultStatus = Human(resultStatus), Notes = (string)checkRun["summary"] ?? (string)checkRun["error"] ?? "" };
                 result.Checks.Add(check);
                 foreach (JObject finding in findings.OfType<JObject>())
                 {
@@ -33,7 +33,7 @@ namespace BrariVia
                         foreach (JToken source in sources)
                         {
                             var issue = new QcIssue { CheckId = check.CheckId, CheckName = check.CheckName, Phase = phase, Severity = Severity((string)finding["severity"], resultStatus), Message = (string)finding["title"] ?? (string)finding["description"] ?? check.Notes, Recommendation = (string)finding["description"] ?? "", SheetNumber = (string)version?["number"] ?? "", SheetName = (string)version?["title"] ?? "", ElementUniqueId = (string)(source as JObject)?["element_unique_id"] };
-                            issue.Metadata["feedback_key"] = string.Join(":", (string)request["id"], (string)finding["key"], (string)location["version_id"], (string)location["viewport_unique_id"], location["bbox"]?.ToString(Newtonsoft.Json.Formatting.None), source?.ToString(Newtonsoft.Json.Formatting.None));
+                            issue.Metadata["feedback_key"] = string.Join(":", (string)checkRun["id"], (string)finding["key"], (string)location["version_id"], (string)location["viewport_unique_id"], location["bbox"]?.ToString(Newtonsoft.Json.Formatting.None), source?.ToString(Newtonsoft.Json.Formatting.None));
                             if (source is JObject verifiedSource && version != null)
                             {
                                 issue.Metadata["element_source"] = verifiedSource.DeepClone();
