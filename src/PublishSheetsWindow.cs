@@ -54,9 +54,9 @@ public sealed class PublishSheetsWindow : Window
     private QcResultsWindow checksWindow;
     private string displayedAccount;
 
-    public PublishSheetsWindow(PlumbingDocumentContext document, JObject sheetCatalog, PlumbingExternalEvent external)
+    public PublishSheetsWindow(PlumbingDocumentContext documentContext, JObject sheetCatalog, PlumbingExternalEvent external)
     {
-        context = document;
+        context = documentContext;
         catalog = sheetCatalog;
         handler = external;
         Title = "BrariVia — Publish Sheets";
