@@ -15,7 +15,7 @@ namespace BrariVia
 
         public PublicationCaptureLog(string folder)
         {
-            path = System.IO.Path.Combine(folder, "capture-timings.jsonl");
+            path = Path.Combine(folder, "capture-timings.jsonl");
         }
 
         public string ElapsedText { get { return elapsed.Elapsed.ToString(@"hh\:mm\:ss"); } }

@@ -56,7 +56,7 @@ public sealed class PublishSheetsSurface : DockPanel
         Selection = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) },
         HistorySummary = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 6) },
         PublishBlocked = new() { TextWrapping = TextWrapping.Wrap, Foreground =
-            new SolidColorBrush(System.Windows.Media.Color.FromRgb(238, 190, 100)), Margin = new Thickness(0, 5, 0, 0) };
+            new SolidColorBrush(Color.FromRgb(238, 190, 100)), Margin = new Thickness(0, 5, 0, 0) };
     /// <summary>Exposes the Advanced value to callers.</summary>
     public readonly Expander Advanced = new() { Header = "Advanced", Margin = new Thickness(0, 4, 0, 6) };
     /// <summary>Exposes the PdfSettings value to callers.</summary>
@@ -252,11 +252,11 @@ public sealed class PublishSheetsSurface : DockPanel
         footer.Children.Add(Progress);
         footer.Children.Add(Status);
         footer.Children.Add(PublishBlocked);
-        System.Windows.Controls.ToolTipService.SetShowOnDisabled(Publish, true);
+        ToolTipService.SetShowOnDisabled(Publish, true);
         AutomationProperties.SetName(PublishBlocked, "Publish blocked reason");
         var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
-        Publish.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(37, 99, 177));
-        Publish.Foreground = System.Windows.Media.Brushes.White;
+        Publish.Background = new SolidColorBrush(Color.FromRgb(37, 99, 177));
+        Publish.Foreground = Brushes.White;
         Publish.FontWeight = FontWeights.SemiBold;
         Publish.MinWidth = 150;
         Publish.IsDefault = true; Cancel.IsEnabled = false; NewCapture.Content = "Publish more sheets"; NewCapture.Visibility = Visibility.Collapsed;
@@ -279,10 +279,10 @@ public sealed class PublishSheetsSurface : DockPanel
         var disciplineEditor = new Style(typeof(TextBox));
         disciplineEditor.Setters.Add(new Setter(TextBox.MaxLengthProperty, 100));
         disciplineEditor.Setters.Add(new Setter(TextBox.BackgroundProperty,
-            new SolidColorBrush(System.Windows.Media.Color.FromRgb(31, 41, 55))));
-        disciplineEditor.Setters.Add(new Setter(TextBox.ForegroundProperty, System.Windows.Media.Brushes.Gainsboro));
+            new SolidColorBrush(Color.FromRgb(31, 41, 55))));
+        disciplineEditor.Setters.Add(new Setter(TextBox.ForegroundProperty, Brushes.Gainsboro));
         disciplineEditor.Setters.Add(new Setter(TextBox.BorderBrushProperty,
-            new SolidColorBrush(System.Windows.Media.Color.FromRgb(91, 164, 232))));
+            new SolidColorBrush(Color.FromRgb(91, 164, 232))));
         disciplineEditor.Setters.Add(new Setter(TextBox.BorderThicknessProperty, new Thickness(1)));
         disciplineEditor.Setters.Add(new Setter(TextBox.PaddingProperty, new Thickness(2, 0, 2, 0)));
         Sheets.Columns.Add(new DataGridTextColumn { Header = "Discipline", Binding = TwoWay(nameof(PublicationSheetRow.Discipline)), EditingElementStyle = disciplineEditor, IsReadOnly = false, Width = 150 });
@@ -432,7 +432,7 @@ public sealed class PublishSheetsSurface : DockPanel
     private static DataGrid Grid() => new() { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false,
         RowHeight = 28, HeadersVisibility = DataGridHeadersVisibility.Column, GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
         SelectionMode = DataGridSelectionMode.Extended, EnableRowVirtualization = true, MinHeight = 60,
-        Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(17, 24, 39)), Foreground = System.Windows.Media.Brushes.Gainsboro, BorderThickness = new Thickness(0) };
+        Background = new SolidColorBrush(Color.FromRgb(17, 24, 39)), Foreground = Brushes.Gainsboro, BorderThickness = new Thickness(0) };
     private static DataGridTextColumn Column(string name, string path, double width, bool stretch = false) =>
         new() { Header = name, Binding = new Binding(path), IsReadOnly = true, Width = new DataGridLength(width, stretch ? DataGridLengthUnitType.Star : DataGridLengthUnitType.Pixel) };
     private static Button Button(string label) => new() { Content = label, Margin = new Thickness(0, 5, 8, 5), Padding = new Thickness(10, 6, 10, 6), MinHeight = 30, VerticalAlignment = VerticalAlignment.Bottom };
@@ -447,49 +447,49 @@ public sealed class PublishSheetsSurface : DockPanel
     /// <summary>Applies the dark publisher theme to a window.</summary>
     public static void ApplyTheme(Window window)
     {
-        window.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(17, 24, 39));
-        window.Foreground = System.Windows.Media.Brushes.Gainsboro;
-        window.FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
+        window.Background = new SolidColorBrush(Color.FromRgb(17, 24, 39));
+        window.Foreground = Brushes.Gainsboro;
+        window.FontFamily = new FontFamily("Segoe UI");
         window.FontSize = 12;
         var controlStyle = new Style(typeof(Control));
-        controlStyle.Setters.Add(new Setter(Control.FontFamilyProperty, new System.Windows.Media.FontFamily("Segoe UI")));
+        controlStyle.Setters.Add(new Setter(Control.FontFamilyProperty, new FontFamily("Segoe UI")));
         controlStyle.Setters.Add(new Setter(Control.FontSizeProperty, 12.0));
         window.Resources.Add(typeof(Control), controlStyle);
         foreach (var t in new[] { typeof(TextBox), typeof(PasswordBox), typeof(Button), typeof(ComboBox), typeof(DatePicker) })
         {
             var s = new Style(t, controlStyle);
-            s.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(31, 41, 55))));
-            s.Setters.Add(new Setter(Control.ForegroundProperty, System.Windows.Media.Brushes.Gainsboro));
-            s.Setters.Add(new Setter(Control.BorderBrushProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(71, 85, 105))));
+            s.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(31, 41, 55))));
+            s.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.Gainsboro));
+            s.Setters.Add(new Setter(Control.BorderBrushProperty, new SolidColorBrush(Color.FromRgb(71, 85, 105))));
             s.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
             s.Setters.Add(new Setter(Control.MinHeightProperty, 28.0));
             s.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(5, 3, 5, 3)));
             window.Resources.Add(t, s);
         }
-        var header = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader));
-        header.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(31, 41, 55))));
-        header.Setters.Add(new Setter(Control.ForegroundProperty, System.Windows.Media.Brushes.Gainsboro));
+        var header = new Style(typeof(DataGridColumnHeader));
+        header.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(31, 41, 55))));
+        header.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.Gainsboro));
         header.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(8, 6, 8, 6)));
-        window.Resources.Add(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader), header);
+        window.Resources.Add(typeof(DataGridColumnHeader), header);
         var grid = new Style(typeof(DataGrid));
-        grid.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(17, 24, 39))));
-        grid.Setters.Add(new Setter(Control.ForegroundProperty, System.Windows.Media.Brushes.Gainsboro));
+        grid.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(17, 24, 39))));
+        grid.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.Gainsboro));
         grid.Setters.Add(new Setter(DataGrid.HeadersVisibilityProperty, DataGridHeadersVisibility.Column));
         grid.Setters.Add(new Setter(DataGrid.GridLinesVisibilityProperty, DataGridGridLinesVisibility.Horizontal));
-        grid.Setters.Add(new Setter(DataGrid.HorizontalGridLinesBrushProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(51, 65, 85))));
+        grid.Setters.Add(new Setter(DataGrid.HorizontalGridLinesBrushProperty, new SolidColorBrush(Color.FromRgb(51, 65, 85))));
         window.Resources.Add(typeof(DataGrid), grid);
         var cell = new Style(typeof(DataGridCell));
-        cell.Setters.Add(new Setter(Control.BackgroundProperty, System.Windows.Media.Brushes.Transparent));
+        cell.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Transparent));
         cell.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0)));
         cell.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(6, 4, 6, 4)));
         var cellSelected = new Trigger { Property = DataGridCell.IsSelectedProperty, Value = true };
-        cellSelected.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 64, 107))));
-        cellSelected.Setters.Add(new Setter(Control.ForegroundProperty, System.Windows.Media.Brushes.White));
+        cellSelected.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(30, 64, 107))));
+        cellSelected.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White));
         cell.Triggers.Add(cellSelected);
         window.Resources.Add(typeof(DataGridCell), cell);
         var row = new Style(typeof(DataGridRow));
-        row.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(17, 24, 39))));
-        row.Setters.Add(new Setter(Control.ForegroundProperty, System.Windows.Media.Brushes.Gainsboro));
+        row.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(17, 24, 39))));
+        row.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.Gainsboro));
         window.Resources.Add(typeof(DataGridRow), row);
         var theme = new ResourceDictionary { Source = new Uri("/BrariVia;component/PublisherTheme.xaml", UriKind.Relative) };
         foreach (var key in theme.Keys) window.Resources[key] = theme[key];
